@@ -1,4 +1,3 @@
-using LnxLib7;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.IO;
-using LordeNo.ScrSelect;
 using LordeNo.LnxDialogs;
 
 namespace LordeNo

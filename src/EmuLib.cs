@@ -1,5 +1,5 @@
 using System;
-using static LordeNo.NorvinoCompiler;
+using static LordeNo.LnxCompiler;
 
 namespace LordeNo
 {
@@ -71,7 +71,7 @@ namespace LordeNo
             int value = Z80.peekB_Fast(PC);
             Disassembly Disass = new Disassembly();
             Disass.AdresaInstrukce = Address;
-            if (showUsedLabels) Disass.Navesti = NorvinoCompiler.NavestiVvyhledatJmeno(Address, false, true, -1, -1);
+            if (showUsedLabels) Disass.Navesti = LnxCompiler.NavestiVvyhledatJmeno(Address, false, true, -1, -1);
 
             // Test na DEFB, DEFW a DEFM - pokud jsou nalezeny, vrací se dokončená disassemble
             int sri = TypePeekRamInfo(PC);
@@ -367,7 +367,7 @@ namespace LordeNo
                 // A backward jump from near address 0 goes negative; adding 65536 wraps it to the
                 // top of the 64K space, matching the & 0xFFFF masking used for PC.
                 if (AddressJump < 0) AddressJump += 65536;
-                string Label = NorvinoCompiler.NavestiVvyhledatJmeno(AddressJump, false, false, -1, -1);
+                string Label = LnxCompiler.NavestiVvyhledatJmeno(AddressJump, false, false, -1, -1);
                 if (Label == "") Label = HexNehex4(AddressJump);
                 Disass.Instrukce = Disass.Instrukce.Replace("PC+e", Label);
                 Disass.InstrukceDisassebled = Disass.InstrukceDisassebled.Replace("PC+e", AddressJump.ToString());
@@ -408,7 +408,7 @@ namespace LordeNo
             int value = GS_Z80.peekb_debug(PC);
             Disassembly Disass = new Disassembly();
             Disass.AdresaInstrukce = Address;
-            Disass.Navesti = NorvinoCompiler.NavestiVvyhledatJmeno(Address, false, true, -1, -1);
+            Disass.Navesti = LnxCompiler.NavestiVvyhledatJmeno(Address, false, true, -1, -1);
 
 
             GS_AllInstr = HexNehex2(value) + " ";
@@ -594,7 +594,7 @@ namespace LordeNo
                 PC &= 0xFFFF;
                 int AddressJump = PC + r - ((r & 0x80) << 1);
                 if (AddressJump < 0) AddressJump += 65536;
-                string Label = NorvinoCompiler.NavestiVvyhledatJmeno(AddressJump, false, false, -1, -1);
+                string Label = LnxCompiler.NavestiVvyhledatJmeno(AddressJump, false, false, -1, -1);
                 if (Label == "") Label = HexNehex4(AddressJump);
                 Disass.Instrukce = Disass.Instrukce.Replace("PC+e", Label);
                 Disass.InstrukceDisassebled = Disass.InstrukceDisassebled.Replace("PC+e", AddressJump.ToString());

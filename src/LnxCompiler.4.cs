@@ -1,4 +1,3 @@
-using LnxLog;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -7,9 +7,6 @@ using System.Diagnostics.Eventing.Reader;
 using Microsoft.Win32;
 using static LordeNo.LnxConvertor;
 #endif
-using static LordeNo.LnxDBmanager;
-using static LordeNo.LnxMessageLib;
-using static LordeNo.LnxTools;
 
 namespace LordeNo
 {

@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 
 using LnxArchive;
-using lnxIO;
 
 namespace LordeNo
 {

@@ -285,7 +285,7 @@ namespace LordeNo
                 uint FRAM_ResetCounter = ReadFRAM_int(8180);
                 FRAM_ResetCounter++;
                 WriteFRAM_int(8180, FRAM_ResetCounter);
-                if (ULA.SelectedModel != (int)ULA.Model.Noby) InsertDefaultDisks();
+                if (ULA.SelectedModel != ULA.ModelElement) InsertDefaultDisks();
                 MemoryReady = true;
                 CromPage = 0;
 
@@ -301,7 +301,7 @@ namespace LordeNo
                 LED_matrixSRAM[6] = 151;
                 LED_matrixSRAM[7] = 0;
                 ULA.KeyLayerEnable = false;
-                ULA.gZxi0Device = ULA.SelectedModel == (int)ULA.Model.Noby ? (byte)1 : (byte)0;
+                ULA.gZxi0Device = ULA.SelectedModel == ULA.ModelElement ? (byte)1 : (byte)0;
                 ULA.gZXI_Ports[2] &= 0xfe;
                 ULA.VR5 = 5;
                 ULA.gZXI_Ports[0x80] = 0;
@@ -1641,7 +1641,7 @@ namespace LordeNo
                                 case 0x07:  break;
                                 case 0x1e:  break;
                                 case 0x1f:  break;
-                                case 0x00:  if (ULA.SelectedModel == (int)ULA.Model.Noby) ULA.gZxi0Device = (byte)Value; return;
+                                case 0x00:  if (ULA.SelectedModel == ULA.ModelElement) ULA.gZxi0Device = (byte)Value; return;
                                 case 0x01:
                                     {
                                         // Values 3, 4 and 5 turn on HGFX (3 low-res, 4 and 5

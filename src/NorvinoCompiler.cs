@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 
 namespace LordeNo{
-    internal static partial class NorvinoCompiler{
+    internal static partial class LnxCompiler{
         /// <summary>
         /// One pass over AsmCode. It returns Pass_error as a set of bit flags, and every hard
         /// failure ORs in bit 1. With WriteCode false the pass mostly advances ORG, so label
@@ -714,7 +714,7 @@ namespace LordeNo{
                                         // in the archive bundled under Content\zxlib. fileLength
                                         // stays 0 for archive data, and none of the size checks
                                         // below apply to it.
-                                        data = new NorvinoArchive.NorvinoCompressor{ArchiveData = File.ReadAllBytes(ZXspectrumForm.AppPath + @"Content\zxlib\data.norvino")}.ExtractFile(line);
+                                        data = new LnxArchive.LnxCompressor{ArchiveData = File.ReadAllBytes(ZXspectrumForm.AppPath + @"Content\zxlib\data.lnx")}.ExtractFile(line);
                                         if (data == null)
                                         {
                                             AddError(i.Line, i.Module, "File \"" + line + "\" not exist.");

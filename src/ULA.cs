@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Threading;
-using LnxLib7;
 using static LordeNo.Audio;
 using static LordeNo.Element;
 using static LordeNo.XNA;
