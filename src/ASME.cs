@@ -1350,7 +1350,7 @@ namespace LordeNo
                     var RamInfoItem = RAMinfo[i, j];
                     if (RamInfoItem.type != 0)
                         if (RamInfoItem.Module == LnxCompiler.EditedModule)
-                            if (RamInfoItem.LineInAsm == Line)
+                            if (RamInfoItem.LineInAsm == Line + 1) // LineInAsm is 1-based, Line the 0-based cursor line
                             {
                                 Adr = RamInfoItem.RealAdress - RamInfoItem.type + 1;
                                 Bank = RamInfoItem.RamPage;

@@ -301,12 +301,13 @@ namespace LordeNo
 
 			ModuleSelectByName(Name);
 
+			// Undo history is cleared so the loaded text cannot be undone back to the previous
+			// file; the archive below then puts back this module's own history (reset first, as
+			// resetting after the restore wiped it).
+			ERT.UndoReset();
 			// Cursor position
 			ERT.CursorPosition = GetCursorPositionInArchive(Name);
 			ERT.ClearSelection();
-			// Undo history is cleared so the loaded text cannot be undone back to the previous
-			// file.
-			ERT.UndoReset();
 			return true;
 		} // EditModule
 

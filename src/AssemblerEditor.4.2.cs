@@ -19,13 +19,23 @@ namespace LordeNo
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(AssemblerEditor));
             Menu_RichTextBox = new ContextMenuStrip(components);
             copyToolStripMenuItem = new ToolStripMenuItem();
             pasteToolStripMenuItem = new ToolStripMenuItem();
             cutToolStripMenuItem = new ToolStripMenuItem();
             toolStripSeparator14 = new ToolStripSeparator();
             highlightLinksToolStripMenuItem = new ToolStripMenuItem();
+            hScrollBar_text = new HScrollBar();
+            recentProjectsToolStripMenuItem = new ToolStripMenuItem();
+            goToLineToolStripMenuItem = new ToolStripMenuItem();
+            callCounterToolStripMenuItem = new ToolStripMenuItem();
+            lCURegsToolStripMenuItem = new ToolStripMenuItem();
+            spriteMonitorToolStripMenuItem = new ToolStripMenuItem();
+            copperMonitorToolStripMenuItem = new ToolStripMenuItem();
+            z80ProfilerToolStripMenuItem = new ToolStripMenuItem();
+            createElementPackageToolStripMenuItem = new ToolStripMenuItem();
+            toolStripSeparator17 = new ToolStripSeparator();
+            toolStripSeparator18 = new ToolStripSeparator();
             statusStrip1 = new StatusStrip();
             StatusLabel = new ToolStripStatusLabel();
             ProgressBar = new ToolStripProgressBar();
@@ -232,13 +242,14 @@ namespace LordeNo
             // 
             toolStripSeparator14.Name = "toolStripSeparator14";
             toolStripSeparator14.Size = new Size(151, 6);
+            toolStripSeparator14.Visible = false;
             // 
             // highlightLinksToolStripMenuItem
             // 
             highlightLinksToolStripMenuItem.Name = "highlightLinksToolStripMenuItem";
             highlightLinksToolStripMenuItem.Size = new Size(154, 22);
             highlightLinksToolStripMenuItem.Text = "Highlight Links";
-            highlightLinksToolStripMenuItem.Click += highlightLinksToolStripMenuItem_Click;
+            highlightLinksToolStripMenuItem.Visible = false;
             // 
             // statusStrip1
             // 
@@ -289,7 +300,7 @@ namespace LordeNo
             // 
             // fileToolStripMenuItem
             // 
-            fileToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { newProjectToolStripMenuItem, openProjectToolStripMenuItem, saveProjectToolStripMenuItem, closeProjectToolStripMenuItem });
+            fileToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { newProjectToolStripMenuItem, openProjectToolStripMenuItem, recentProjectsToolStripMenuItem, saveProjectToolStripMenuItem, closeProjectToolStripMenuItem });
             fileToolStripMenuItem.Name = "fileToolStripMenuItem";
             fileToolStripMenuItem.Size = new Size(37, 23);
             fileToolStripMenuItem.Text = "File";
@@ -310,6 +321,12 @@ namespace LordeNo
             openProjectToolStripMenuItem.Text = "Open Project";
             openProjectToolStripMenuItem.Click += openProjectToolStripMenuItem_Click;
             // 
+            // recentProjectsToolStripMenuItem
+            // 
+            recentProjectsToolStripMenuItem.Name = "recentProjectsToolStripMenuItem";
+            recentProjectsToolStripMenuItem.Size = new Size(238, 22);
+            recentProjectsToolStripMenuItem.Text = "Open Recent";
+            // 
             // saveProjectToolStripMenuItem
             // 
             saveProjectToolStripMenuItem.Name = "saveProjectToolStripMenuItem";
@@ -328,7 +345,7 @@ namespace LordeNo
             // 
             // undoToolStripMenuItem
             // 
-            undoToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { undoToolStripMenuItem1, redoToolStripMenuItem, toolStripSeparator2, cutToolStripMenuItem1, pasteToolStripMenuItem1, cutToolStripMenuItem2, toolStripSeparator1, selectAllToolStripMenuItem, toolStripSeparator3, findReplaceToolStripMenuItem, findNextToolStripMenuItem, toolStripSeparator4, findLabelToolStripMenuItem, addRemoveBreakpointToolStripMenuItem, removeAllBreakpointsToolStripMenuItem, toolStripSeparator16, clearAllLabelsToolStripMenuItem, toolStripSeparator8, blablaToolStripMenuItem, textFormatToolStripMenuItem });
+            undoToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { undoToolStripMenuItem1, redoToolStripMenuItem, toolStripSeparator2, cutToolStripMenuItem1, pasteToolStripMenuItem1, cutToolStripMenuItem2, toolStripSeparator1, selectAllToolStripMenuItem, toolStripSeparator3, findReplaceToolStripMenuItem, findNextToolStripMenuItem, goToLineToolStripMenuItem, toolStripSeparator4, findLabelToolStripMenuItem, addRemoveBreakpointToolStripMenuItem, removeAllBreakpointsToolStripMenuItem, toolStripSeparator16, clearAllLabelsToolStripMenuItem, toolStripSeparator8, blablaToolStripMenuItem, textFormatToolStripMenuItem });
             undoToolStripMenuItem.Name = "undoToolStripMenuItem";
             undoToolStripMenuItem.ShortcutKeys = Keys.F3;
             undoToolStripMenuItem.Size = new Size(39, 23);
@@ -413,6 +430,14 @@ namespace LordeNo
             findNextToolStripMenuItem.Text = "Find next";
             findNextToolStripMenuItem.Click += findNextToolStripMenuItem_Click;
             // 
+            // goToLineToolStripMenuItem
+            // 
+            goToLineToolStripMenuItem.Name = "goToLineToolStripMenuItem";
+            goToLineToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.G;
+            goToLineToolStripMenuItem.Size = new Size(250, 22);
+            goToLineToolStripMenuItem.Text = "Go To Line";
+            goToLineToolStripMenuItem.Click += goToLineToolStripMenuItem_Click;
+            // 
             // toolStripSeparator4
             // 
             toolStripSeparator4.Name = "toolStripSeparator4";
@@ -453,7 +478,7 @@ namespace LordeNo
             blablaToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.M;
             blablaToolStripMenuItem.Size = new Size(250, 22);
             blablaToolStripMenuItem.Text = "Annotate Line";
-            blablaToolStripMenuItem.Click += blablaToolStripMenuItem_Click;
+            blablaToolStripMenuItem.Visible = false;
             // 
             // textFormatToolStripMenuItem
             // 
@@ -464,7 +489,7 @@ namespace LordeNo
             // 
             // viewToolStripMenuItem
             // 
-            viewToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { watchToolStripMenuItem, memoryToolStripMenuItem, hGFXMonitorToolStripMenuItem, toolStripSeparator10, viewToolStripMenuItem_StructureHelper, toolStripSeparator13, lastEditedLineToolStripMenuItem, previousEditedLinesToolStripMenuItem });
+            viewToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { watchToolStripMenuItem, memoryToolStripMenuItem, hGFXMonitorToolStripMenuItem, lCURegsToolStripMenuItem, spriteMonitorToolStripMenuItem, copperMonitorToolStripMenuItem, z80ProfilerToolStripMenuItem, toolStripSeparator17, callCounterToolStripMenuItem, toolStripSeparator10, viewToolStripMenuItem_StructureHelper, toolStripSeparator13, lastEditedLineToolStripMenuItem, previousEditedLinesToolStripMenuItem });
             viewToolStripMenuItem.Name = "viewToolStripMenuItem";
             viewToolStripMenuItem.Size = new Size(44, 23);
             viewToolStripMenuItem.Text = "View";
@@ -474,21 +499,61 @@ namespace LordeNo
             watchToolStripMenuItem.Name = "watchToolStripMenuItem";
             watchToolStripMenuItem.Size = new Size(257, 22);
             watchToolStripMenuItem.Text = "Watch / CallStack";
-            watchToolStripMenuItem.Click += watchToolStripMenuItem_Click;
+            watchToolStripMenuItem.Visible = false;
             // 
             // memoryToolStripMenuItem
             // 
             memoryToolStripMenuItem.Name = "memoryToolStripMenuItem";
             memoryToolStripMenuItem.Size = new Size(257, 22);
             memoryToolStripMenuItem.Text = "Memory";
-            memoryToolStripMenuItem.Click += memoryToolStripMenuItem_Click;
+            memoryToolStripMenuItem.Visible = false;
             // 
             // hGFXMonitorToolStripMenuItem
             // 
             hGFXMonitorToolStripMenuItem.Name = "hGFXMonitorToolStripMenuItem";
             hGFXMonitorToolStripMenuItem.Size = new Size(257, 22);
             hGFXMonitorToolStripMenuItem.Text = "HGFX Monitor";
-            hGFXMonitorToolStripMenuItem.Click += hGFXMonitorToolStripMenuItem_Click;
+            hGFXMonitorToolStripMenuItem.Visible = false;
+            // 
+            // lCURegsToolStripMenuItem
+            // 
+            lCURegsToolStripMenuItem.Name = "lCURegsToolStripMenuItem";
+            lCURegsToolStripMenuItem.Size = new Size(257, 22);
+            lCURegsToolStripMenuItem.Text = "LCU Registers";
+            lCURegsToolStripMenuItem.Click += lCURegsToolStripMenuItem_Click;
+            // 
+            // spriteMonitorToolStripMenuItem
+            // 
+            spriteMonitorToolStripMenuItem.Name = "spriteMonitorToolStripMenuItem";
+            spriteMonitorToolStripMenuItem.Size = new Size(257, 22);
+            spriteMonitorToolStripMenuItem.Text = "Sprite Monitor";
+            spriteMonitorToolStripMenuItem.Click += spriteMonitorToolStripMenuItem_Click;
+            // 
+            // copperMonitorToolStripMenuItem
+            // 
+            copperMonitorToolStripMenuItem.Name = "copperMonitorToolStripMenuItem";
+            copperMonitorToolStripMenuItem.Size = new Size(257, 22);
+            copperMonitorToolStripMenuItem.Text = "Copper Monitor";
+            copperMonitorToolStripMenuItem.Click += copperMonitorToolStripMenuItem_Click;
+            // 
+            // z80ProfilerToolStripMenuItem
+            // 
+            z80ProfilerToolStripMenuItem.Name = "z80ProfilerToolStripMenuItem";
+            z80ProfilerToolStripMenuItem.Size = new Size(257, 22);
+            z80ProfilerToolStripMenuItem.Text = "Z80 Profiler";
+            z80ProfilerToolStripMenuItem.Click += z80ProfilerToolStripMenuItem_Click;
+            // 
+            // toolStripSeparator17
+            // 
+            toolStripSeparator17.Name = "toolStripSeparator17";
+            toolStripSeparator17.Size = new Size(254, 6);
+            // 
+            // callCounterToolStripMenuItem
+            // 
+            callCounterToolStripMenuItem.Name = "callCounterToolStripMenuItem";
+            callCounterToolStripMenuItem.Size = new Size(257, 22);
+            callCounterToolStripMenuItem.Text = "Call Counter";
+            callCounterToolStripMenuItem.Click += callCounterToolStripMenuItem_Click;
             // 
             // toolStripSeparator10
             // 
@@ -500,12 +565,13 @@ namespace LordeNo
             viewToolStripMenuItem_StructureHelper.Name = "viewToolStripMenuItem_StructureHelper";
             viewToolStripMenuItem_StructureHelper.Size = new Size(257, 22);
             viewToolStripMenuItem_StructureHelper.Text = "Structure Helper";
-            viewToolStripMenuItem_StructureHelper.Click += viewToolStripMenuItem_StructureHelper_Click;
+            viewToolStripMenuItem_StructureHelper.Visible = false;
             // 
             // toolStripSeparator13
             // 
             toolStripSeparator13.Name = "toolStripSeparator13";
             toolStripSeparator13.Size = new Size(254, 6);
+            toolStripSeparator13.Visible = false;
             // 
             // lastEditedLineToolStripMenuItem
             // 
@@ -525,7 +591,7 @@ namespace LordeNo
             // 
             // exportToolStripMenuItem
             // 
-            exportToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { saveBinaryToolStripMenuItem, toolStripSeparator11, openOutpuFolderToolStripMenuItem, saveProgramWithLoaderToolStripMenuItem });
+            exportToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { saveBinaryToolStripMenuItem, toolStripSeparator11, openOutpuFolderToolStripMenuItem, saveProgramWithLoaderToolStripMenuItem, toolStripSeparator18, createElementPackageToolStripMenuItem });
             exportToolStripMenuItem.Name = "exportToolStripMenuItem";
             exportToolStripMenuItem.Size = new Size(52, 23);
             exportToolStripMenuItem.Text = "Export";
@@ -555,6 +621,18 @@ namespace LordeNo
             saveProgramWithLoaderToolStripMenuItem.Size = new Size(209, 22);
             saveProgramWithLoaderToolStripMenuItem.Text = "Save program with loader";
             saveProgramWithLoaderToolStripMenuItem.Visible = false;
+            // 
+            // toolStripSeparator18
+            // 
+            toolStripSeparator18.Name = "toolStripSeparator18";
+            toolStripSeparator18.Size = new Size(206, 6);
+            // 
+            // createElementPackageToolStripMenuItem
+            // 
+            createElementPackageToolStripMenuItem.Name = "createElementPackageToolStripMenuItem";
+            createElementPackageToolStripMenuItem.Size = new Size(209, 22);
+            createElementPackageToolStripMenuItem.Text = "Create Element Package";
+            createElementPackageToolStripMenuItem.Click += createElementPackageToolStripMenuItem_Click;
             // 
             // compilerToolStripMenuItem
             // 
@@ -721,6 +799,7 @@ namespace LordeNo
             // 
             toolStripSeparator15.Name = "toolStripSeparator15";
             toolStripSeparator15.Size = new Size(207, 6);
+            toolStripSeparator15.Visible = false;
             // 
             // visibleAllVideoChangesToolStripMenuItem
             // 
@@ -728,14 +807,13 @@ namespace LordeNo
             visibleAllVideoChangesToolStripMenuItem.Size = new Size(210, 22);
             visibleAllVideoChangesToolStripMenuItem.Text = "Visible all video changes";
             visibleAllVideoChangesToolStripMenuItem.Visible = false;
-            visibleAllVideoChangesToolStripMenuItem.Click += visibleAllVideoChangesToolStripMenuItem_Click;
             // 
             // visibleBeamPositionToolStripMenuItem
             // 
             visibleBeamPositionToolStripMenuItem.Name = "visibleBeamPositionToolStripMenuItem";
             visibleBeamPositionToolStripMenuItem.Size = new Size(210, 22);
             visibleBeamPositionToolStripMenuItem.Text = "Visible Beam position";
-            visibleBeamPositionToolStripMenuItem.Click += visibleBeamPositionToolStripMenuItem_Click;
+            visibleBeamPositionToolStripMenuItem.Visible = false;
             // 
             // testToolStripMenuItem
             // 
@@ -743,7 +821,6 @@ namespace LordeNo
             testToolStripMenuItem.Size = new Size(210, 22);
             testToolStripMenuItem.Text = "test";
             testToolStripMenuItem.Visible = false;
-            testToolStripMenuItem.Click += testToolStripMenuItem_Click;
             // 
             // toolStripTextBox1
             // 
@@ -1168,6 +1245,7 @@ namespace LordeNo
             splitContainer1.Panel1.Controls.Add(pictureBox_ImgPreview);
             splitContainer1.Panel1.Controls.Add(pictureBox_Info);
             splitContainer1.Panel1.Controls.Add(vScrollBar_text);
+            splitContainer1.Panel1.Controls.Add(hScrollBar_text);
             splitContainer1.Panel1.Controls.Add(panel_AsmHelper);
             splitContainer1.Panel1.Controls.Add(pictureBox_text);
             splitContainer1.Panel1.Controls.Add(pictureBox_SourcePrev);
@@ -1207,6 +1285,14 @@ namespace LordeNo
             vScrollBar_text.Size = new Size(16, 377);
             vScrollBar_text.SmallChange = 16;
             vScrollBar_text.TabIndex = 4;
+            // 
+            // hScrollBar_text
+            // 
+            hScrollBar_text.Dock = DockStyle.Bottom;
+            hScrollBar_text.Name = "hScrollBar_text";
+            hScrollBar_text.Size = new Size(710, 16);
+            hScrollBar_text.SmallChange = 8;
+            hScrollBar_text.TabIndex = 8;
             // 
             // panel_AsmHelper
             // 
@@ -1440,7 +1526,6 @@ namespace LordeNo
             Controls.Add(statusStrip1);
             Controls.Add(menu_AsmEditor);
             Font = new Font("Microsoft Sans Serif", 8.25F);
-            Icon = (Icon)resources.GetObject("$this.Icon");
             MainMenuStrip = menu_AsmEditor;
             MinimumSize = new Size(890, 300);
             Name = "AssemblerEditor";

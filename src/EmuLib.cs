@@ -165,10 +165,10 @@ namespace LordeNo
                     Delka++;
                 }
             }
-            // After the FD path, value holds the following byte. This check and the ones below are
-            // plain ifs, not else-ifs, so a byte read after a prefix can itself be taken as a
-            // prefix.
-            if (value == 0xDD)
+            // After the FD path, value holds the following byte. The kt tests keep a byte read
+            // after a prefix (CB ED = SET 5,L, or a DD CB/FD CB displacement) from being taken as
+            // a prefix.
+            if (value == 0xDD && kt == 0)
             {
                 kt = 2;
                 PC++;
@@ -193,7 +193,7 @@ namespace LordeNo
                     Delka++;
                 }
             }
-            if (value == 0xCB)
+            if (value == 0xCB && kt == 0)
             {
                 kt = 1;
                 PC++;
@@ -204,7 +204,7 @@ namespace LordeNo
             }
             // kt chooses the table that is searched: 0 main, 1 CB, 2 DD, 3 DD CB, 4 ED, 5 FD, 6 FD
             // CB.
-            if (value == 0xED)
+            if (value == 0xED && kt != 1 && kt != 3 && kt != 6)
             {
                 kt = 4;
                 PC++;
@@ -437,7 +437,7 @@ namespace LordeNo
                     Delka++;
                 }
             }
-            if (value == 0xDD)
+            if (value == 0xDD && kt == 0)
             {
                 kt = 2;
                 PC++;
@@ -462,7 +462,7 @@ namespace LordeNo
                     Delka++;
                 }
             }
-            if (value == 0xCB)
+            if (value == 0xCB && kt == 0)
             {
                 kt = 1;
                 PC++;
@@ -471,7 +471,7 @@ namespace LordeNo
                 GS_AllInstr += HexNehex2(value) + " ";
                 Delka++;
             }
-            if (value == 0xED)
+            if (value == 0xED && kt != 1 && kt != 3 && kt != 6)
             {
                 kt = 4;
                 PC++;

@@ -1107,7 +1107,7 @@ namespace LordeNo
         {
             if (Disk[DeviceSelect].LBA_enable)
             {
-                long Out = (Disk[DeviceSelect].Head << 24) | (ushort)Disk[DeviceSelect].Cylinder;
+                long Out = ((long)Disk[DeviceSelect].Head << 16) | (ushort)Disk[DeviceSelect].Cylinder;
                 Out = Out * 256 + Disk[DeviceSelect].Sector;
 
                 // The result is a byte offset in the data area, already multiplied by 512; callers

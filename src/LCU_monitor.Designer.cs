@@ -298,7 +298,6 @@ namespace LordeNo
 			this.Controls.Add(this.label_RegA);
 			this.Controls.Add(this.checkBox1);
 			this.Controls.Add(this.label_State);
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.Name = "LCU_monitor";
 			this.Text = "LCU_monitor";
 			this.ResumeLayout(false);

@@ -278,7 +278,7 @@ internal static partial class LnxCompiler
                 {
                     DivIDE.RAM[AsmDivideRamPage, Address] = Bajt;
 
-                    Divide_RAMinfo[AsmDivideRamPage, Address] = new();
+                    Divide_RAMinfo[AsmDivideRamPage, Address] = new() { type = Type }; // the new slot keeps the byte type set above
                     Divide_RAMinfo[AsmDivideRamPage, Address].Module = ErrorModule;
                     Divide_RAMinfo[AsmDivideRamPage, Address].LineInAsm = ErrorLine;
                     Divide_RAMinfo[AsmDivideRamPage, Address].RamPage = AsmDivideRamPage;
@@ -295,7 +295,7 @@ internal static partial class LnxCompiler
         // read-only.
         if (Address < 16384 && Z80.ROM_Read_Only && WriteCode)
         {
-            AddError(ErrorLine + 1, ErrorModule, "Write to Read Only Memory");
+            AddError(ErrorLine, ErrorModule, "Write to Read Only Memory");
             StopCompiler = true;
             return;
         }
@@ -320,7 +320,7 @@ internal static partial class LnxCompiler
             case 2: case 8: case 128:
                 if (AsmRamPage > 7)
                 {
-                    AddError(ErrorLine + 1, ErrorModule, "RAM page" + AsmRamPage.ToString() + " don't exist");
+                    AddError(ErrorLine, ErrorModule, "RAM page" + AsmRamPage.ToString() + " don't exist");
                     StopCompiler = true;
                     return;
                 }

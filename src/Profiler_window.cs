@@ -801,7 +801,6 @@ namespace LordeNo
 			ClientSize = new System.Drawing.Size(860, 460);
 			Controls.Add(lv);
 			Controls.Add(panelTop);
-			Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
 			Name = "Profiler_window";
 			StartPosition = FormStartPosition.CenterParent;
 			Text = "Z80 Profiler";

@@ -19,8 +19,8 @@ namespace LordeNo
 
         // DivIDE ROM
         public static byte[] ROM_DivIDE = null;
-        // Sparrow ROM
-        public static byte[,] ROM_Sparrow = null;
+        // Sparrow ROM (nothing loads an image into it: blank pages, so ChangeHW can copy them)
+        public static byte[,] ROM_Sparrow = new byte[8, 0x4000];
 
         public static bool AYchip_Enable = true;
 

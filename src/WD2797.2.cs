@@ -64,12 +64,20 @@ internal class WD2797
                 Reg_Stopa = value;
                 break;
             case 0x02:
-                Reg_Stopa = value;
+                Reg_Sektor = value;
                 break;
             case 0x03:
             default:
                 break;
         }
+    }
+
+    /// <summary>D80 control latch (port 0x89): bits 0-1 drive select (1 = first drive), bit 2 motor, bit 3 NMI on DRQ.</summary>
+    public static void Control(byte value)
+    {
+        DriveSelect = value & 3;
+        MotorRunning = (value >> 2) & 1;
+        NMI_enable = (value & 0x08) != 0;
     }
 
     static void WD_Log_command(int value)

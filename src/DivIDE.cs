@@ -1,0 +1,62 @@
+using System;
+
+namespace LordeNo
+{
+    /// <summary>
+    /// DivIDE interface: 8 KB RAM banks (4 for the original, 16 for IDE-XT, 64 for IDE-V2, chosen by
+    /// MemoryMapping), the control register of port 0xE3 (bit 7 CONMEM, bit 6 MAPRAM, low bits the
+    /// bank) and the IDE task-file registers at 0xA3-0xBF. No drive is attached to it here
+    /// (nothing inserts one), so data and status read as a floating bus (0xFF).
+    /// </summary>
+    public static class DivIDE
+    {
+        public static bool Enable = false;
+        /// <summary>0 = DivIDE (4 banks), 1 = IDE-XT (16 banks), 2 = IDE-V2 (64 banks).</summary>
+        public static int MemoryMapping = 0;
+        public static int ControlRegister = 0;
+        public static bool MAPRAM = false;
+        public static byte[,] RAM = new byte[64, 8192];
+        private static readonly byte[] TaskFile = new byte[8];
+
+        public static void Reset(bool Cold)
+        {
+            ControlRegister = 0;
+            if (Cold) MAPRAM = false;
+            Array.Clear(TaskFile, 0, TaskFile.Length);
+        }
+
+        public static void Memory_dispose()
+        {
+            Array.Clear(RAM, 0, RAM.Length);
+            ControlRegister = 0;
+            MAPRAM = false;
+        }
+
+        /// <summary>Port 0xE3. MAPRAM can only be set, and stays until a cold reset.</summary>
+        public static void Port_ConReg(byte Value)
+        {
+            if ((Value & 0x40) != 0) MAPRAM = true;
+            ControlRegister = Value;
+        }
+
+        public static void Remove_HDD(bool Master) { }
+
+        public static byte RegR_163() { return 0xFF; }
+        public static byte RegR_167() { return TaskFile[1]; }
+        public static byte RegR_171() { return TaskFile[2]; }
+        public static byte RegR_175() { return TaskFile[3]; }
+        public static byte RegR_179() { return TaskFile[4]; }
+        public static byte RegR_183() { return TaskFile[5]; }
+        public static byte RegR_187() { return TaskFile[6]; }
+        public static byte RegR_191() { return 0xFF; }
+
+        public static void RegW_163(byte Value) { }
+        public static void RegW_167(byte Value) { TaskFile[1] = Value; }
+        public static void RegW_171(byte Value) { TaskFile[2] = Value; }
+        public static void RegW_175(byte Value) { TaskFile[3] = Value; }
+        public static void RegW_179(byte Value) { TaskFile[4] = Value; }
+        public static void RegW_183(byte Value) { TaskFile[5] = Value; }
+        public static void RegW_187(byte Value) { TaskFile[6] = Value; }
+        public static void RegW_191(byte Value) { TaskFile[7] = Value; }
+    }
+}

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace LordeNo.Tests
+{
+    // Shares the emulated machine (Z80, ULA statics) with other classes of this collection.
+    [Collection("Emulated machine")]
+    public class AssemblerTests
+    {
+        static string Project(params string[] nameText)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(dir);
+            for (int i = 0; i < nameText.Length; i += 2)
+                File.WriteAllText(dir + nameText[i], nameText[i + 1].Replace("\n", "\r\n"));
+            return dir;
+        }
+
+        // Assembles the project as the editor's Build does, on a 48K machine.
+        static void Assemble(string dir)
+        {
+            InstructionTable.LoadInstruction();
+            ULA.SelectedModel = ULA.ModelSpectrum48;
+            ULA.RAMpagesTotal = 4;
+            Z80.RAM = new MemArray(0x4000, 4);
+            Z80.RamMap = new[] { 0, 1, 2, 3 };
+            Z80.StartWithReset = true;
+            LnxCompiler.ProjectPath = dir;
+            LnxCompiler.EditedModule = "";
+            LnxCompiler.AutoOutput2file = false;
+            LnxCompiler.Build = true;
+            LnxCompiler.CompilerStart();
+            while (LnxCompiler.Progress || !LnxCompiler.ErrorsListReady) Thread.Sleep(10);
+        }
+
+        static byte[] Ram(int adr, int len) =>
+            Enumerable.Range(adr, len).Select(a => Z80.RAM[a & 0x3FFF, Z80.RamMap[a >> 14]]).ToArray();
+
+        const string Main =
+            "\torg 32768\n" +
+            "MAXV\tequ 5\n" +
+            "#macro ldpair r1,r2,v\n" +
+            "\tld r1,v\n" +
+            "\tld r2,v+1 ; second\n" +
+            "#endm\n" +
+            "start:\tld ix,table\n" +
+            "\tldpair b,c,MAXV\n" +
+            "#if MAXV-5\n" +
+            "\tnop\n" +
+            "#else\n" +
+            "\tinc a\n" +
+            "#endif\n" +
+            "\tld a,(ix+2)\n" +
+            "\tjr fwd\n" +
+            "\tjp start\n" +
+            "fwd\tcall sub\n" +
+            "\tret\n" +
+            "table:\tdb 1,2,3\n" +
+            "\tdw 0x1234\n" +
+            "\tds 2\n" +
+            "\tinclude \"lib.asm\"\n";
+
+        [Fact]
+        public void TwoModuleProjectAssemblesIntoMemoryAndDisassemblesBack()
+        {
+            Assemble(Project("main.asm", Main, "lib.asm", "sub:\tld (ix-1),a\n\tret\n"));
+
+            Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
+            Assert.Equal(new byte[] {
+                0xDD, 0x21, 0x15, 0x80, 0x06, 5, 0x0E, 6, 0x3C, 0xDD, 0x7E, 2, 0x18, 3, 0xC3, 0x00, 0x80,
+                0xCD, 0x1C, 0x80, 0xC9, 1, 2, 3, 0x34, 0x12 }, Ram(0x8000, 26));
+            Assert.Equal(new byte[] { 0xDD, 0x77, 0xFF, 0xC9 }, Ram(0x801C, 4));
+            Assert.Equal(new[] { 0x8000, 0x8011, 0x8015, 0x801C, 5 },
+                new[] { "start", "fwd", "table", "sub", "maxv" }.Select(LnxCompiler.NavestiHodnotuVvyhledat));
+
+            var text = new List<string>();
+            for (int a = 0x8000; a < 0x8015;)
+            {
+                Disassembly d = EmuLib.Decode(a, true, false);
+                text.Add(d.InstrukceDisassebled.Trim());
+                a = d.AdresaNasledujiciInstrukce;
+            }
+            Assert.Equal(new[] { "LD IX,32789", "LD B,5", "LD C,6", "INC A", "LD A,(IX+2)", "JR 32785", "JP 32768", "CALL 32796", "RET" }, text);
+        }
+
+        [Fact]
+        public void UnusedBlocksAreLeftOutAndMacroLabelsStayApart()
+        {
+            Assemble(Project("main.asm",
+                "\torg 32768\n#macro wait n\n\tld b,n\n.w:\tdjnz .w\n#endm\n" +
+                "main:\tcall used\n\twait 3\n\twait 4\n\tret\n" +
+                "{\nunused:\tld a,1\n\tret\n}\n" +
+                "used #ifused\n\tld a,2\n\tret\n#endif\n"));
+
+            Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
+            Assert.Equal(new byte[] { 0xCD, 0x0C, 0x80, 6, 3, 0x10, 0xFE, 6, 4, 0x10, 0xFE, 0xC9, 0x3E, 2, 0xC9 }, Ram(0x8000, 15));
+            Assert.Equal(LnxCompiler.ERR_BezHodnoty, LnxCompiler.NavestiHodnotuVvyhledat("unused"));
+        }
+
+        [Fact]
+        public void ImagesBecomeScreenAndBitplaneData()
+        {
+            string dir = Project("main.asm", "\torg 32768\n\tinclude \"pic.png\"\n#bpl img.png p1\n#bpl pal\n");
+            using (var pic = new Bitmap(8, 8))
+            using (var img = new Bitmap(8, 1))
+            {
+                for (int i = 0; i < 64; i++) pic.SetPixel(i & 7, i >> 3, i < 8 ? Color.White : Color.Black);
+                for (int i = 0; i < 8; i++) img.SetPixel(i, 0, i == 3 || i == 5 ? Color.Blue : Color.Red);
+                pic.Save(dir + "pic.png", ImageFormat.Png);
+                img.Save(dir + "img.png", ImageFormat.Png);
+            }
+            LnxCompiler.ImagesBINdata = new List<ImageConvertor_def>();
+            Assemble(dir);
+
+            Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
+            Assert.Equal(new byte[] { 0xFF, 0, 0, 0, 0, 0, 0, 0, 0x47, 0x14, 255, 0, 0, 0, 0, 255 }, Ram(0x8000, 16));
+        }
+
+        [Theory]
+        [InlineData(2, "unknown instruction", "\tnop\n\tfoo a,b\n")]
+        [InlineData(3, "Read Only", "\tnop\n\torg 100\n\tnop\n")]
+        [InlineData(2, "already defined", "x:\tnop\nX:\tnop\n")]
+        public void ErrorsAreReportedWithTheirModuleAndLine(int line, string text, string lib)
+        {
+            Assemble(Project("main.asm", "\torg 32768\n\tinclude \"lib.asm\"\n", "lib.asm", lib));
+
+            ErrorDef e = Assert.Single(LnxCompiler.Chyby, x => x.Priority == 0);
+            Assert.Equal(("lib.asm", line), (e.Module, e.Line));
+            Assert.Contains(text, e.Description);
+            Assert.False(LnxCompiler.ProgramCompiledOK);
+        }
+    }
+}
