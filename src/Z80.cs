@@ -88,17 +88,8 @@ namespace LordeNo
         {
             adr &= 0xFFFF;
             byte v;
-            if (adr < 0x4000)
-            {
-                if (MB03.Enable && MB03.ReadMemory(adr, M1, out v)) return v;
-                if (IsElement && Element.ReadMem(adr, out v)) return v;
-            }
-            if (IsElement)
-            {
-                if (Copper.Read(adr, out v) || Sprites.Read(adr, out v)) return v;
-                int e = adr - EINT.Base;
-                if (EINT.Enabled && e >= 0 && e < 128) return EINT.Regs[e];
-            }
+            if (adr < 0x4000 && MB03.Enable && MB03.ReadMemory(adr, M1, out v)) return v;
+            if (IsElement && Element.ReadMem(adr, out v)) return v;
             v = RAM[adr & 0x3FFF, RamMap[adr >> 14]];
             if (ULA.HGFX_On) ULA.HGFX_ReadByte(adr, v);
             return v;
@@ -109,19 +100,8 @@ namespace LordeNo
         {
             adr &= 0xFFFF;
             byte b = (byte)v;
-            if (adr < 0x4000)
-            {
-                if (MB03.Enable && MB03.WriteMem(adr, b)) return;
-                if (IsElement && Element.WriteMem(adr, b)) return;
-            }
-            if (IsElement)
-            {
-                if (Copper.Write(adr, b) || Sprites.Write(adr, b)) return;
-                int e = adr - EINT.Base;
-                if (EINT.Enabled && e >= 0 && e < 128) { if (EINT.WriteEnabled) EINT.WriteReg(e, b); return; }
-                int s = adr - sDMA.REG_Adr;
-                if (sDMA.Enable && s >= 0 && s < 128) sDMA.WriteMem(s, b);
-            }
+            if (adr < 0x4000 && MB03.Enable && MB03.WriteMem(adr, b)) return;
+            if (IsElement && Element.WriteMem(adr, b)) return;
             if (ULA.FastDMA_PortAdr <= 0xFFFF) ULA.FDMA_WriteByte(adr, b);
             if (ULA.HGFX_On) ULA.HGFX_WriteByte(adr, b);
             if (adr < 0x4000 && ROM_Read_Only) return;
@@ -154,7 +134,7 @@ namespace LordeNo
             adr &= 0xFFFF;
             byte v;
             if (adr < 0x4000 && MB03.Enable && MB03.ReadMemoryNoTrap(adr, out v)) return v;
-            if (adr < 0x4000 && IsElement && Element.ReadMem(adr, out v)) return v;
+            if (IsElement && Element.ReadMem(adr, out v)) return v;
             return RAM[adr & 0x3FFF, RamMap[adr >> 14]];
         }
 

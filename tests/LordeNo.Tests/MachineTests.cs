@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace LordeNo.Tests
+{
+    [Collection("Z80")]
+    public class MachineTests
+    {
+        /// <summary>Chooses a model as the window does (ChangeHW, Reset; blank ROMs when the build has none), the CPU thread held paused.</summary>
+        static void Choose(int Model)
+        {
+            string roms = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "Roms");
+            Directory.CreateDirectory(Path.Combine(roms, "MB03"));
+            Directory.CreateDirectory(Path.Combine(roms, "Customs"));
+            if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "instr.lnx")))
+                foreach (string r in new[] { "spectrum48.rom", "spectrum128a.rom", "spectrum128b.rom" })
+                    if (!File.Exists(Path.Combine(roms, "Customs", r))) File.WriteAllBytes(Path.Combine(roms, "Customs", r), new byte[16384]);
+            ZXspectrumForm.AppDataPath = Path.Combine(Path.GetTempPath(), "LordeNoTests") + "\\";
+            ULA.Init();
+            XNA.InitTables();
+            Pause();
+            ULA.ChangeHW(Model, false);
+            ULA.Reset();
+            Pause();
+        }
+
+        static void Pause()
+        {
+            Z80.CPU_pause = true;
+            if (ULA.CPUrun == null || !ULA.CPUrun.IsAlive) { Z80.CPU_is_paused = true; return; }
+            for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
+        }
+
+        static uint Rgb(int r, int g, int b) => 0xFF000000 | (uint)(b << 16) | (uint)(g << 8) | (uint)r;
+
+        [Fact]
+        public void Frame48KShowsInkPaperAndBorderFromVideoRam()
+        {
+            Choose(ULA.ModelSpectrum48);
+            for (int i = 0; i < 0x1B00; i++) Z80.pokeb(0x4000 + i, 0);
+            Z80.pokeb(0x4000, 0xF0);                 // first pixel byte: 4 ink, 4 paper pixels
+            Z80.pokeb(0x5800, (5 << 3) | 2);         // attribute: paper cyan, ink red
+            ULA.WritePort(0xFE, 4, 0xFE);            // border green
+            uint[] shown = null;
+            XNA.Present = (p, w, h) => { if (w == 640 && h == 480) shown = p; };
+            try
+            {
+                ULA.VideoSyncReset();
+                for (int t = 0; t < 312; t++) ULA.Ula_Beam_Sync(224);
+                ULA.VideoSyncReset();
+            }
+            finally { XNA.Present = null; }
+
+            int paper0 = 24 * 640 + 64;
+            Assert.Equal(Rgb(0xB6, 0, 0), XNA.colorData[paper0]);
+            Assert.Equal(Rgb(0xB6, 0, 0), XNA.colorData[paper0 + 7]);
+            Assert.Equal(Rgb(0, 0xB6, 0xB6), XNA.colorData[paper0 + 8]);
+            Assert.Equal(Rgb(0, 0xB6, 0), XNA.colorData[10 * 640 + 300]);
+            Assert.NotNull(shown);
+            Assert.Equal(Rgb(0xB6, 0, 0), shown[48 * 640 + 64]);
+            Assert.Equal(Rgb(0xB6, 0, 0), shown[49 * 640 + 64]);
+        }
+
+        [Fact]
+        public void Out7FFDPagesRamRomAndScreenUntilLocked()
+        {
+            Choose(ULA.ModelSpectrum128);
+            ULA.WritePort(0xFD, 0x13, 0x7F);         // RAM 3 at 0xC000, ROM 1
+            Assert.Equal(3, Z80.RamMap[3]);
+            Assert.Equal(ULA.ZX128ROMb, Z80.RamMap[0]);
+            Z80.pokeb(0xC000, 0x5A);
+            Assert.Equal(0x5A, Z80.RAM[0, 3]);
+
+            ULA.WritePort(0xFD, 0x0E, 0x7F);         // RAM 6, shadow screen
+            Assert.Equal(6, Z80.RamMap[3]);
+            Assert.Equal(7, ULA.VideoPage);
+            Assert.Equal(ULA.ZX128ROMa, Z80.RamMap[0]);
+
+            ULA.WritePort(0xFD, 0x21, 0x7F);         // RAM 1 and lock
+            ULA.WritePort(0xFD, 0x04, 0x7F);         // ignored while locked
+            Assert.Equal(1, Z80.RamMap[3]);
+            ULA.Reset();
+            Assert.Equal(0, Z80.RamMap[3]);
+            ULA.WritePort(0xFD, 0x04, 0x7F);
+            Assert.Equal(4, Z80.RamMap[3]);
+        }
+
+        [Fact]
+        public void ElementGPortsMapCopperAndSpritesAndZonesPageESram()
+        {
+            Choose(ULA.ModelElement);
+            ULA.WritePort(0x3B, 0x78, 0x7C);         // g-port 0x78: Copper on
+            ULA.WritePort(0x3B, 0x01, 0x7D);
+            Assert.True(Copper.Enabled);
+            Z80.pokeb(0x8E00, 0x12);                 // list window
+            Assert.Equal(0x12, Copper.List[0]);
+            ULA.WritePort(0x3B, 0x70, 0x7C);         // g-port 0x70: Sprites on, registers at 0x6100
+            ULA.WritePort(0x3B, 0x01, 0x7D);
+            Z80.pokeb(0x6105, 0x34);
+            Assert.Equal(0x34, Sprites.Regs[5]);
+
+            ULA.WritePort(0x3B, 0x10, 0x7C);         // memory mode on, zone 0 paged to eSRAM page 300
+            ULA.WritePort(0x3B, 0x02, 0x7D);
+            ULA.WritePort(0x73, 0, 0);
+            ULA.WritePort(0x53, 0x21, 0);            // eSRAM, lower 8 KB writable only
+            ULA.WritePort(0x07, 300 & 0xFF, 0);
+            ULA.WritePort(0x27, 300 >> 8, 0);
+            Z80.pokeb(0x0001, 0x77);
+            Assert.Equal(0x77, Element.eSRAM[300 * 8192 + 1]);
+            Assert.Equal(0x77, Z80.peekB_Fast(0x0001));
+            Assert.Equal(300 * 8192 + 1, Element.GetAbsAdr(0x0001, out bool rom));
+            Assert.False(rom);
+            Z80.pokeb(0x2001, 0x66);                 // upper half not writable: dropped
+            Assert.NotEqual(0x66, Z80.peekB_Fast(0x2001));
+            ULA.WritePort(0x3B, 0x00, 0x7D);         // memory mode off: the flash ROM again
+            Assert.Equal(1, Element.GetAbsAdr(0x0001, out rom));
+            Assert.True(rom);
+        }
+
+        [Fact]
+        public void MB03AreaPortsSwitchSramPagesUnderTheRom()
+        {
+            Choose(ULA.ModelSpectrum48);
+            bool was = Properties.Settings.Default.MB03;
+            Properties.Settings.Default.MB03 = true;
+            try
+            {
+                MB03.LoadSettings();
+                Assert.True(MB03.Enable);
+                ULA.WritePort(0x3B, 0x10, 0x7C);     // memory mode on
+                ULA.WritePort(0x3B, 0x01, 0x7D);
+                ULA.WritePort(0x53, 0x23, 0);        // SRAM in both halves, writable
+                ULA.WritePort(0x07, 5, 0);
+                ULA.WritePort(0x47, 9, 0);
+                Z80.pokeb(0x0010, 0xAB);
+                Z80.pokeb(0x2010, 0xCD);
+                Assert.Equal(0xAB, MB03.SRAM[5 * 8192 + 0x10]);
+                Assert.Equal(0xCD, MB03.SRAM[9 * 8192 + 0x10]);
+                ULA.WritePort(0x07, 9, 0);           // page switch: Area0 now shows page 9
+                Assert.Equal(0xCD, Z80.peekB_Fast(0x0010));
+                ULA.WritePort(0x53, 0x20, 0);        // write protect: dropped
+                Z80.pokeb(0x0010, 0x11);
+                Assert.Equal(0xCD, MB03.SRAM[9 * 8192 + 0x10]);
+            }
+            finally
+            {
+                Properties.Settings.Default.MB03 = was;
+                MB03.Enable = false;
+                MB03.Memory_dispose();
+            }
+        }
+
+        [Fact]
+        public void AyRegistersReadBackMaskedAndPerTurboSoundChip()
+        {
+            Choose(ULA.ModelSpectrum128);
+            ULA.WritePort(0xFD, 7, 0xFF);            // select register 7
+            ULA.WritePort(0xFD, 0xAB, 0xBF);         // write it
+            Assert.Equal(0xAB, ULA.ReadPort(0xFD, 0xFF));
+            ULA.WritePort(0xFD, 1, 0xFF);
+            ULA.WritePort(0xFD, 0xFF, 0xBF);
+            Assert.Equal(0x0F, ULA.ReadPort(0xFD, 0xFF));   // coarse tone keeps 4 bits
+
+            Audio.TurboSound_Enable = true;
+            try
+            {
+                ULA.WritePort(0xFD, 0xFE, 0xFF);     // chip 1
+                ULA.WritePort(0xFD, 7, 0xFF);
+                ULA.WritePort(0xFD, 0x38, 0xBF);
+                Assert.Equal(0x38, ULA.ReadPort(0xFD, 0xFF));
+                ULA.WritePort(0xFD, 0xFF, 0xFF);     // back to chip 0
+                ULA.WritePort(0xFD, 7, 0xFF);
+                Assert.Equal(0xAB, ULA.ReadPort(0xFD, 0xFF));
+            }
+            finally { Audio.TurboSound_Enable = false; }
+        }
+    }
+}
