@@ -38,7 +38,7 @@ namespace LordeNo.Tests
 				var accept = new Timer { Interval = 200 };
 				accept.Tick += (s, e) =>
 				{
-					foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != form && f.AcceptButton != null).ToList())
+					foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.AcceptButton != null).ToList())
 						f.AcceptButton.PerformClick();
 				};
 				accept.Start();
