@@ -163,7 +163,6 @@ namespace LordeNo
             ERT.Text = SB.ToString();
             ERT.CursorPosition = Math.Min(Cursor, ERT.Text.Length);
             ERT.ClearSelection();
-            ERT.StoreNewUndo();
             ERT.Refresh();
         }
 

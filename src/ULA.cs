@@ -2433,8 +2433,9 @@ namespace LordeNo
                     TapeBites--;
                     if (TapeBites == 0)
                     {
+                        // Byte done: go on at once, a step that sets no level must not hold the last one.
                         TapeWaveGen = 10;
-                        break;
+                        goto case 10;
                     }
                     else
                     {
@@ -2469,6 +2470,7 @@ namespace LordeNo
 
                         if (FastLoadingEnabled)
                             Z80.MegaTurbo = true;
+                        goto case 6;
                     }
                     else
                     {

@@ -750,7 +750,7 @@ namespace LordeNo
             if (TapeTacts >= TapeSimulatorTicksToCall)
             {
                 TapeTacts -= TapeSimulatorTicksToCall;
-                ULA.LoadSaveTapeWave();
+                if (ULA.TapeState == ULA.TapePlay) ULA.LoadSaveTapeWave();
             }
             sDmaTacts += t;
             while (sDmaTacts >= 80)

@@ -276,8 +276,8 @@ namespace LordeNo
 
         void ShowIdeMessages()
         {
-            if (IDE.ErrorMessage != "") { lblMessage.Text = "SD: " + IDE.ErrorMessage; IDE.ErrorMessage = ""; }
-            else if (IDE.InfoMessage != "") { lblMessage.Text = "SD: " + IDE.InfoMessage; IDE.InfoMessage = ""; }
+            if (IDE.ErrorMessage != "") { lblMessage.Text = "Storage: " + IDE.ErrorMessage; IDE.ErrorMessage = ""; }
+            else if (IDE.InfoMessage != "") { lblMessage.Text = "Storage: " + IDE.InfoMessage; IDE.InfoMessage = ""; }
         }
 
         void UiTimer_Tick(object sender, EventArgs e)
@@ -366,6 +366,12 @@ namespace LordeNo
             HeldKeys.Remove(e.KeyCode);
             ApplyKeys();
             PS2Key(e.KeyCode, false);
+        }
+
+        /// <summary>Menu mnemonics only with Alt: plain letters are the emulated keyboard's.</summary>
+        protected override bool ProcessMnemonic(char charCode)
+        {
+            return (ModifierKeys & Keys.Alt) != 0 && base.ProcessMnemonic(charCode);
         }
 
         /// <summary>Matrix bits of a PC key (row * 8 + bit); Backspace is CAPS SHIFT + 0.</summary>

@@ -49,7 +49,7 @@ namespace LordeNo.Tests
 		}
 
 		[Fact]
-		public void ModuleEditedSavedAndReadBackAfterReopeningFromRecentList()
+		public void ModuleEditedSavedClosedAndOpenedAgain()
 		{
 			string prj = NewProject(("main.asm", "; main\n\torg 32768\n"), ("gfx.asm", "; gfx\n"));
 			var ed = Open(prj);
@@ -71,11 +71,69 @@ namespace LordeNo.Tests
 
 				Item(ed, "closeProjectToolStripMenuItem").PerformClick();
 				Assert.Equal("", Text(ed));
-				Call(ed, "AddRecentProject", prj);
-				var recent = Find<MenuStrip>(ed, "menu_AsmEditor").Items.OfType<ToolStripMenuItem>().First(i => i.Text == "File")
-					.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Name == "recentProjectsToolStripMenuItem");
-				recent.DropDownItems[0].PerformClick();
+				Assert.False(Find<TreeView>(ed, "treeView1").Enabled);
+				// What File > Open and the recent list run once the project folder is chosen.
+				Call(ed, "OpenProjectFromPath", prj);
 				Assert.Equal("; main\n\torg 32768\n\tret", Text(ed));
+			}
+			finally { ed.Close(); }
+		}
+		// Typing groups into undo steps at punctuation; undo and redo walk them, and a module's
+		// history survives editing another module in between.
+		[Fact]
+		public void UndoRedoStepsAndModuleHistoryKeptAcrossModuleSwitch()
+		{
+			var ed = Open(NewProject(("main.asm", "nop"), ("other.asm", "; o\n")));
+			try
+			{
+				object ert = Get(ed, "ERT");
+				ert.GetType().GetField("CursorPosition").SetValue(ert, 3);
+				Call(ert, "ClearSelection");
+				Type(ed, "\tld,1");
+				Item(ed, "undoToolStripMenuItem1").PerformClick();
+				Assert.Equal("nop\tld", Text(ed));
+				Item(ed, "undoToolStripMenuItem1").PerformClick();
+				Item(ed, "undoToolStripMenuItem1").PerformClick();
+				Assert.Equal("nop", Text(ed));
+				Item(ed, "redoToolStripMenuItem").PerformClick();
+				Item(ed, "redoToolStripMenuItem").PerformClick();
+				Item(ed, "redoToolStripMenuItem").PerformClick();
+				Assert.Equal("nop\tld,1", Text(ed));
+
+				Call(ed, "EditModule", "other.asm");
+				Call(ed, "EditModule", "main.asm");
+				Assert.Equal("nop\tld,1", Text(ed));
+				Item(ed, "undoToolStripMenuItem1").PerformClick();
+				Assert.Equal("nop\tld", Text(ed));
+			}
+			finally { ed.Close(); }
+		}
+
+		// Search selects the next hit, Replace changes only that one, Replace All the rest, leaving
+		// hits after a ';' unless comments are included.
+		[Fact]
+		public void SearchReplaceAndReplaceAll()
+		{
+			var ed = Open(NewProject(("main.asm", "; s\n\tld a,b\n\tLD A,c ; ld a\n\tld a,d\n")));
+			try
+			{
+				Item(ed, "findReplaceToolStripMenuItem").PerformClick();
+				Find<TextBox>(ed, "textBox_Search").Text = "ld a";
+				Find<TextBox>(ed, "textBoxReplace").Text = "ld b";
+				Find<Button>(ed, "SearchButton").PerformClick();
+				Find<Button>(ed, "Replacebutton1").PerformClick();
+				Assert.Equal("; s\n\tld b,b\n\tLD A,c ; ld a\n\tld a,d\n", Text(ed));
+
+				Find<TextBox>(ed, "textBoxReplace").Text = "ld\\te";
+				Find<Button>(ed, "button_ReplaceAll").PerformClick();
+				Assert.Equal("; s\n\tld b,b\n\tld\te,c ; ld a\n\tld\te,d\n", Text(ed));
+				Assert.Equal("2 replaced", Find<Label>(ed, "SearchStatuslabel").Text);
+
+				Find<CheckBox>(ed, "checkBox_InclComments").Checked = true;
+				Find<Button>(ed, "button_ReplaceAll").PerformClick();
+				Assert.Equal("; s\n\tld b,b\n\tld\te,c ; ld\te\n\tld\te,d\n", Text(ed));
+				Item(ed, "undoToolStripMenuItem1").PerformClick();
+				Assert.Equal("; s\n\tld b,b\n\tld\te,c ; ld a\n\tld\te,d\n", Text(ed));
 			}
 			finally { ed.Close(); }
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -69,6 +70,22 @@ namespace LordeNo.Tests
             TzxDef[] back = TapeFile.Read(p);
             Assert.Equal(rec.Select(x => x.DataBlock), back.Select(x => x.DataBlock));
             Assert.Equal(1710, back[1].Speed1710);
+        }
+
+        [Fact]
+        public void TapePlayerChangesLevelAtEveryStepOfABlock()
+        {
+            ULA.TapeBlocks = new[] { new TzxDef { DataBlock = new byte[] { 0xFF, 0x00 }, TzxBlockID = 0x10, Speed2168 = 2168, Speed667 = 667, Speed735 = 735, Speed855 = 855, Speed1710 = 1710 } };
+            ULA.TapeBlockNo = 0;
+            ULA.TapeWaveGen = 0;
+            var steps = new List<int[]>();
+            do { ULA.LoadSaveTapeWave(); steps.Add(new[] { ULA.Mic, Z80.TapeSimulatorTicksToCall }); } while (ULA.TapeWaveGen != 11);
+            ULA.TapeBlocks = null;
+
+            for (int i = 2; i < steps.Count; i++)
+                Assert.NotEqual(steps[i - 1][0], steps[i][0]);   // no step holds the level of the one before
+            Assert.Equal(16, steps.Count(s => s[1] == 1710));
+            Assert.Equal(16, steps.Count(s => s[1] == 855));
         }
 
         [Fact]
