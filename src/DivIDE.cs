@@ -15,12 +15,15 @@ namespace LordeNo
         public static int MemoryMapping = 0;
         public static int ControlRegister = 0;
         public static bool MAPRAM = false;
+        /// <summary>Automap: paged in by an opcode fetch at an entry point, out by one at 0x1FF8-0x1FFF.</summary>
+        public static bool Mapped = false;
         public static byte[,] RAM = new byte[64, 8192];
         private static readonly byte[] TaskFile = new byte[8];
 
         public static void Reset(bool Cold)
         {
             ControlRegister = 0;
+            Mapped = false;
             if (Cold) MAPRAM = false;
             Array.Clear(TaskFile, 0, TaskFile.Length);
         }
@@ -37,6 +40,38 @@ namespace LordeNo
         {
             if ((Value & 0x40) != 0) MAPRAM = true;
             ControlRegister = Value;
+        }
+
+        public static int Bank => ControlRegister & (MemoryMapping == 0 ? 3 : MemoryMapping == 1 ? 15 : 63);
+
+        /// <summary>True while the overlay covers 0x0000-0x3FFF: CONMEM or automap.</summary>
+        public static bool Paged => (ControlRegister & 0x80) != 0 || Mapped;
+
+        /// <summary>0x0000-0x1FFF: the ROM (blank 0xFF while ROM_DivIDE is not loaded), or bank 3 under
+        /// MAPRAM without CONMEM; 0x2000-0x3FFF: the selected bank.</summary>
+        public static bool ReadMem(int Adr, out byte Value)
+        {
+            Value = 0;
+            if (!Paged) return false;
+            if (Adr >= 0x2000) Value = RAM[Bank, Adr - 0x2000];
+            else if (MAPRAM && (ControlRegister & 0x80) == 0) Value = RAM[3, Adr];
+            else Value = ULA.ROM_DivIDE == null ? (byte)0xFF : ULA.ROM_DivIDE[Adr];
+            return true;
+        }
+
+        /// <summary>Only the 0x2000-0x3FFF bank takes writes, and not bank 3 under MAPRAM without CONMEM.</summary>
+        public static bool WriteMem(int Adr, byte Value)
+        {
+            if (!Paged) return false;
+            if (Adr >= 0x2000 && !(MAPRAM && (ControlRegister & 0x80) == 0 && Bank == 3)) RAM[Bank, Adr - 0x2000] = Value;
+            return true;
+        }
+
+        /// <summary>Opcode fetch at PC (the same entry and exit points as the MB03 DivMMC); takes effect from the next access.</summary>
+        public static void PC_Trap_M1(int PC)
+        {
+            if (PC == 0x0000 || PC == 0x0008 || PC == 0x0038 || PC == 0x0066 || PC == 0x04C6 || PC == 0x0562) Mapped = true;
+            else if (PC >= 0x1FF8 && PC < 0x2000) Mapped = false;
         }
 
         public static void Remove_HDD(bool Master) { }

@@ -45,6 +45,9 @@ namespace LordeNo
         public static int TapeSimulatorTicksToCall = 1000000;
         public static int HGFX_FastMode;
         private static int TapeTacts, sDmaTacts;
+        private static bool HgfxClearing;
+        /// <summary>Bus T-states the fast DMA holds the CPU for each byte it moves.</summary>
+        private const int FdmaByteT = 4;
 
         // Run control
         public static bool CPU_pause, CPU_is_paused, Stop, StartWithReset;
@@ -89,6 +92,7 @@ namespace LordeNo
             adr &= 0xFFFF;
             byte v;
             if (adr < 0x4000 && MB03.Enable && MB03.ReadMemory(adr, M1, out v)) return v;
+            if (adr < 0x4000 && DivIDE.Enable && DivIDE.ReadMem(adr, out v)) return v;
             if (IsElement && Element.ReadMem(adr, out v)) return v;
             v = RAM[adr & 0x3FFF, RamMap[adr >> 14]];
             if (ULA.HGFX_On) ULA.HGFX_ReadByte(adr, v);
@@ -101,6 +105,7 @@ namespace LordeNo
             adr &= 0xFFFF;
             byte b = (byte)v;
             if (adr < 0x4000 && MB03.Enable && MB03.WriteMem(adr, b)) return;
+            if (adr < 0x4000 && DivIDE.Enable && DivIDE.WriteMem(adr, b)) return;
             if (IsElement && Element.WriteMem(adr, b)) return;
             if (ULA.FastDMA_PortAdr <= 0xFFFF) ULA.FDMA_WriteByte(adr, b);
             if (ULA.HGFX_On) ULA.HGFX_WriteByte(adr, b);
@@ -134,6 +139,7 @@ namespace LordeNo
             adr &= 0xFFFF;
             byte v;
             if (adr < 0x4000 && MB03.Enable && MB03.ReadMemoryNoTrap(adr, out v)) return v;
+            if (adr < 0x4000 && DivIDE.Enable && DivIDE.ReadMem(adr, out v)) return v;
             if (IsElement && Element.ReadMem(adr, out v)) return v;
             return RAM[adr & 0x3FFF, RamMap[adr >> 14]];
         }
@@ -153,6 +159,7 @@ namespace LordeNo
             byte v = Rd(PC);
             M1 = false;
             if (MB03.Enable) MB03.PC_Trap_M1(PC);
+            if (DivIDE.Enable) DivIDE.PC_Trap_M1(PC);
             PC++;
             _R = (byte)((_R & 0x80) | ((_R + 1) & 0x7F));
             return v;
@@ -740,7 +747,7 @@ namespace LordeNo
 
         #region Timing and run loop
         /// <summary>Advances the machine by T-states already spent by the CPU.</summary>
-        private static void Tick(int t)
+        internal static void Tick(int t)
         {
             CycleAll += t;
             Tstates += t;
@@ -766,11 +773,67 @@ namespace LordeNo
             }
             if (MB03.Enable) MB03.Copper_tacts(t);
             if (D80.Enable) WD2797.Sync(t);
+            if (ULA.HGFX_ResetBuffer_Pos < 153600) HgfxClearing = true;
+            if (HgfxClearing) HgfxClear(t << HGFX_FastMode);
+        }
+
+        /// <summary>HGFX fast clear (HGFX register 2): clears the planes of HGFX_PlanarMaskTemp in n more pixels of the
+        /// buffer the mode draws to (HGFX_FastMode 3 clears 8 pixels a T-state, 0 one).</summary>
+        private static void HgfxClear(int n)
+        {
+            int g = ULA.GraphicsMode, p = ULA.HGFX_ResetBuffer_Pos, bound = ULA.HGFX_FastBufferBound();
+            int end = Math.Min(bound, p + n), off = g == 8 ? ULA.HGFX_WriteVideoram * 103680 : 0;
+            byte keep = (byte)~ULA.HGFX_PlanarMaskTemp;
+            for (; p < end; p++)
+            {
+                if (g >= 6 && g <= 9) ULA.HGFXVideoPAL[off + p] &= keep;
+                else if (g == 5) { ULA.HGFXVideo[0, p] &= keep; ULA.HGFXVideo[1, p] &= keep; }
+                else ULA.HGFXVideo[ULA.HGFX_WriteVideoram, p] &= keep;
+            }
+            ULA.HGFX_ResetBuffer_Pos = p;
+            HgfxClearing = p < bound;
+        }
+
+        /// <summary>Moves one byte of the fast DMA transfer started by FDMA register 0 (16-bit addresses over the CPU bus,
+        /// 24-bit ones in eSRAM; after Copy bytes the address skips Modulo; FillMode keeps the source). The sparse
+        /// "float" modes (Prefs bits 3/4) are not modelled.</summary>
+        private static void FdmaByte()
+        {
+            FDMA_def f = ULA.FDMA_reg[ULA.FDMA_LastSada];
+            byte v;
+            if (!f.FDMA_S_24b) v = Rd(f.FLDIR_S_Adr16T);
+            else if (f.FLDIR_S_Adr24T < Element.eSRAM.Length) { v = Element.eSRAM[f.FLDIR_S_Adr24T]; if (MemMonitor == 1) Element.MemMonitorRead(f.FLDIR_S_Adr24T, v, true); }
+            else v = 0xFF;
+            if (!f.FDMA_D_24b) pokeb(f.FLDIR_D_Adr16T, v);
+            else if (f.FLDIR_D_Adr24T < Element.eSRAM.Length) Element.eSRAM[f.FLDIR_D_Adr24T] = v;
+            if (!f.FillMode)
+            {
+                if (f.FDMA_S_24b) f.FLDIR_S_Adr24T = FdmaNext(f.FLDIR_S_Adr24T, ref f.FLDIR_S_CopyT, f.FLDIR_S_Copy, f.FLDIR_S_Modulo, 0xFFFFFF);
+                else f.FLDIR_S_Adr16T = FdmaNext(f.FLDIR_S_Adr16T, ref f.FLDIR_S_CopyT, f.FLDIR_S_Copy, f.FLDIR_S_Modulo, 0xFFFF);
+            }
+            if (f.FDMA_D_24b) f.FLDIR_D_Adr24T = FdmaNext(f.FLDIR_D_Adr24T, ref f.FLDIR_D_CopyT, f.FLDIR_D_Copy, f.FLDIR_D_Modulo, 0xFFFFFF);
+            else f.FLDIR_D_Adr16T = FdmaNext(f.FLDIR_D_Adr16T, ref f.FLDIR_D_CopyT, f.FLDIR_D_Copy, f.FLDIR_D_Modulo, 0xFFFF);
+            ULA.FLDIR_LengthT--;
+        }
+
+        private static int FdmaNext(int adr, ref int copyT, int copy, int modulo, int mask)
+        {
+            adr++;
+            if (copy != 0 && --copyT <= 0) { copyT = copy; adr += modulo; }
+            return adr & mask;
         }
 
         /// <summary>Executes one instruction with all its timing side effects; true when a breakpoint stops the CPU.</summary>
-        private static bool StepTimed()
+        internal static bool StepTimed()
         {
+            if (ULA.FLDIR_LengthT > 0)
+            {
+                // The fast DMA owns the bus until its length runs out; the CPU waits.
+                FdmaByte();
+                if (Profiler.Enabled) Profiler.AddSpecial(2, FdmaByteT);
+                Tick(FdmaByteT);
+                return false;
+            }
             int pc = PC;
             bool halt = Halted;
             int t = Step();
@@ -966,6 +1029,7 @@ namespace LordeNo
             int m = ULA.SelectedModel;
             if (pc < 0x4000)
             {
+                if (pc >= 0x2000 && DivIDE.Enable && DivIDE.Paged) return Profiler.LocCode(7, DivIDE.Bank);
                 if (MB03.Enable && ULA.gZxi0Device == 0)
                 {
                     int pg = MB03.GetAbsRamPage(pc);

@@ -66,7 +66,7 @@ namespace LordeNo
         readonly ToolStripStatusLabel ledFDMA = new ToolStripStatusLabel(" FDMA ");
         readonly System.Windows.Forms.Timer UiTimer = new System.Windows.Forms.Timer { Interval = 40 };
         readonly ToolStripMenuItem[] ModelItems = new ToolStripMenuItem[Models.Length];
-        ToolStripMenuItem miMB03, miPS2, miSerial, miEsp, miRecord, miCF, miSDMaster, miSDSlave;
+        ToolStripMenuItem miDivIDE, miMB03, miPS2, miSerial, miEsp, miRecord, miCF, miSDMaster, miSDSlave;
         Bitmap Frame;
         int[] FramePixels;
         volatile bool FramePending = false;
@@ -103,6 +103,8 @@ namespace LordeNo
             }
             model.DropDownItems.Add(new ToolStripSeparator());
             model.DropDownItems.Add(new ToolStripMenuItem("&Reset", null, (s, e) => WithCpuPaused(ULA.Reset), Keys.F5));
+            miDivIDE = new ToolStripMenuItem("&DivIDE interface", null, (s, e) => { DivIDE.Enable = !DivIDE.Enable; WithCpuPaused(ULA.Reset); });
+            model.DropDownItems.Add(miDivIDE);
 
             var mb03 = new ToolStripMenuItem("MB0&3");
             miMB03 = new ToolStripMenuItem("MB03 board", null, (s, e) =>
@@ -116,7 +118,7 @@ namespace LordeNo
             miCF = new ToolStripMenuItem("CF card");
             miCF.DropDownItems.Add("Insert image...", null, (s, e) =>
             {
-                string f = PickFile("Disk images (*.hdf;*.img;*.ima)|*.hdf;*.img;*.ima|All files (*.*)|*.*");
+                string f = PickFile("HDF disk images (*.hdf)|*.hdf|All files (*.*)|*.*");
                 if (f == null) return;
                 Settings.Default.MB03_CF = f;
                 IDE.InsertHDD(f, true);
@@ -262,6 +264,7 @@ namespace LordeNo
             for (int i = 0; i < Models.Length; i++)
                 ModelItems[i].Checked = ULA.SelectedModel == Models[i];
             miMB03.Checked = MB03.Enable;
+            miDivIDE.Checked = DivIDE.Enable;
             miPS2.Checked = PS2_Keyboard_Enable;
             miSerial.Checked = MB03.UART_mode == 1;
             miEsp.Checked = MB03.UART_mode == 2;

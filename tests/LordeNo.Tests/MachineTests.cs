@@ -176,5 +176,46 @@ namespace LordeNo.Tests
             }
             finally { Audio.TurboSound_Enable = false; }
         }
-    }
+    
+        static void GPort(int reg, int v) { ULA.WritePort(0x3B, (byte)reg, 0x7C); ULA.WritePort(0x3B, (byte)v, 0x7D); }
+
+        [Fact]
+        public void FastDmaCopiesRowsByModuloIntoESramWhileTheCpuWaits()
+        {
+            Choose(ULA.ModelElement);
+            Z80.BreakPoints = Array.Empty<BreakPointDef>();
+            GPort(0x40, 1);                          // FDMA on, registers at 0xFF00
+            GPort(0x41, 0xFF);
+            for (int i = 0; i < 8; i++) Z80.pokeb(0xC000 + i, 0x10 + i);
+            // source 0xC000 (16-bit), 2 bytes then skip 2; destination eSRAM 0x000010 (24-bit); length 4
+            int[] regs = { 3, 0x00, 4, 0xC0, 5, 2, 6, 0, 7, 2, 8, 0, 16, 5, 20, 0x10, 21, 0, 22, 0, 23, 4, 24, 0, 25, 0 };
+            for (int i = 0; i < regs.Length; i += 2) Z80.pokeb(0xFF00 + regs[i], regs[i + 1]);
+            for (int i = 0; i < 6; i++) Z80.pokeb(0x8000 + i, new byte[] { 0x3E, 0x00, 0x32, 0x00, 0xFF, 0x00 }[i]);   // LD A,0 : LD (FF00h),A : NOP
+            Z80.PC = 0x8000;
+            Z80.StepTimed(); Z80.StepTimed();
+            Assert.Equal(4, ULA.FLDIR_LengthT);
+            while (ULA.FLDIR_LengthT > 0) { Z80.StepTimed(); Assert.Equal(0x8005, Z80.PC); }
+            Assert.Equal(new byte[] { 0x10, 0x11, 0x14, 0x15 }, new[] { Element.eSRAM[0x10], Element.eSRAM[0x11], Element.eSRAM[0x12], Element.eSRAM[0x13] });
+            Z80.StepTimed();
+            Assert.Equal(0x8006, Z80.PC);
+        }
+
+        [Fact]
+        public void HgfxFastClearClearsMaskedPlanesOfTheWriteBufferUntilNotBusy()
+        {
+            Choose(ULA.ModelElement);
+            GPort(0x01, 4);                          // HGFX hi-res on, registers at 0x5B00
+            for (int i = 0; i < 640 * 240; i++) { ULA.HGFXVideo[0, i] = 0xFF; ULA.HGFXVideo[1, i] = 0xFF; }
+            Z80.pokeb(0x5B04, 0x0F);                 // planar mask
+            Z80.pokeb(0x5B02, 1);                    // fast clear
+            Z80.Tick(640 * 240 / 8 - 1);
+            ULA.WritePort(0x3B, 0x2F, 0x7C);
+            Assert.Equal(1, ULA.ReadPort(0x3B, 0x7D));   // busy
+            Z80.Tick(1);
+            Assert.Equal(0, ULA.ReadPort(0x3B, 0x7D));
+            Assert.Equal(0xF0, ULA.HGFXVideo[0, 0]);
+            Assert.Equal(0xF0, ULA.HGFXVideo[0, 640 * 240 - 1]);
+            Assert.Equal(0xFF, ULA.HGFXVideo[1, 0]); // the other buffer stays
+        }
+}
 }

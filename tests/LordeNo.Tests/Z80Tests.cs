@@ -183,5 +183,32 @@ namespace LordeNo.Tests
             Assert.InRange(Z80.VideoTacts, 40, 72 + 23);     // ULA interrupt window of the frame
             Assert.True(Z80.Tstates > 0);
         }
-    }
+    
+        [Fact]
+        public void DivIdeConmemAndMapramAutomapOverlayTheRom()
+        {
+            DivIDE.Enable = true;
+            try
+            {
+                DivIDE.Reset(true);
+                Machine.Run(0x3E, 0x82, 0xD3, 0xE3);          // OUT (E3h),82h: CONMEM, bank 2
+                Z80.pokeb(0x2000, 0x5A);
+                Assert.Equal(0x5A, DivIDE.RAM[2, 0]);
+                Assert.Equal(0xFF, Z80.peekB_Fast(0x0000));   // blank DivIDE ROM
+                Machine.Run(0x3E, 0x43, 0xD3, 0xE3);          // MAPRAM, bank 3, CONMEM off: not paged
+                Assert.Equal(0x00, Z80.peekB_Fast(0x2000));
+                DivIDE.RAM[3, 0x39] = 0xC9;
+                Machine.Run(0x31, 0x00, 0xC0, 0xFF);          // LD SP,C000h : RST 38h
+                Assert.Equal(0x00, Z80.peekB_Fast(0x0039));   // the fetch at 0x38 pages in only after itself
+                Z80.Step();
+                Assert.Equal(0xC9, Z80.peekB_Fast(0x0039));   // bank 3 over the ROM
+                Z80.pokeb(0x2000, 0x77);                      // MAPRAM bank 3 is read-only
+                Assert.NotEqual(0x77, DivIDE.RAM[3, 0]);
+                Z80.PC = 0x1FF8;
+                Z80.Step();                                   // exit point pages out
+                Assert.Equal(0x00, Z80.peekB_Fast(0x0039));
+            }
+            finally { DivIDE.Enable = false; DivIDE.Reset(true); }
+        }
+}
 }
