@@ -594,6 +594,9 @@ namespace LordeNo
             LnxCompiler.AutoJrJpReplace = autoReplaceJRJPToolStripMenuItem.Checked;
             if (LnxCompiler.ProjectPath != "")
             {
+                // Close Project leaves the compiler disabled until a project is opened from the
+                // menu; a project reopened here must build too.
+                LnxCompiler.CompilerEnable = true;
                 EditEnable();
                 SettingsProject_Load();
                 ProjectFilesRefresh();

@@ -39,7 +39,7 @@ namespace LordeNo
         {
             string[] Lines = Txt.Split('\n');
             float Scale = (float)H / Lines.Length;
-            float LineH = Math.Max(1f, Scale);
+            float LineH = Math.Min(3f, Math.Max(1f, Scale));
             string Search = LnxCompiler.SearchText ?? "";
             Bitmap Bmp = new Bitmap(Width, H);
             using (Graphics G = Graphics.FromImage(Bmp))

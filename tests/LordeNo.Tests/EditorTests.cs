@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -9,6 +10,7 @@ namespace LordeNo.Tests
 {
 	// The editor window is driven through its menus, buttons and text boxes; the text surface (AsmE,
 	// internal) and the few private steps with no control of their own are reached by reflection.
+	[Collection("Emulated machine")]
 	public class EditorTests
 	{
 		const BindingFlags BF = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
@@ -134,6 +136,47 @@ namespace LordeNo.Tests
 				Assert.Equal("; s\n\tld b,b\n\tld\te,c ; ld\te\n\tld\te,d\n", Text(ed));
 				Item(ed, "undoToolStripMenuItem1").PerformClick();
 				Assert.Equal("; s\n\tld b,b\n\tld\te,c ; ld a\n\tld\te,d\n", Text(ed));
+			}
+			finally { ed.Close(); }
+		}
+		// Build from the Debug menu assembles the project (the editor's timer starts the compiler);
+		// F9 on a line then puts a PC breakpoint at that line's address and marks the line, and a
+		// second F9 takes both away.
+		[Fact]
+		public void BreakpointToggledOnLineLandsAtItsAddress()
+		{
+			InstructionTable.LoadInstruction();
+			ULA.SelectedModel = ULA.ModelSpectrum48;
+			ULA.RAMpagesTotal = 4;
+			Z80.RAM = new MemArray(0x4000, 4);
+			Z80.RamMap = new[] { 0, 1, 2, 3 };
+			Z80.BreakPoints = Array.Empty<BreakPointDef>();
+			LnxCompiler.AutoOutput2file = false;
+			Z80.StartWithReset = true;
+			var ed = Open(NewProject(("main.asm", "\torg 32768\nstart:\tld a,1\n\tcall sub\n\tret\nsub:\tinc a\n\tret\n")));
+			try
+			{
+				LnxCompiler.Labels = new NavestiDef[0];
+				Item(ed, "buildToolStripMenuItem").PerformClick();
+				var sw = System.Diagnostics.Stopwatch.StartNew();
+				while ((LnxCompiler.Labels.Length == 0 || LnxCompiler.Progress) && sw.ElapsedMilliseconds < 20000)
+				{
+					Application.DoEvents();
+					Thread.Sleep(10);
+				}
+				Assert.Equal(0x8006, LnxCompiler.NavestiHodnotuVvyhledat("sub"));
+
+				object ert = Get(ed, "ERT");
+				ert.GetType().GetField("CursorPosition").SetValue(ert, (int)Call(ert, "GetFirstCharIndexFromLine", 4));
+				Item(ed, "addRemoveBreakpointToolStripMenuItem").PerformClick();
+				var bp = Assert.Single(Z80.BreakPoints);
+				Assert.Equal(new[] { 0x8006, 0x8006, 0 }, new[] { bp.ValueRangeFrom, bp.ValueRangeTo, bp.Device });
+				Assert.Equal(Z80.RegisterType.PC, bp.RegisterId);
+				Assert.StartsWith("\torg 32768\nstart:\tld a,1\n\tcall sub\n\tret\n●sub:", Text(ed));
+
+				Item(ed, "addRemoveBreakpointToolStripMenuItem").PerformClick();
+				Assert.Empty(Z80.BreakPoints);
+				Assert.DoesNotContain("●", Text(ed));
 			}
 			finally { ed.Close(); }
 		}
