@@ -224,6 +224,8 @@ namespace LordeNo
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            // The editor reopens the project last created or opened.
+            if (Directory.Exists(Settings.Default.AsmProjectPath)) LnxCompiler.ProjectPath = Settings.Default.AsmProjectPath;
             InstructionTable.LoadInstruction();
             ULA.Init();
             XNA.InitTables();
