@@ -199,7 +199,11 @@ namespace LordeNo
         string PickFile(string Filter)
         {
             using (var d = new OpenFileDialog { Filter = Filter })
-                return d.ShowDialog(this) == DialogResult.OK ? d.FileName : null;
+            {
+                bool ok = d.ShowDialog(this) == DialogResult.OK;
+                ScreenView.Focus();
+                return ok ? d.FileName : null;
+            }
         }
 
         void Record_Click(object sender, EventArgs e)
