@@ -138,7 +138,7 @@ namespace LordeNo.Tests
             Machine.Run(0x3E, 0x02, 0xD3, 0xFE, 0x3E, 0x7F, 0xDB, 0xFE);   // OUT (FEh),2 : LD A,7Fh : IN A,(FEh)
             ULA.Keyb_7F = 0xFF;
             Assert.Equal(2, ULA.BorderColor);
-            Assert.Equal(0xBE, Z80.A);
+            Assert.Equal(0xBE, Z80.A & 0xBF);                  // bit 6 is the tape input
         }
 
         [Fact]
