@@ -302,8 +302,7 @@ namespace LordeNo
 			ModuleSelectByName(Name);
 
 			// Undo history is cleared so the loaded text cannot be undone back to the previous
-			// file; the archive below then puts back this module's own history (reset first, as
-			// resetting after the restore wiped it).
+			// file; GetCursorPositionInArchive then puts back this module's own history.
 			ERT.UndoReset();
 			// Cursor position
 			ERT.CursorPosition = GetCursorPositionInArchive(Name);

@@ -9,11 +9,9 @@ using Xunit;
 
 namespace LordeNo.Tests
 {
-    // Shares the emulated machine (Z80, ULA statics) with other classes of this collection.
-    [Collection("Emulated machine")]
     public class AssemblerTests
     {
-        static string Project(params string[] nameText)
+        internal static string Project(params string[] nameText)
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(dir);
@@ -22,14 +20,23 @@ namespace LordeNo.Tests
             return dir;
         }
 
+        /// <summary>Chooses the 48K model as the main window does on load; a CPU thread another test started is held paused.</summary>
+        internal static void Start48K()
+        {
+            if (ULA.CPUrun == null || !ULA.CPUrun.IsAlive) Z80.CPU_is_paused = true;
+            ULA.Init();
+            XNA.InitTables();
+            ULA.ChangeHW(ULA.ModelSpectrum48, false);
+            ULA.Reset();
+            Z80.CPU_pause = true;
+            for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
+        }
+
         // Assembles the project as the editor's Build does, on a 48K machine.
-        static void Assemble(string dir)
+        internal static void Assemble(string dir)
         {
             InstructionTable.LoadInstruction();
-            ULA.SelectedModel = ULA.ModelSpectrum48;
-            ULA.RAMpagesTotal = 4;
-            Z80.RAM = new MemArray(0x4000, 4);
-            Z80.RamMap = new[] { 0, 1, 2, 3 };
+            Start48K();
             Z80.StartWithReset = true;
             LnxCompiler.ProjectPath = dir;
             LnxCompiler.EditedModule = "";

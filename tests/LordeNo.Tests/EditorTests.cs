@@ -10,7 +10,6 @@ namespace LordeNo.Tests
 {
 	// The editor window is driven through its menus, buttons and text boxes; the text surface (AsmE,
 	// internal) and the few private steps with no control of their own are reached by reflection.
-	[Collection("Emulated machine")]
 	public class EditorTests
 	{
 		const BindingFlags BF = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
@@ -146,10 +145,7 @@ namespace LordeNo.Tests
 		public void BreakpointToggledOnLineLandsAtItsAddress()
 		{
 			InstructionTable.LoadInstruction();
-			ULA.SelectedModel = ULA.ModelSpectrum48;
-			ULA.RAMpagesTotal = 4;
-			Z80.RAM = new MemArray(0x4000, 4);
-			Z80.RamMap = new[] { 0, 1, 2, 3 };
+			AssemblerTests.Start48K();
 			Z80.BreakPoints = Array.Empty<BreakPointDef>();
 			LnxCompiler.AutoOutput2file = false;
 			Z80.StartWithReset = true;

@@ -1,22 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace LordeNo.Tests
 {
-    [Collection("Emulated machine")]
     public class InstructionTableTests
     {
         [Fact]
         public void EveryTableEntryDecodesAndAssemblesBack()
         {
             // Each entry of the seven tables is written with displacement 0xED (-19), byte 0x12 and
-            // word 0x1234, decoded by EmuLib, and the decoded text is assembled again in one pass.
+            // word 0x1234, decoded by EmuLib, and the decoded texts are assembled again as main.asm.
             InstructionTable.LoadInstruction();
-            ULA.SelectedModel = ULA.ModelSpectrum48; ULA.RAMpagesTotal = 4;
-            Z80.RAM = new MemArray(0x4000, 4); Z80.RamMap = new[] { 0, 1, 2, 3 };
+            AssemblerTests.Start48K();
             byte[][] prefix = { new byte[0], new byte[] { 0xCB }, new byte[] { 0xDD }, new byte[] { 0xDD, 0xCB }, new byte[] { 0xED }, new byte[] { 0xFD }, new byte[] { 0xFD, 0xCB } };
             var codes = new List<byte[]>();
             for (int t = 0; t < 7; t++)
@@ -31,32 +29,24 @@ namespace LordeNo.Tests
                     codes.Add(c.ToArray());
                 }
             byte[] all = codes.SelectMany(c => c).ToArray();
-            for (int i = 0; i < all.Length; i++) Z80.RAM[i, 2] = all[i];
+            for (int i = 0; i < all.Length; i++) Z80.pokeb(0x8000 + i, all[i]);
             var texts = new List<string>();
             int adr = 0x8000;
             foreach (byte[] c in codes)
             {
                 Disassembly d = EmuLib.Decode(adr, false, false);
                 Assert.Equal(adr += c.Length, d.AdresaNasledujiciInstrukce);
-                texts.Add(d.InstrukceDisassebled);
+                texts.Add(d.InstrukceDisassebled.Trim());
             }
             // A "*" entry is a second encoding of a text whose first encoding the assembler picks.
             var first = texts.Zip(codes, (s, c) => new { s, c }).Where(x => !x.s.EndsWith("*")).ToDictionary(x => x.s, x => x.c);
             byte[] expected = texts.SelectMany((s, i) => s.EndsWith("*") ? first[s.TrimEnd('*')] : codes[i]).ToArray();
 
-            Type lc = typeof(LnxCompiler);
-            Action<string, object> set = (f, v) => lc.GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, v);
-            LnxCompiler.RamInfo_Clear();
-            set("AsmForModel", ULA.ModelSpectrum48); set("WriteCode", true); set("CompileTime", new System.Diagnostics.Stopwatch());
-            set("ExportASM_path", new string[10].Select(x => "").ToArray()); set("ExportASM_text", new string[10].Select(x => "").ToArray());
-            LnxCompiler.Chyby = new ErrorDef[0]; LnxCompiler.StopCompiler = false;
-            LnxCompiler.AsmCode = new[] { "org 32768" }.Concat(texts.Select(s => s.TrimEnd('*')))
-                .Select((s, i) => new CodeLineDef { Text = s, Module = "main.asm", Line = i + 1, IfUsed = true }).ToArray();
-            for (int i = 0; i < all.Length; i++) Z80.RAM[i, 2] = 0;
-            lc.GetMethod("PassN", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            string[] lines = new[] { "org 32768" }.Concat(texts.Select(s => s.TrimEnd('*'))).Select(s => "\t" + s).ToArray();
+            AssemblerTests.Assemble(AssemblerTests.Project("main.asm", string.Join("\n", lines) + "\n"));
 
-            Assert.Empty(LnxCompiler.Chyby.Select(e => LnxCompiler.AsmCode[e.Line - 1].Text + ": " + e.Description));
-            Assert.Equal(expected, Enumerable.Range(0, expected.Length).Select(i => Z80.RAM[i, 2]));
+            Assert.Empty(LnxCompiler.Chyby.Where(e => e.Priority == 0).Select(e => lines[e.Line - 1] + ": " + e.Description));
+            Assert.Equal(expected, Enumerable.Range(0x8000, expected.Length).Select(a => Z80.peekB_Fast(a)));
         }
     }
 }

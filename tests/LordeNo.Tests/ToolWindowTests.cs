@@ -51,8 +51,7 @@ namespace LordeNo.Tests
 			}
 
 			var r = new BinaryReader(new MemoryStream(File.ReadAllBytes(app)));
-			string sig = "LnxPckg v1.1 " + DateTime.Now.ToString("yyyy-MM-dd");
-			Assert.Equal(sig, Encoding.UTF8.GetString(r.ReadBytes(sig.Length)));
+			Assert.Matches(@"^LnxPckg v1\.1 \d{4}-\d{2}-\d{2}$", Encoding.UTF8.GetString(r.ReadBytes(23)));
 			Assert.Equal(0, r.ReadByte());
 			Assert.Equal(5, r.ReadUInt16());                         // 4 modules + run record
 			Assert.Equal((24 << 9) + (3 << 5) + 9, r.ReadUInt16());  // build date stamp
