@@ -138,7 +138,7 @@ namespace LordeNo
         {
             adr &= 0xFFFF;
             byte v;
-            if (adr < 0x4000 && MB03.Enable && MB03.ReadMemoryNoTrap(adr, out v)) return v;
+            if (adr < 0x4000 && MB03.Enable && MB03.ReadMemory(adr, false, out v)) return v;   // what the CPU reads
             if (adr < 0x4000 && DivIDE.Enable && DivIDE.ReadMem(adr, out v)) return v;
             if (IsElement && Element.ReadMem(adr, out v)) return v;
             return RAM[adr & 0x3FFF, RamMap[adr >> 14]];

@@ -246,6 +246,7 @@ namespace LordeNo
         {
             Cursor = Cursors.WaitCursor;
             ULA.ChangeHW(Model, false);
+            ULA.VideoRefresh();            // the new model's RAM into the screen copies
             ULA.Reset();
             if (ULA.SelectedModel != ULA.ModelElement)
                 WithCpuPaused(MB03.LoadSettings);
