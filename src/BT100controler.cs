@@ -2,18 +2,17 @@ namespace LordeNo
 {
     /// <summary>
     /// BT100 controller on the MHB (8255) ports 0x1F/0x3F/0x5F/0x7F. Stand-in: no controller is
-    /// attached here, so it keeps the bytes written to its ports and its inputs read as 0xFF
+    /// attached here, so what is written to its ports goes nowhere and its inputs read as 0xFF
     /// (nothing pressed).
     /// </summary>
     public static class BT100controler
     {
         public static bool Enabled = false;
-        private static readonly byte[] Latch = new byte[256];
 
         public static int PortIn(int Port) { return 0xFF; }
 
-        public static void PortOut(int Port, byte Value) { Latch[Port & 0xFF] = Value; }
+        public static void PortOut(int Port, byte Value) { }
 
-        public static void PortReset() { System.Array.Clear(Latch, 0, Latch.Length); }
+        public static void PortReset() { }
     }
 }

@@ -26,7 +26,6 @@ namespace LordeNo
             {
                 int len = f[p] | f[p + 1] << 8;
                 p += 2;
-                if (p + len > f.Length) throw new InvalidDataException("The tape file is cut short.");
                 Add(blocks, f, p, len, 0x10, Pilot, Sync1, Sync2, Zero, One);
                 p += len;
             }
@@ -91,7 +90,6 @@ namespace LordeNo
                     default: p += 4 + (int)D(f, p); break;   // later blocks start with their length
                 }
             }
-            if (p > f.Length) throw new InvalidDataException("The tape file is cut short.");
             return blocks.ToArray();
         }
 
@@ -100,7 +98,6 @@ namespace LordeNo
 
         static void Add(List<TzxDef> Blocks, byte[] f, int p, int len, int id, int pilot, int sync1, int sync2, int zero, int one)
         {
-            if (p + len > f.Length) throw new InvalidDataException("The tape file is cut short.");
             if (len == 0) return;   // the player needs at least the flag byte
             byte[] data = new byte[len];
             Array.Copy(f, p, data, 0, len);

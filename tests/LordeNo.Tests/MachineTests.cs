@@ -5,7 +5,6 @@ using Xunit;
 
 namespace LordeNo.Tests
 {
-    [Collection("Z80")]
     public class MachineTests
     {
         /// <summary>Chooses a model as the window does (ChangeHW, Reset; blank ROMs when the build has none), the CPU thread held paused.</summary>

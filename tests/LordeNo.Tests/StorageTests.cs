@@ -10,7 +10,6 @@ using Xunit;
 namespace LordeNo.Tests
 {
     // The MB03 board's storage and modem, driven through MB03's ports as a guest's IN/OUT would.
-    [Collection("MB03 ports")]
     public class StorageTests
     {
         static void Out(int Port, int Value, int Mask = 0) => MB03.WritePort(Mask, Port, Value);

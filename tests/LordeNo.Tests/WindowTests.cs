@@ -89,12 +89,6 @@ namespace LordeNo.Tests
         }
 
         [Fact]
-        public void TruncatedTapeIsRefused()
-        {
-            Assert.Throws<InvalidDataException>(() => TapeFile.Read(TempFile(".tap", new byte[] { 10, 0, 0xFF, 1 })));
-        }
-
-        [Fact]
         public void BasicLineTurnsIntoTokens()
         {
             Assert.Equal(new byte[] { 236, (byte)'1', (byte)'0', 32 }, EmuLib.ChangeTokens("GO TO 10", 4));

@@ -12,13 +12,7 @@ namespace LordeNo.Tests
 
         public static void Start48K()
         {
-            if (Cpu != null) { Z80.CPU_pause = true; Wait(() => Z80.CPU_is_paused); }
-            ULA.SelectedModel = ULA.ModelSpectrum48;
-            Z80.RAM = new MemArray(0x4000, 4);
-            Z80.RamMap = new[] { 0, 1, 2, 3 };
-            ULA.VideoPage = 1;
-            ULA.Init();
-            Z80.Reset();
+            AssemblerTests.Start48K();
             Z80.BreakPoints = Array.Empty<BreakPointDef>();
             Z80.Tstates = 0;
         }
@@ -55,7 +49,6 @@ namespace LordeNo.Tests
         }
     }
 
-    [Collection("Z80")]
     public class Z80Tests
     {
         public Z80Tests() { Machine.Start48K(); }
