@@ -150,8 +150,8 @@ namespace LordeNo
         }
 
         // Remote keyboard: RemoteKeyboard is typed one key at a time, each held for KeyFrames frames
-        // and released for as many. Digits, letters (either case) and ' ' are their keys; lower-case
-        // 'e' is ENTER, 'c' holds CAPS SHIFT and 's' SYMBOL SHIFT together with the next key.
+        // and released for as many. Digits, capital letters and ' ' are their keys; lower-case 'e' is
+        // ENTER, 'x' SYMBOL SHIFT, and 'q' holds CAPS SHIFT with the next key ("qx" = extended mode).
         private const int KeyFrames = 3;
         private static readonly string[] KeyRows = { "#ZXCV", "ASDFG", "QWERT", "12345", "09876", "POIUY", "\rLKJH", " $MNB" };
         private static int RemoteTimer = 0;
@@ -173,13 +173,13 @@ namespace LordeNo
             if (string.IsNullOrEmpty(s)) return;
             int used = 1;
             char ch = s[0];
-            if ((ch == 'c' || ch == 's') && s.Length > 1)
+            if (ch == 'q' && s.Length > 1)
             {
-                HeldShift = KeyOf(ch == 'c' ? '#' : '$');
+                HeldShift = KeyOf('#');
                 ch = s[1];
                 used = 2;
             }
-            HeldKey = KeyOf(ch == 'e' ? '\r' : char.ToUpperInvariant(ch));
+            HeldKey = KeyOf(ch == 'e' ? '\r' : ch == 'x' ? '$' : char.ToUpperInvariant(ch));
             RemoteKeyboard = s.Substring(used);
             if (HeldKey < 0) { HeldShift = -1; return; }
             if (HeldShift >= 0) SetKey(HeldShift, true);

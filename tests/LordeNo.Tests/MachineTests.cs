@@ -152,6 +152,21 @@ namespace LordeNo.Tests
         }
 
         [Fact]
+        public void RemoteKeyboardTypesExtendedModeAndEnterAKeyAtATime()
+        {
+            XNA.RemoteKeyboard = "qxLe";                     // CAPS+SYMBOL (extended mode), L, ENTER
+            ULA.UlaSync();
+            Assert.Equal(0xFE, ULA.Keyb_FE);                 // CAPS SHIFT held with the next key...
+            Assert.Equal(0xFD, ULA.Keyb_7F);                 // ...which is SYMBOL SHIFT
+            for (int i = 0; i < 8; i++) ULA.UlaSync();        // held, released, then the next key
+            Assert.Equal(0xFF, ULA.Keyb_FE);
+            Assert.Equal(0xFD, ULA.Keyb_BF);                 // L
+            for (int i = 0; i < 8; i++) ULA.UlaSync();
+            Assert.Equal(0xFE, ULA.Keyb_BF);                 // ENTER
+            Assert.Equal("", XNA.RemoteKeyboard);
+        }
+
+        [Fact]
         public void AyRegistersReadBackMaskedAndPerTurboSoundChip()
         {
             Choose(ULA.ModelSpectrum128);
