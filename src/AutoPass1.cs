@@ -392,6 +392,8 @@ namespace LordeNo
         void ExtMemLine(string[] t, string s, string module, int line)
         {
             string w1 = t.Length > 1 ? t[1].ToLower() : "";
+            // Other models dispose eSRAM, so ExtMem would index an empty array in the compile thread.
+            if (ULA.SelectedModel != ULA.ModelElement) { AddError(line, module, "Element disabled"); return; }
             if (w1 == "reset")
             {
                 if (!ExtMem.Reset()) AddError(line, module, ExtMem.Error_text);

@@ -142,5 +142,33 @@ namespace LordeNo.Tests
             Assert.Contains(text, e.Description);
             Assert.False(LnxCompiler.ProgramCompiledOK);
         }
+
+        [Fact]
+        public void ExtMemCodeIsStartedFromItsZoneWithItsGidInHL()
+        {
+            InstructionTable.LoadInstruction();
+            Start48K();
+            ULA.ChangeHW(ULA.ModelElement, false);
+            ULA.Reset();
+            Z80.BreakPoints = Array.Empty<BreakPointDef>();
+            LnxCompiler.ProjectPath = Project("main.asm",
+                "#extmem Reset\n#extmem Allocate OTHER 3\n#extmem MEM1 2 \"Test\"\n#extmem Start Z3A0 2 MEM1\n" +
+                "#element_rampage p6 MEM1\n\torg 0xC000\nstart:\tjr start\n\tent start\n");
+            LnxCompiler.EditedModule = "";
+            LnxCompiler.RunInBasic = 2;     // as SW_Start
+            LnxCompiler.Build = true;
+            LnxCompiler.CompilerStart();
+            while (LnxCompiler.Progress || !LnxCompiler.ErrorsListReady) Thread.Sleep(10);
+            Z80.CPU_pause = true;
+            for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
+
+            Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
+            Assert.Equal(3, LnxCompiler.NavestiHodnotuVvyhledat("MEM1"));
+            Assert.Equal(new byte[] { 0x18, 0xFE }, Element.eSRAM.Skip(3 * 8192).Take(2).ToArray());
+            Assert.Equal(4 * 8192, Element.GetAbsAdr(0xE000, out _));
+            Assert.Equal((16, 0xC000), (Z80.HL(), (int)Z80.PC));    // GID of the second entry
+            Z80.StepTimed();                // the CPU runs the loop from the zone
+            Assert.Equal(0xC000, (int)Z80.PC);
+        }
     }
 }
