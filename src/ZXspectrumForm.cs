@@ -448,6 +448,12 @@ namespace LordeNo
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
+            // The editor closes first: its source preview thread keeps the process alive while it is open.
+            if (AsmEditor_Window != null && !AsmEditor_Window.IsDisposed)
+            {
+                AsmEditor_Window.Close();
+                if (!AsmEditor_Window.IsDisposed) e.Cancel = true;
+            }
             base.OnFormClosing(e);
             if (e.Cancel) return;
             UiTimer.Stop();
