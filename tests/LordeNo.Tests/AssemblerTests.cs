@@ -20,13 +20,15 @@ namespace LordeNo.Tests
             return dir;
         }
 
-        /// <summary>Chooses the 48K model as the main window does on load; a CPU thread another test started is held paused.</summary>
-        internal static void Start48K()
+        internal static void Start48K() => StartModel(ULA.ModelSpectrum48);
+
+        /// <summary>Chooses a model as the main window does on load; a CPU thread another test started is held paused.</summary>
+        internal static void StartModel(int Model)
         {
             if (ULA.CPUrun == null || !ULA.CPUrun.IsAlive) Z80.CPU_is_paused = true;
             ULA.Init();
             XNA.InitTables();
-            ULA.ChangeHW(ULA.ModelSpectrum48, false);
+            ULA.ChangeHW(Model, false);
             ULA.Reset();
             Z80.CPU_pause = true;
             for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
@@ -147,9 +149,7 @@ namespace LordeNo.Tests
         public void ExtMemCodeIsStartedFromItsZoneWithItsGidInHL()
         {
             InstructionTable.LoadInstruction();
-            Start48K();
-            ULA.ChangeHW(ULA.ModelElement, false);
-            ULA.Reset();
+            StartModel(ULA.ModelElement);
             Z80.BreakPoints = Array.Empty<BreakPointDef>();
             LnxCompiler.ProjectPath = Project("main.asm",
                 "#extmem Reset\n#extmem Allocate OTHER 3\n#extmem MEM1 2 \"Test\"\n#extmem Start Z3A0 2 MEM1\n" +
