@@ -286,35 +286,22 @@ namespace LordeNo
                 F.ShowDialog(this);
         }
 
-        void copperMonitorToolStripMenuItem_Click(object sender, EventArgs e)
+        /// <summary>Shows the one window of its kind: a new one when none is open, else the open one comes to the front.</summary>
+        static void ShowOnce<T>(ref T Window) where T : Form, new()
         {
-            if (CopperMonitor_Window == null || CopperMonitor_Window.IsDisposed)
+            if (Window == null || Window.IsDisposed)
             {
-                CopperMonitor_Window = new Copper_monitor();
-                CopperMonitor_Window.Show();
+                Window = new T();
+                Window.Show();
             }
-            else CopperMonitor_Window.Activate();
+            else Window.Activate();
         }
 
-        void spriteMonitorToolStripMenuItem_Click(object sender, EventArgs e)
-        {
-            if (SpriteMonitor_Window == null || SpriteMonitor_Window.IsDisposed)
-            {
-                SpriteMonitor_Window = new Sprite_monitor();
-                SpriteMonitor_Window.Show();
-            }
-            else SpriteMonitor_Window.Activate();
-        }
+        void copperMonitorToolStripMenuItem_Click(object sender, EventArgs e) => ShowOnce(ref CopperMonitor_Window);
 
-        void lCURegsToolStripMenuItem_Click(object sender, EventArgs e)
-        {
-            if (LCUMonitor_Window == null || LCUMonitor_Window.IsDisposed)
-            {
-                LCUMonitor_Window = new LCU_monitor();
-                LCUMonitor_Window.Show();
-            }
-            else LCUMonitor_Window.Activate();
-        }
+        void spriteMonitorToolStripMenuItem_Click(object sender, EventArgs e) => ShowOnce(ref SpriteMonitor_Window);
+
+        void lCURegsToolStripMenuItem_Click(object sender, EventArgs e) => ShowOnce(ref LCUMonitor_Window);
 
         void z80ProfilerToolStripMenuItem_Click(object sender, EventArgs e)
         {

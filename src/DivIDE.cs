@@ -92,6 +92,6 @@ namespace LordeNo
         public static void RegW_179(byte Value) { TaskFile[4] = Value; }
         public static void RegW_183(byte Value) { TaskFile[5] = Value; }
         public static void RegW_187(byte Value) { TaskFile[6] = Value; }
-        public static void RegW_191(byte Value) { TaskFile[7] = Value; }
+        public static void RegW_191(byte Value) { }
     }
 }

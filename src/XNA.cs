@@ -153,7 +153,8 @@ namespace LordeNo
         // and released for as many. Digits, capital letters and ' ' are their keys; lower-case 'e' is
         // ENTER, 'x' SYMBOL SHIFT, and 'q' holds CAPS SHIFT with the next key ("qx" = extended mode).
         private const int KeyFrames = 3;
-        private static readonly string[] KeyRows = { "#ZXCV", "ASDFG", "QWERT", "12345", "09876", "POIUY", "\rLKJH", " $MNB" };
+        internal const char CapsShift = '\u0001', SymbolShift = '\u0002';
+        private static readonly string[] KeyRows = { CapsShift + "ZXCV", "ASDFG", "QWERT", "12345", "09876", "POIUY", "\rLKJH", " " + SymbolShift + "MNB" };
         private static int RemoteTimer = 0;
         private static int HeldShift = -1, HeldKey = -1;
 
@@ -175,11 +176,11 @@ namespace LordeNo
             char ch = s[0];
             if (ch == 'q' && s.Length > 1)
             {
-                HeldShift = KeyOf('#');
+                HeldShift = KeyOf(CapsShift);
                 ch = s[1];
                 used = 2;
             }
-            HeldKey = KeyOf(ch == 'e' ? '\r' : ch == 'x' ? '$' : char.ToUpperInvariant(ch));
+            HeldKey = KeyOf(ch == 'e' ? '\r' : ch == 'x' ? SymbolShift : char.ToUpperInvariant(ch));
             RemoteKeyboard = s.Substring(used);
             if (HeldKey < 0) { HeldShift = -1; return; }
             if (HeldShift >= 0) SetKey(HeldShift, true);
@@ -188,7 +189,7 @@ namespace LordeNo
         }
 
         /// <summary>Matrix position of a key: row * 8 + bit, -1 when it has none.</summary>
-        private static int KeyOf(char Key)
+        internal static int KeyOf(char Key)
         {
             for (int r = 0; r < 8; r++)
             {

@@ -86,14 +86,21 @@ namespace LordeNo
         #region Memory
         private static bool IsElement => ULA.SelectedModel == ULA.ModelElement;
 
+        /// <summary>The devices mapped over RAM, in bus order; true when one of them answers adr (m1: opcode fetch).</summary>
+        private static bool DeviceRead(int adr, bool m1, out byte v)
+        {
+            if (adr < 0x4000 && MB03.Enable && MB03.ReadMemory(adr, m1, out v)) return true;
+            if (adr < 0x4000 && DivIDE.Enable && DivIDE.ReadMem(adr, out v)) return true;
+            v = 0;
+            return IsElement && Element.ReadMem(adr, out v);
+        }
+
         /// <summary>CPU bus read: the devices mapped over RAM come first.</summary>
         private static byte Rd(int adr)
         {
             adr &= 0xFFFF;
             byte v;
-            if (adr < 0x4000 && MB03.Enable && MB03.ReadMemory(adr, M1, out v)) return v;
-            if (adr < 0x4000 && DivIDE.Enable && DivIDE.ReadMem(adr, out v)) return v;
-            if (IsElement && Element.ReadMem(adr, out v)) return v;
+            if (DeviceRead(adr, M1, out v)) return v;
             v = RAM[adr & 0x3FFF, RamMap[adr >> 14]];
             if (ULA.HGFX_On) ULA.HGFX_ReadByte(adr, v);
             return v;
@@ -138,9 +145,7 @@ namespace LordeNo
         {
             adr &= 0xFFFF;
             byte v;
-            if (adr < 0x4000 && MB03.Enable && MB03.ReadMemory(adr, false, out v)) return v;   // what the CPU reads
-            if (adr < 0x4000 && DivIDE.Enable && DivIDE.ReadMem(adr, out v)) return v;
-            if (IsElement && Element.ReadMem(adr, out v)) return v;
+            if (DeviceRead(adr, false, out v)) return v;   // what the CPU reads
             return RAM[adr & 0x3FFF, RamMap[adr >> 14]];
         }
 

@@ -51,7 +51,6 @@ namespace LordeNo
             "Lamač 528", "Troller 80", "Sparrow 48", "Element" };
 
         // ZX keyboard half-rows FE, FD, FB, F7, EF, DF, BF, 7F from bit 0 up; \u0001 = CAPS SHIFT / SYMBOL SHIFT.
-        static readonly string[] ZxRows = { "\u0001ZXCV", "ASDFG", "QWERT", "12345", "09876", "POIUY", "\rLKJH", " \u0001MNB" };
         const string PS2Letters = "\x1C\x32\x21\x23\x24\x2B\x34\x33\x43\x3B\x42\x4B\x3A\x31\x44\x4D\x15\x2D\x1B\x2C\x3C\x2A\x1D\x22\x35\x1A";
         const string PS2Digits = "\x45\x16\x1E\x26\x25\x2E\x36\x3D\x3E\x46";
 
@@ -395,12 +394,8 @@ namespace LordeNo
             }
             char c = Key >= Keys.NumPad0 && Key <= Keys.NumPad9 ? (char)('0' + (Key - Keys.NumPad0)) : (char)Key;
             if (c < ' ' && c != '\r') return null;
-            for (int row = 0; row < 8; row++)
-            {
-                int bit = ZxRows[row].IndexOf(c);
-                if (bit >= 0) return new[] { row * 8 + bit };
-            }
-            return null;
+            int bit = XNA.KeyOf(c);
+            return bit >= 0 ? new[] { bit } : null;
         }
 
         /// <summary>Rebuilds the eight half-row bytes from the keys now held (a pressed key clears its bit).</summary>
