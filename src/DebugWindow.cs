@@ -7,7 +7,7 @@ namespace LordeNo
 {
     /// <summary>
     /// Shows the Z80 registers and the disassembly around PC (EmuLib.Decode), with the PC breakpoints marked.
-    /// It redraws while the CPU runs, and when AllRefresh or RefreshSCR asks (both may come from other threads).
+    /// It redraws while the CPU runs, once more when it stops, and when AllRefresh or RefreshSCR asks (both may come from other threads).
     /// </summary>
     public class DebugWindow : Form
     {
@@ -16,6 +16,7 @@ namespace LordeNo
         readonly TextBox Code = new TextBox();
         readonly Timer RefreshTimer = new Timer { Interval = 200 };
         int LastPC = -1;
+        bool ShownRunning = false;
 
         public DebugWindow()
         {
@@ -36,7 +37,7 @@ namespace LordeNo
             Controls.Add(Regs);
             RefreshTimer.Tick += (s, e) =>
             {
-                if (AllRefresh || !Z80.CPU_is_paused || Z80.PC != LastPC) ShowState();
+                if (AllRefresh || !Z80.CPU_is_paused || Z80.PC != LastPC || ShownRunning) ShowState();
             };
             RefreshTimer.Start();
             FormClosed += (s, e) =>
@@ -57,6 +58,7 @@ namespace LordeNo
             AllRefresh = false;
             int pc = Z80.PC;
             LastPC = pc;
+            ShownRunning = !Z80.CPU_is_paused;
             string F = Flags(Z80.ReadF());
             Regs.Text = string.Join(Environment.NewLine, new[]
             {

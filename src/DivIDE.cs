@@ -5,8 +5,7 @@ namespace LordeNo
     /// <summary>
     /// DivIDE interface: 8 KB RAM banks (4 for the original, 16 for IDE-XT, 64 for IDE-V2, chosen by
     /// MemoryMapping), the control register of port 0xE3 (bit 7 CONMEM, bit 6 MAPRAM, low bits the
-    /// bank) and the IDE task-file registers at 0xA3-0xBF. No drive is attached to it here
-    /// (nothing inserts one), so data and status read as a floating bus (0xFF).
+    /// bank) and the IDE task-file registers at 0xA3-0xBF, which ULA hands to IDE's ATA drives.
     /// </summary>
     public static class DivIDE
     {
@@ -18,14 +17,15 @@ namespace LordeNo
         /// <summary>Automap: paged in by an opcode fetch at an entry point, out by one at 0x1FF8-0x1FFF.</summary>
         public static bool Mapped = false;
         public static byte[,] RAM = new byte[64, 8192];
-        private static readonly byte[] TaskFile = new byte[8];
 
         public static void Reset(bool Cold)
         {
             ControlRegister = 0;
             Mapped = false;
             if (Cold) MAPRAM = false;
-            Array.Clear(TaskFile, 0, TaskFile.Length);
+            IDE.Reset();
+            // A reset detaches the drives (ULA.Remove_All_SD_IDE): the CF image of the settings is the DivIDE's master.
+            if (Properties.Settings.Default.MB03_CF != "") IDE.InsertHDD(Properties.Settings.Default.MB03_CF, true);
         }
 
         public static void Memory_dispose()
@@ -74,24 +74,7 @@ namespace LordeNo
             else if (PC >= 0x1FF8 && PC < 0x2000) Mapped = false;
         }
 
-        public static void Remove_HDD(bool Master) { }
-
-        public static byte RegR_163() { return 0xFF; }
-        public static byte RegR_167() { return TaskFile[1]; }
-        public static byte RegR_171() { return TaskFile[2]; }
-        public static byte RegR_175() { return TaskFile[3]; }
-        public static byte RegR_179() { return TaskFile[4]; }
-        public static byte RegR_183() { return TaskFile[5]; }
-        public static byte RegR_187() { return TaskFile[6]; }
-        public static byte RegR_191() { return 0xFF; }
-
-        public static void RegW_163(byte Value) { }
-        public static void RegW_167(byte Value) { TaskFile[1] = Value; }
-        public static void RegW_171(byte Value) { TaskFile[2] = Value; }
-        public static void RegW_175(byte Value) { TaskFile[3] = Value; }
-        public static void RegW_179(byte Value) { TaskFile[4] = Value; }
-        public static void RegW_183(byte Value) { TaskFile[5] = Value; }
-        public static void RegW_187(byte Value) { TaskFile[6] = Value; }
-        public static void RegW_191(byte Value) { }
+        /// <summary>The DivIDE's drives are the ATA drives of IDE (its task-file ports 0xA3-0xBF go to IDE's registers).</summary>
+        public static void Remove_HDD(bool Master) { IDE.Remove_HDD(Master); }
     }
 }

@@ -757,21 +757,21 @@ namespace LordeNo
             if (DivIDE.Enable)
             {
                 if (Port == 0xA3)
-                    return DivIDE.RegR_163();
+                    return IDE.RegR_163();
                 if (Port == 0xA7)
-                    return DivIDE.RegR_167();
+                    return IDE.RegR_167();
                 if (Port == 0xAB)
-                    return DivIDE.RegR_171();
+                    return IDE.RegR_171();
                 if (Port == 0xAF)
-                    return DivIDE.RegR_175();
+                    return IDE.RegR_175();
                 if (Port == 0xB3)
-                    return DivIDE.RegR_179();
+                    return IDE.RegR_179();
                 if (Port == 0xB7)
-                    return DivIDE.RegR_183();
+                    return IDE.RegR_183();
                 if (Port == 0xBB)
-                    return DivIDE.RegR_187();
+                    return IDE.RegR_187();
                 if (Port == 0xBF)
-                    return DivIDE.RegR_191();
+                    return IDE.RegR_191();
             }
 
             // ---------------------------------------------------------------------------
@@ -1229,21 +1229,21 @@ namespace LordeNo
                     DivIDE.Port_ConReg(Value);
 
                 if (Port == 0xA3)
-                    DivIDE.RegW_163(Value);
+                    IDE.RegW_163(Value);
                 if (Port == 0xA7)
-                    DivIDE.RegW_167(Value);
+                    IDE.RegW_167(Value);
                 if (Port == 0xAB)
-                    DivIDE.RegW_171(Value);
+                    IDE.RegW_171(Value);
                 if (Port == 0xAF)
-                    DivIDE.RegW_175(Value);
+                    IDE.RegW_175(Value);
                 if (Port == 0xB3)
-                    DivIDE.RegW_179(Value);
+                    IDE.RegW_179(Value);
                 if (Port == 0xB7)
-                    DivIDE.RegW_183(Value);
+                    IDE.RegW_183(Value);
                 if (Port == 0xBB)
-                    DivIDE.RegW_187(Value);
+                    IDE.RegW_187(Value);
                 if (Port == 0xBF)
-                    DivIDE.RegW_191(Value);
+                    IDE.RegW_191(Value);
             }
 
             switch (SelectedModel)
@@ -2035,6 +2035,8 @@ namespace LordeNo
 
                     // Sparrow keeps its eight ROM pages in RAM pages 0-7; pages 8, 9 and 10 are
                     // its RAM, and page 8 holds the screen.
+                    byte[] SparrowRom = RomFile("sparrow.rom");
+                    Buffer.BlockCopy(SparrowRom, 0, ROM_Sparrow, 0, Math.Min(SparrowRom.Length, ROM_Sparrow.Length));
                     for (int page = 0; page < 8; page++)
                         Z80.DirectRamWrite(ROM_Sparrow, page, page);
 
@@ -5044,29 +5046,26 @@ namespace LordeNo
         /// <param name="RamPage">kam se nahrava</param>
         public static void RomLoad(string RomName, int Position, int RamPage)
         {
+            foreach (byte RomByte in RomFile(RomName))
+                Z80.RAM[Position++, RamPage] = RomByte;
+        }
+
+        /// <summary>The bytes of a ROM: a file under Content\Roms\Customs takes precedence over the
+        /// built-in one in the archive, which is read when there is none or reading it throws.</summary>
+        public static byte[] RomFile(string RomName)
+        {
             try
             {
-                // A ROM file under Content\Roms\Customs takes precedence over the built-in one. If
-                // reading or copying it throws, the archive copy is loaded over whatever was
-                // already written.
                 string loadfromFile = ZXspectrumForm.AppPath + @"Content\Roms\Customs\" + RomName;
                 if (File.Exists(loadfromFile))
-                {
-                    FileInfo fi = new FileInfo(loadfromFile);
-                    byte[] romBlock = new byte[fi.Length];
-                    romBlock = File.ReadAllBytes(loadfromFile);
-                    foreach (byte RomByte in romBlock)
-                        Z80.RAM[Position++, RamPage] = RomByte;
-                    return;
-                }
+                    return File.ReadAllBytes(loadfromFile);
             }
             catch
             {
             }
             LnxArchive.LnxCompressor loadInRom = new LnxArchive.LnxCompressor();
             loadInRom.ArchiveData = File.ReadAllBytes(ZXspectrumForm.AppPath + @"Content\instr.lnx");
-            foreach (byte RomByte in loadInRom.ExtractFile(RomName))
-                Z80.RAM[Position++, RamPage] = RomByte;
+            return loadInRom.ExtractFile(RomName);
         }
 
         /// <summary>
@@ -5091,6 +5090,8 @@ namespace LordeNo
                     break;
                 case 10001:
                     DivIDE.Enable = true;
+                    byte[] Firmware = RomFile("divide.rom");
+                    Buffer.BlockCopy(Firmware, 0, ROM_DivIDE = new byte[0x2000], 0, Math.Min(Firmware.Length, 0x2000));
                     D80.Enable = false;
                     MB03.Enable = false;
                     break;

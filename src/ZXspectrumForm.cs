@@ -63,9 +63,10 @@ namespace LordeNo
         readonly ToolStripStatusLabel ledCF = new ToolStripStatusLabel(" CF ");
         readonly ToolStripStatusLabel ledSD = new ToolStripStatusLabel(" SD ");
         readonly ToolStripStatusLabel ledFDMA = new ToolStripStatusLabel(" FDMA ");
+        readonly ToolStripStatusLabel ledMatrix = new ToolStripStatusLabel { AutoSize = false, Width = 26, ToolTipText = "MB03 LED matrix" };
         readonly System.Windows.Forms.Timer UiTimer = new System.Windows.Forms.Timer { Interval = 40 };
         readonly ToolStripMenuItem[] ModelItems = new ToolStripMenuItem[Models.Length];
-        ToolStripMenuItem miDivIDE, miMB03, miPS2, miSerial, miEsp, miRecord, miCF, miSDMaster, miSDSlave;
+        ToolStripMenuItem miReset, miNoInterface, miDivIDE, miD80, miSAA, miDMA, miAutoRewind, miMB03, miPS2, miSerial, miEsp, miRecord, miCF, miSDMaster, miSDSlave;
         Bitmap Frame;
         int[] FramePixels;
         volatile bool FramePending = false;
@@ -79,7 +80,8 @@ namespace LordeNo
             ScreenView.MouseMove += Screen_Mouse;
             ScreenView.MouseDown += Screen_Mouse;
             ScreenView.MouseUp += Screen_Mouse;
-            Status.Items.AddRange(new ToolStripItem[] { lblMessage, lblTape, ledCF, ledSD, ledFDMA });
+            Status.Items.AddRange(new ToolStripItem[] { lblMessage, lblTape, ledCF, ledSD, ledFDMA, ledMatrix });
+            ledMatrix.Paint += LedMatrix_Paint;
             BuildMenu();
             Controls.Add(ScreenView);
             Controls.Add(Status);
@@ -101,9 +103,25 @@ namespace LordeNo
                 model.DropDownItems.Add(ModelItems[i]);
             }
             model.DropDownItems.Add(new ToolStripSeparator());
-            model.DropDownItems.Add(new ToolStripMenuItem("&Reset", null, (s, e) => WithCpuPaused(ULA.Reset), Keys.F5));
-            miDivIDE = new ToolStripMenuItem("&DivIDE interface", null, (s, e) => { DivIDE.Enable = !DivIDE.Enable; WithCpuPaused(ULA.Reset); });
-            model.DropDownItems.Add(miDivIDE);
+            miReset = new ToolStripMenuItem("&Reset", null, (s, e) => ResetMachine()) { ShortcutKeys = Keys.F5 };
+            model.DropDownItems.Add(miReset);
+            model.DropDownItems.Add(new ToolStripSeparator());
+            miNoInterface = Interface("No interface", ULA.HW_ExtSRAM);
+            miDivIDE = Interface("&DivIDE interface", ULA.HW_Divide);
+            miD80 = Interface("D80 floppy interface", ULA.HW_D80);
+            // The SAA goes with the interfaces above (under MB03 behind its port 1 bit 2); HW_Enable refuses it where its ports collide.
+            miSAA = new ToolStripMenuItem("SAA sound", null, (s, e) =>
+            {
+                if (Audio.SAA_Enable) Audio.SAA_Enable = false;
+                else ULA.HW_Enable(ULA.HW_SAA);
+                UpdateChecks();
+            });
+            miDMA = new ToolStripMenuItem("Z80-DMA (port 0x0B)", null, (s, e) =>
+            {
+                Settings.Default.DMA = !Settings.Default.DMA;
+                StartMachine(ULA.SelectedModel);      // ChangeHW takes the setting
+            });
+            model.DropDownItems.AddRange(new ToolStripItem[] { miNoInterface, miDivIDE, miD80, miSAA, miDMA });
 
             var mb03 = new ToolStripMenuItem("MB0&3");
             miMB03 = new ToolStripMenuItem("MB03 board", null, (s, e) =>
@@ -111,6 +129,7 @@ namespace LordeNo
                 Settings.Default.MB03 = !Settings.Default.MB03;
                 WithCpuPaused(() => { MB03.LoadSettings(); ULA.Reset(); });
             });
+            var extra = new ToolStripMenuItem("Extra button", null, (s, e) => MB03.ButtonExtra());
             miPS2 = new ToolStripMenuItem("PS/2 keyboard", null, (s, e) => { PS2_Keyboard_Enable = !PS2_Keyboard_Enable; UpdateChecks(); });
             miSerial = new ToolStripMenuItem("Serial port", null, (s, e) => { MB03.UART_mode = 1; UpdateChecks(); });
             miEsp = new ToolStripMenuItem("ESP8266 WiFi", null, (s, e) => { MB03.UART_mode = 2; UpdateChecks(); });
@@ -127,7 +146,7 @@ namespace LordeNo
             miSDMaster = SDMenu("SD card master", true);
             miSDSlave = SDMenu("SD card slave", false);
             mb03.DropDownItems.AddRange(new ToolStripItem[] { miMB03, miPS2, new ToolStripMenuItem("UART device", null, miSerial, miEsp),
-                new ToolStripSeparator(), miCF, miSDMaster, miSDSlave });
+                extra, new ToolStripSeparator(), miCF, miSDMaster, miSDSlave });
 
             var tape = new ToolStripMenuItem("&Tape");
             tape.DropDownItems.Add("Open .tap/.tzx...", null, (s, e) =>
@@ -148,6 +167,12 @@ namespace LordeNo
             tape.DropDownItems.Add("Stop", null, (s, e) => ULA.TapeControl_Stop());
             miRecord = new ToolStripMenuItem("Record SAVE to .tzx", null, Record_Click);
             tape.DropDownItems.Add(miRecord);
+            miAutoRewind = new ToolStripMenuItem("Auto rewind", null, (s, e) =>
+            {
+                Settings.Default.TapeAutoRewind = ULA.TapeAutoRewind = !ULA.TapeAutoRewind;
+                UpdateChecks();
+            });
+            tape.DropDownItems.Add(miAutoRewind);
 
             var tools = new ToolStripMenuItem("T&ools");
             tools.DropDownItems.Add("Assembler editor", null, (s, e) =>
@@ -163,6 +188,16 @@ namespace LordeNo
                 Debug_Window.Activate();
             });
             TopMenu.Items.AddRange(new ToolStripItem[] { model, mb03, tape, tools });
+        }
+
+        /// <summary>An interface choice: HW_Enable switches the others off; the MB03 setting goes off too, or the next model change would bring the board back.</summary>
+        ToolStripMenuItem Interface(string Name, int HW_ID)
+        {
+            return new ToolStripMenuItem(Name, null, (s, e) =>
+            {
+                Settings.Default.MB03 = false;
+                WithCpuPaused(() => { ULA.HW_Enable(HW_ID); ULA.Reset(); });
+            });
         }
 
         ToolStripMenuItem SDMenu(string Name, bool Master)
@@ -253,6 +288,8 @@ namespace LordeNo
             UpdateChecks();
         }
 
+        static void ResetMachine() => WithCpuPaused(ULA.Reset);
+
         /// <summary>Runs a change of machine state with the CPU thread held at its pause point, then restores the pause state.</summary>
         static void WithCpuPaused(Action Work)
         {
@@ -271,6 +308,12 @@ namespace LordeNo
                 ModelItems[i].Checked = ULA.SelectedModel == Models[i];
             miMB03.Checked = MB03.Enable;
             miDivIDE.Checked = DivIDE.Enable;
+            miD80.Checked = D80.Enable;
+            miNoInterface.Checked = !MB03.Enable && !DivIDE.Enable && !D80.Enable;
+            miSAA.Checked = Audio.SAA_Enable;
+            miDMA.Checked = Settings.Default.DMA;
+            miAutoRewind.Checked = ULA.TapeAutoRewind;
+            ledMatrix.Visible = MB03.Enable;
             miPS2.Checked = PS2_Keyboard_Enable;
             miSerial.Checked = MB03.UART_mode == 1;
             miEsp.Checked = MB03.UART_mode == 2;
@@ -308,8 +351,21 @@ namespace LordeNo
             ledSD.BackColor = Led(ref XNA.indicatorTimer_SDr, ref XNA.indicatorTimer_SDw);
             int none = 0;
             ledFDMA.BackColor = Led(ref XNA.FDMA_indicatorTimer, ref none);
+            if (MB03.Enable) ledMatrix.Invalidate();
             lblTape.Text = ULA.TapeBlocks == null ? "" : "Tape " + (ULA.TapeState == ULA.TapePlay ? "▶ " : "■ ")
                 + Math.Min(ULA.TapeBlockNo + 1, ULA.TapeBlocks.Length) + "/" + ULA.TapeBlocks.Length + " " + (int)ULA.TapeBlockProcent + "%";
+        }
+
+        /// <summary>The MB03 board's 8x8 LED matrix: row 0 at the top, bit 7 at the left.</summary>
+        void LedMatrix_Paint(object sender, PaintEventArgs e)
+        {
+            int top = (ledMatrix.Height - 24) / 2;
+            for (int row = 0; row < 8; row++)
+            {
+                byte dots = MB03.LCU_XNA_Read(row);
+                for (int bit = 0; bit < 8; bit++)
+                    e.Graphics.FillRectangle((dots & (0x80 >> bit)) != 0 ? Brushes.Red : Brushes.DimGray, 1 + bit * 3, top + row * 3, 2, 2);
+            }
         }
 
         /// <summary>An activity LED: red while a write timer runs, green for a read, each timer counting down per tick.</summary>
@@ -375,6 +431,13 @@ namespace LordeNo
             HeldKeys.Remove(e.KeyCode);
             ApplyKeys();
             PS2Key(e.KeyCode, false);
+        }
+
+        /// <summary>Under Mono a drop-down item's shortcut works only once its menu has been opened: Reset's F5 is taken here.</summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == miReset.ShortcutKeys) { ResetMachine(); return true; }
+            return base.ProcessCmdKey(ref msg, keyData);
         }
 
         /// <summary>Menu mnemonics only with Alt: plain letters are the emulated keyboard's.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -149,6 +150,66 @@ namespace LordeNo.Tests
                 MB03.Enable = false;
                 MB03.Memory_dispose();
             }
+        }
+
+        [Fact]
+        public void InterfaceChoiceSwitchesTheOthersOffAndSaaIsRefusedWhereItsPortsCollide()
+        {
+            Choose(ULA.ModelSpectrum48);
+            ULA.HW_Enable(ULA.HW_MB03);
+            ULA.HW_Enable(ULA.HW_Divide);
+            Assert.True(DivIDE.Enable);
+            Assert.False(MB03.Enable);
+            ULA.HW_Enable(ULA.HW_D80);
+            Assert.True(D80.Enable);
+            Assert.False(DivIDE.Enable);
+            ULA.HW_Enable(ULA.HW_ExtSRAM);
+            Assert.False(MB03.Enable || DivIDE.Enable || D80.Enable);
+
+            Choose(ULA.ModelDidaktikGama192);
+            ULA.HW_Enable(ULA.HW_SAA);
+            Assert.False(Audio.SAA_Enable);
+            Assert.Equal("SAA HW Ports collide", XNA.Message);
+            XNA.Message = "";
+        }
+
+        [Fact]
+        public void DivIdeBootsFirmwareFromCustomsAndMovesSectorsOfTheSettingsImageThroughItsPorts()
+        {
+            // At 0: LBA 0 read into 0x4000 (INIR x2 on port 0xA3), written back as LBA 1 (OTIR x2), HALT.
+            byte[] firmware = new byte[0x2000];
+            new byte[] { 0xF3, 0x3E, 0xE0, 0xD3, 0xBB, 0xAF, 0xD3, 0xB7, 0xD3, 0xB3, 0xD3, 0xAF, 0x3C, 0xD3, 0xAB,
+                0x3E, 0x20, 0xD3, 0xBF, 0x21, 0x00, 0x40, 0x01, 0xA3, 0x00, 0xED, 0xB2, 0xED, 0xB2,
+                0x3E, 0x01, 0xD3, 0xAF, 0xD3, 0xAB, 0x3E, 0x30, 0xD3, 0xBF, 0x21, 0x00, 0x40, 0x01, 0xA3, 0x00,
+                0xED, 0xB3, 0xED, 0xB3, 0x76 }.CopyTo(firmware, 0);
+            string custom = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "Roms", "Customs", "divide.rom");
+            byte[] hdf = new byte[0x216 + 4 * 512];
+            System.Text.Encoding.ASCII.GetBytes("RS-IDE\x1a\x11").CopyTo(hdf, 0);
+            hdf[9] = 0x16; hdf[10] = 0x02;
+            for (int i = 0; i < 512; i++) hdf[0x216 + i] = (byte)(i * 3 + 1);
+            string image = Path.Combine(Path.GetTempPath(), "divide-" + Guid.NewGuid().ToString("N") + ".hdf");
+            File.WriteAllBytes(image, hdf);
+            try
+            {
+                Choose(ULA.ModelSpectrum48);
+                File.WriteAllBytes(custom, firmware);
+                Properties.Settings.Default.MB03_CF = image;
+                ULA.HW_Enable(ULA.HW_Divide);
+                ULA.Reset();                         // detaches the drives; the DivIDE inserts the settings' image again
+                Pause();
+                for (int i = 0; i < 2000; i++) Z80.Step();
+                Assert.Equal(0x32, Z80.PC);          // past the HALT at 0x31: the firmware was run from 0 by automap
+                for (int i = 0; i < 512; i++) Assert.Equal(hdf[0x216 + i], Z80.peekB_Fast(0x4000 + i));
+            }
+            finally
+            {
+                IDE.Remove_HDD(true);
+                File.Delete(custom);
+                Properties.Settings.Default.MB03_CF = "";
+                ULA.HW_Enable(ULA.HW_ExtSRAM);
+            }
+            byte[] back = File.ReadAllBytes(image);
+            Assert.Equal(hdf.Skip(0x216).Take(512), back.Skip(0x216 + 512).Take(512));
         }
 
         [Fact]
