@@ -12,7 +12,11 @@ namespace LordeNo
     /// [t0]" makes a shared palette of N colours (a .pal file, an indexed image's palette, or the
     /// commonest colours of the images; t0 keeps entry 0 free for transparency) that later images
     /// are matched to, "#bpl rp" drops it. Without a shared palette an indexed PNG keeps its own
-    /// indexes and palette, an RGB image gets its commonest colours.
+    /// indexes and palette, an RGB image gets its commonest colours. "ham8" makes one HAM8 byte a
+    /// pixel (8 planes, or chunky with "ch"): 00iiiiii a colour of the first 64 of the palette,
+    /// 10/11/01vvvvvv the blue/green/red byte of the colour on its left set to v * 4; each row of
+    /// a sprite starts from the palette. "dit" spreads each pixel's error to its neighbours
+    /// (Floyd-Steinberg), to the palette or to HAM8.
     /// </summary>
     static class BplTools
     {
@@ -123,7 +127,7 @@ namespace LordeNo
             if (entry != -1 && Converted.TryGetValue(path + "|" + key, out DateTime d) && d == File.GetLastWriteTime(path)) return true;
 
             var h = new HGFXBPLconvertor_def { File = file, PalKey = key, BPL = -1 };
-            bool all = false;
+            bool all = false, ham8 = false, dit = false;
             foreach (string t in tokens.Skip(2).Select(x => x.ToLower()))
             {
                 int n = -1;
@@ -141,6 +145,8 @@ namespace LordeNo
                     case "rev": h.ReverseBPL = true; break;
                     case "c": all = true; break;
                     case "cb": h.CompressBpl = true; break;
+                    case "ham8": ham8 = true; break;
+                    case "dit": dit = true; break;
                     default:
                         err = "#bpl: parameter \"" + t + "\" not supported";
                         return false;
@@ -154,6 +160,7 @@ namespace LordeNo
                 err = "Image \"" + file + "\": " + e.Message;
                 return false;
             }
+            if (ham8 && h.BPL != 0) h.BPL = 8;
             if (h.SpriteW == 0) h.SpriteW = im.W;
             if (h.SpriteH == 0) h.SpriteH = im.H;
             if (h.BPL != 0 && ((h.SpriteW & 7) != 0 || h.SpriteH == 0 || im.W % h.SpriteW != 0 || im.H % h.SpriteH != 0))
@@ -162,23 +169,49 @@ namespace LordeNo
                 return false;
             }
 
-            uint[] pal = Shared != null ? Shared.Rgb : im.Indexed ? im.PalArgb.Select(c => c & 0xffffff).ToArray()
-                : Commonest(im.Argb, h.BPL > 0 ? 1 << h.BPL : 256);
+            uint[] pal = Shared != null ? Shared.Rgb : im.Indexed && !ham8 ? im.PalArgb.Select(c => c & 0xffffff).ToArray()
+                : Commonest(im.Argb, ham8 ? 64 : h.BPL > 0 ? 1 << h.BPL : 256);
+            if (ham8) pal = pal.Take(64).ToArray();
             var exact = new Dictionary<uint, byte>();
-            if (Shared == null && im.Indexed)
+            if (Shared == null && im.Indexed && !ham8)
                 for (int i = im.PalArgb.Length - 1; i >= 0; i--) exact[im.PalArgb[i]] = (byte)i;
             byte[] px = new byte[im.Argb.Length];
+            int[] spread = new int[px.Length * 3];
+            uint prev = 0;
             for (int i = 0; i < px.Length; i++)
             {
                 uint c = im.Argb[i];
                 if (exact.TryGetValue(c, out byte x)) px[i] = x;
-                else if (c >> 24 < 128) px[i] = (byte)h.Transparency;
-                else px[i] = Nearest(c, pal, Shared != null && Shared.Transp0 ? 1 : 0);
+                else if (c >> 24 < 128) { px[i] = (byte)h.Transparency; prev = h.Transparency < pal.Length ? pal[h.Transparency] : 0; }
+                else
+                {
+                    // The colour wanted here (with the error spread to it), then the nearest palette
+                    // colour or, in HAM8, one byte of the colour on the left changed if that is nearer.
+                    uint want = 0;
+                    for (int k = 0; k < 3; k++) want |= (uint)Math.Max(0, Math.Min(255, (int)(c >> 8 * k & 255) + spread[i * 3 + k])) << 8 * k;
+                    px[i] = Nearest(want, pal, Shared != null && Shared.Transp0 ? 1 : 0);
+                    uint got = pal[px[i]];
+                    for (int k = 0; ham8 && i % im.W % h.SpriteW != 0 && k < 3; k++)
+                    {
+                        uint v = (uint)Math.Min(63, ((want >> 8 * k & 255) + 2) >> 2), ham = prev & ~(255u << 8 * k) | v << 8 * k + 2;
+                        if (Dist(want, ham) < Dist(want, got)) { got = ham; px[i] = (byte)(new[] { 0x80, 0xC0, 0x40 }[k] | v); }
+                    }
+                    prev = got;
+                    for (int k = 0; dit && k < 3; k++)
+                    {
+                        int e = (int)(want >> 8 * k & 255) - (int)(got >> 8 * k & 255), col = i % im.W;
+                        if (col + 1 < im.W) spread[(i + 1) * 3 + k] += e * 7 / 16;
+                        if (i + im.W >= px.Length) continue;
+                        if (col > 0) spread[(i + im.W - 1) * 3 + k] += e * 3 / 16;
+                        spread[(i + im.W) * 3 + k] += e * 5 / 16;
+                        if (col + 1 < im.W) spread[(i + im.W + 1) * 3 + k] += e / 16;
+                    }
+                }
             }
             int used = px.Length == 0 ? 1 : px.Max() + 1;
             if (h.BPL == -1)
                 for (h.BPL = 1; (1 << h.BPL) < used; h.BPL++) { }
-            int colours = h.BPL == 0 ? used : 1 << h.BPL;
+            int colours = ham8 ? pal.Length : h.BPL == 0 ? used : 1 << h.BPL;
             h.Palette = Enumerable.Range(0, colours).Select(i => i < pal.Length ? Color.FromArgb(255, Color.FromArgb((int)pal[i])) : Color.Black).ToArray();
             h.Data = LnxCompiler.HGFX_BMP_Convert(h, px, im.W, im.H);
             if (all) h.Data = LnxArchive.LnxCompressor.LnxZxCompressV3(h.Data);
@@ -197,7 +230,9 @@ namespace LordeNo
 
         static BplImage Load(string path)
         {
-            using (var src = new Bitmap(path))
+            // Through a stream: libgdiplus opens a path itself, past MONO_IOMAP.
+            using (var fs = File.OpenRead(path))
+            using (var src = Image.FromStream(fs))
             using (var argb = new Bitmap(src.Width, src.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
             {
                 using (var g = Graphics.FromImage(argb)) g.DrawImage(src, 0, 0, src.Width, src.Height);
@@ -239,11 +274,16 @@ namespace LordeNo
             int best = from, bestD = int.MaxValue;
             for (int i = from; i < pal.Length && i < 256; i++)
             {
-                int r = (int)(c >> 16 & 255) - (int)(pal[i] >> 16 & 255), g = (int)(c >> 8 & 255) - (int)(pal[i] >> 8 & 255), b = (int)(c & 255) - (int)(pal[i] & 255);
-                int d = r * r * 3 + g * g * 4 + b * b * 2;
+                int d = Dist(c, pal[i]);
                 if (d < bestD) { bestD = d; best = i; }
             }
             return (byte)best;
+        }
+
+        static int Dist(uint c, uint p)
+        {
+            int r = (int)(c >> 16 & 255) - (int)(p >> 16 & 255), g = (int)(c >> 8 & 255) - (int)(p >> 8 & 255), b = (int)(c & 255) - (int)(p & 255);
+            return r * r * 3 + g * g * 4 + b * b * 2;
         }
     }
 }

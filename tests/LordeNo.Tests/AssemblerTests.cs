@@ -131,6 +131,39 @@ namespace LordeNo.Tests
             Assert.Equal(new byte[] { 0xFF, 0, 0, 0, 0, 0, 0, 0, 0x47, 0x14, 255, 0, 0, 0, 0, 255 }, Ram(0x8000, 16));
         }
 
+        // Each colour is a palette colour or its left neighbour with one byte changed to a multiple of 4, so HAM8 can show it exactly.
+        static readonly int[] HamImage = {
+            0xFFFFFF, 0xFFFF00, 0xFF8000, 0x048000, 0x0480C8, 0x000000, 0x0000FC, 0x0050FC,
+            0x000000, 0x000064, 0x000464, 0x080464, 0xFFFFFF, 0xFFFFFF, 0xFCFFFF, 0xFC00FF };
+
+        [Fact]
+        public void Ham8ChunkyBytesShowTheImageInTheChunkyHamMode()
+        {
+            string dir = Project("main.asm", "\torg 32768\n#bpl lp base.pal\n#bpl img.png ham8 ch\n#bpl pal\n",
+                "base.pal", "JASC-PAL\n0100\n2\n255 255 255\n0 0 0\n");
+            using (var img = new Bitmap(8, 2))
+            {
+                for (int i = 0; i < 16; i++) img.SetPixel(i & 7, i >> 3, Color.FromArgb(255, Color.FromArgb(HamImage[i])));
+                img.Save(dir + "img.png", ImageFormat.Png);
+            }
+            Assemble(dir.TrimEnd(Path.DirectorySeparatorChar) + "\\");      // as the editor's project path
+            Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
+            byte[] data = Ram(0x8000, 16), pal = Ram(0x8010, 6);
+
+            // The Element shows it: HGFX on to set HAM8 (register 0x0D) and the palette, then chunky mode 9.
+            StartModel(ULA.ModelElement);
+            ULA.WritePort(0x3B, 0x01, 0x7C); ULA.WritePort(0x3B, 4, 0x7D);
+            Z80.pokeb(0x5B0D, 2);
+            for (int i = 0; i < 6; i++) Z80.pokeb(0x5C00 + i, pal[i]);
+            ULA.WritePort(0x3B, 0x01, 0x7C); ULA.WritePort(0x3B, 9, 0x7D);
+            for (int i = 0; i < 16; i++) ULA.HGFXVideoPAL[(i >> 3) * 360 + (i & 7)] = data[i];
+            ULA.VideoSyncReset();
+            for (int t = 0; t < 320; t++) ULA.Ula_Beam_Sync(228);
+
+            Assert.Contains(data, b => b >= 0x40);
+            Assert.Equal(HamImage, Enumerable.Range(0, 16).Select(i => (int)(XNA.colorDataPALtemp[(i >> 3) * 720 + (i & 7)] & 0xFFFFFF)));
+        }
+
         [Theory]
         [InlineData(2, "unknown instruction", "\tnop\n\tfoo a,b\n")]
         [InlineData(3, "Read Only", "\tnop\n\torg 100\n\tnop\n")]
