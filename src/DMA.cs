@@ -4,9 +4,10 @@ namespace LordeNo
 {
     /// <summary>
     /// Z80-DMA on port 0x0B (ULA.DMA_Port): the write registers WR0-WR6 with their follow bytes, and
-    /// memory/I-O block transfers between port A and port B. A transfer runs at once when the DMA is
-    /// enabled (command 0x87), with DMA_Busy set while it copies. DMA_IN is the status byte the port
-    /// reads (bit 0 = a byte was transferred, bit 5 = 0 at end of block).
+    /// memory/I-O block transfers between port A and port B. Enabling the DMA (command 0x87) starts a
+    /// transfer and sets DMA_Busy; Z80.StepTimed then holds the CPU while it moves one byte a step
+    /// (TransferByte), as for the fast DMA. DMA_IN is the status byte the port reads (bit 0 = a byte
+    /// was transferred, bit 5 = 0 at end of block).
     /// </summary>
     public static class DMA
     {
@@ -18,7 +19,7 @@ namespace LordeNo
         private static bool A2B = true;
         private static bool A_IO, B_IO;
         private static int A_Step = 1, B_Step = 1;
-        private static int AdrA, AdrB;
+        private static int AdrA, AdrB, Left;
         // Register follow bytes still expected: (register, index) pairs in the order the chip takes them.
         private static readonly Queue<int> Follow = new Queue<int>();
         private const int F_AL = 0, F_AH = 1, F_LL = 2, F_LH = 3, F_BL = 4, F_BH = 5, F_Skip = 6, F_Timing = 7, F_Mask = 8;
@@ -100,20 +101,27 @@ namespace LordeNo
             }
         }
 
-        /// <summary>Copies BlockLen bytes from the source port to the destination port, stepping each as set.</summary>
+        /// <summary>Starts a transfer of BlockLen bytes from the source port to the destination port.</summary>
         private static void Transfer()
         {
+            Left = BlockLen == 0 ? 0x10000 : BlockLen;
             DMA_Busy = true;
-            int n = BlockLen == 0 ? 0x10000 : BlockLen;
-            for (int i = 0; i < n; i++)
+        }
+
+        /// <summary>Moves the next byte, stepping each port as set; returns its bus T-states, a read
+        /// and a write cycle of the Z80's standard timing (memory 3, I/O 4).</summary>
+        internal static int TransferByte()
+        {
+            byte v = A2B ? Get(AdrA, A_IO) : Get(AdrB, B_IO);
+            if (A2B) Put(AdrB, B_IO, v); else Put(AdrA, A_IO, v);
+            AdrA = (AdrA + A_Step) & 0xFFFF;
+            AdrB = (AdrB + B_Step) & 0xFFFF;
+            if (--Left <= 0)
             {
-                byte v = A2B ? Get(AdrA, A_IO) : Get(AdrB, B_IO);
-                if (A2B) Put(AdrB, B_IO, v); else Put(AdrA, A_IO, v);
-                AdrA = (AdrA + A_Step) & 0xFFFF;
-                AdrB = (AdrB + B_Step) & 0xFFFF;
+                DMA_IN = 0x1B;
+                DMA_Busy = false;
             }
-            DMA_IN = 0x1B;
-            DMA_Busy = false;
+            return (A_IO ? 4 : 3) + (B_IO ? 4 : 3);
         }
 
         private static byte Get(int Adr, bool IO)

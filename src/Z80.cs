@@ -831,12 +831,14 @@ namespace LordeNo
         /// <summary>Executes one instruction with all its timing side effects; true when a breakpoint stops the CPU.</summary>
         internal static bool StepTimed()
         {
-            if (ULA.FLDIR_LengthT > 0)
+            if (ULA.FLDIR_LengthT > 0 || DMA.DMA_Busy)
             {
-                // The fast DMA owns the bus until its length runs out; the CPU waits.
-                FdmaByte();
-                if (Profiler.Enabled) Profiler.AddSpecial(2, FdmaByteT);
-                Tick(FdmaByteT);
+                // The fast DMA, else the Z80-DMA, owns the bus until its length runs out; the CPU waits.
+                bool fast = ULA.FLDIR_LengthT > 0;
+                int bt = fast ? FdmaByteT : DMA.TransferByte();
+                if (fast) FdmaByte();
+                if (Profiler.Enabled) Profiler.AddSpecial(fast ? 2 : 1, bt);
+                Tick(bt);
                 return false;
             }
             int pc = PC;

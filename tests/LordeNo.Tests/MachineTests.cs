@@ -215,6 +215,46 @@ namespace LordeNo.Tests
         }
 
         [Fact]
+        public void Z80DmaHoldsTheCpuForEachByteAndCountsInTheProfilersDmaRow()
+        {
+            bool was = Properties.Settings.Default.DMA;
+            Properties.Settings.Default.DMA = true;
+            try
+            {
+                Choose(ULA.ModelSpectrum48);
+                Z80.BreakPoints = Array.Empty<BreakPointDef>();
+                for (int i = 0; i < 4; i++) { Z80.pokeb(0xC000 + i, 0x20 + i); Z80.pokeb(0xD000 + i, 0); }
+                Z80.pokeb(0x8000, 0);                // NOP
+                Z80.PC = 0x8000;
+                // WR0 A->B, port A 0xC000, length 4; WR1/WR2 memory, incrementing; WR4 port B 0xD000; LOAD; ENABLE
+                foreach (int v in new[] { 0x7D, 0x00, 0xC0, 0x04, 0x00, 0x14, 0x10, 0xAD, 0x00, 0xD0, 0xCF, 0x87 })
+                    ULA.WritePort(0x0B, (byte)v, 0);
+                Profiler.Reset();
+                Profiler.Enabled = true;
+                long t0 = Z80.Tstates;
+                for (int i = 0; i < 4; i++)
+                {
+                    Assert.True(DMA.DMA_Busy);
+                    Z80.StepTimed();
+                    Assert.Equal(0x8000, Z80.PC);    // the CPU waits
+                }
+                Assert.False(DMA.DMA_Busy);
+                Profiler.Enabled = false;
+                Assert.Equal(4 * 6, Z80.Tstates - t0);
+                Assert.Equal(4 * 6, Profiler.Snapshot().Special[1]);
+                Assert.Equal(new byte[] { 0x20, 0x21, 0x22, 0x23 }, new[] { Z80.peekB_Fast(0xD000), Z80.peekB_Fast(0xD001), Z80.peekB_Fast(0xD002), Z80.peekB_Fast(0xD003) });
+                Z80.StepTimed();
+                Assert.Equal(0x8001, Z80.PC);
+            }
+            finally
+            {
+                Profiler.Enabled = false;
+                Properties.Settings.Default.DMA = was;
+                DMA.DMA_enable = was;
+            }
+        }
+
+        [Fact]
         public void HgfxFastClearClearsMaskedPlanesOfTheWriteBufferUntilNotBusy()
         {
             Choose(ULA.ModelElement);
