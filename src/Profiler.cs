@@ -68,6 +68,8 @@ namespace LordeNo
             {
                 Building = new Dictionary<int, int[]>();
                 LastId = -1;
+                // Each pass places the routines again: their location follows the last build.
+                for (int i = 1; i < RoutineLoc.Count; i++) RoutineLoc[i] = -1;
             }
         }
 

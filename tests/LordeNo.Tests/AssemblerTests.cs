@@ -34,11 +34,11 @@ namespace LordeNo.Tests
             for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
         }
 
-        // Assembles the project as the editor's Build does, on a 48K machine.
-        internal static void Assemble(string dir)
+        // Assembles the project as the editor's Build does, on a 48K (or the given) machine.
+        internal static void Assemble(string dir, int Model = ULA.ModelSpectrum48)
         {
             InstructionTable.LoadInstruction();
-            Start48K();
+            StartModel(Model);
             Z80.StartWithReset = true;
             LnxCompiler.ProjectPath = dir;
             LnxCompiler.EditedModule = "";

@@ -217,11 +217,10 @@ namespace LordeNo.Tests
         [Fact]
         public void Z80DmaHoldsTheCpuForEachByteAndCountsInTheProfilersDmaRow()
         {
-            bool was = Properties.Settings.Default.DMA;
-            Properties.Settings.Default.DMA = true;
+            Choose(ULA.ModelSpectrum48);
+            DMA.DMA_enable = true;                   // as the DMA setting does
             try
             {
-                Choose(ULA.ModelSpectrum48);
                 Z80.BreakPoints = Array.Empty<BreakPointDef>();
                 for (int i = 0; i < 4; i++) { Z80.pokeb(0xC000 + i, 0x20 + i); Z80.pokeb(0xD000 + i, 0); }
                 Z80.pokeb(0x8000, 0);                // NOP
@@ -249,8 +248,7 @@ namespace LordeNo.Tests
             finally
             {
                 Profiler.Enabled = false;
-                Properties.Settings.Default.DMA = was;
-                DMA.DMA_enable = was;
+                DMA.DMA_enable = false;
             }
         }
 

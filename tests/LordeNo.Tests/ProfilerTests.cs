@@ -28,5 +28,19 @@ namespace LordeNo.Tests
             Assert.Equal(2, s.NodeCalls[node]);
             Assert.Equal("48K", s.Locs[sub]);
         }
+
+        // A rebuild moves sub from RAM page 1 to page 3 of the 128K: its RAM column follows.
+        [Fact]
+        public void RoutineLocationFollowsTheLastBuild()
+        {
+            foreach (int page in new[] { 1, 3 })
+            {
+                AssemblerTests.Assemble(AssemblerTests.Project("main.asm",
+                    "#rampage " + page + "\n\torg 0xC000\nsub:\tnop\n\tret\n"), ULA.ModelSpectrum128);
+                Assert.True(LnxCompiler.ProgramCompiledOK);
+                Profiler.Snap s = Profiler.Snapshot();
+                Assert.Equal("PG " + page, s.Locs[Array.IndexOf(s.Names, "sub")]);
+            }
+        }
     }
 }
