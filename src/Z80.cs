@@ -18,7 +18,9 @@ namespace LordeNo
         public static byte A1, B1, C1, D1, E1, F1, H1, L1;
         private static byte F;
         public static int SP, _IX, _IY, IM;
-        public static ushort PC;
+        private static ushort pc;
+        /// <summary>Program counter; a new PC (Build &amp; Start, Skip, a loaded program) leaves the HALT state.</summary>
+        public static ushort PC { get => pc; set { pc = value; Halted = false; } }
         public static bool IFF1_ei, IRQ_Pending;
         private static bool IFF2, Halted, EiDelay, NmiPending;
         private static int IrqBus = 0xFF, WZ;

@@ -155,6 +155,28 @@ namespace LordeNo.Tests
             Assert.False(Z80.IFF1_ei);
         }
 
+        // Build & Start without reset puts the new program's entry into PC while the CPU sits on
+        // an earlier program's DI : HALT; the new program must run, not stay halted.
+        [Fact]
+        public void BuildAndStartLeavesTheHaltOfAnEarlierProgram()
+        {
+            InstructionTable.LoadInstruction();
+            Machine.Run(0xF3, 0x76);                         // DI : HALT
+            LnxCompiler.ProjectPath = AssemblerTests.Project("main.asm", "\torg 32768\nstart:\tld a,5Ah\n\tjr $\n\tent start\n");
+            LnxCompiler.EditedModule = "";
+            LnxCompiler.AutoOutput2file = false;
+            Z80.StartWithReset = false;
+            Z80.CPU_pause = true;                            // as SW_Start without reset
+            LnxCompiler.RunInBasic = 2;
+            LnxCompiler.Build = true;
+            LnxCompiler.CompilerStart();
+            while (LnxCompiler.Progress || !LnxCompiler.ErrorsListReady) Thread.Sleep(10);
+            Z80.CPU_pause = true;
+            for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
+            Z80.Step(); Z80.Step();
+            Assert.Equal((0x5A, 0x8002), (Z80.A, (int)Z80.PC));
+        }
+
         [Fact]
         public void Im2TakesVectorFromTable()
         {
