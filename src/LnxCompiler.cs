@@ -665,9 +665,9 @@ namespace LordeNo
             bool JumpsOK = false;
             int Pass3_Loop = 0;
 
-			// Pass 3 runs only when some JR was out of range, or a forward JR had an unknown
-			// distance during Pass 2.
-			if ((Pass & Pass_E_JRJP_OutOfRange) == Pass_E_JRJP_OutOfRange || JrFwdUnknown)
+			// Pass 3 runs when some JR was out of range, or a forward reference (a JR's unknown
+			// distance, or a CALL/JP/LD of a label with no value yet) asked for another pass.
+			if ((Pass & (Pass_E_JRJP_OutOfRange | Pass_E_RepeatNeed)) != 0 || JrFwdUnknown)
 			{
 				do
 				{

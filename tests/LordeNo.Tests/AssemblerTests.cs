@@ -34,8 +34,9 @@ namespace LordeNo.Tests
             for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
         }
 
-        // Assembles the project as the editor's Build does, on a 48K machine.
-        internal static void Assemble(string dir)
+        // Assembles the project as the editor's Build does, on a 48K machine; with build false it
+        // only checks it, as the editor's AutoCheck does.
+        internal static void Assemble(string dir, bool build = true)
         {
             InstructionTable.LoadInstruction();
             Start48K();
@@ -43,7 +44,7 @@ namespace LordeNo.Tests
             LnxCompiler.ProjectPath = dir;
             LnxCompiler.EditedModule = "";
             LnxCompiler.AutoOutput2file = false;
-            LnxCompiler.Build = true;
+            LnxCompiler.Build = build;
             LnxCompiler.CompilerStart();
             while (LnxCompiler.Progress || !LnxCompiler.ErrorsListReady) Thread.Sleep(10);
         }
@@ -129,6 +130,17 @@ namespace LordeNo.Tests
 
             Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
             Assert.Equal(new byte[] { 0xFF, 0, 0, 0, 0, 0, 0, 0, 0x47, 0x14, 255, 0, 0, 0, 0, 255 }, Ram(0x8000, 16));
+        }
+
+        // A CALL, JP and LD of labels defined further on check clean without a build.
+        [Fact]
+        public void ForwardReferencesCheckCleanWithoutBuild()
+        {
+            Assemble(Project("main.asm", "\torg 32768\n\tcall later\n\tjp later\n\tld hl,data\n\tret\nlater:\tret\ndata:\tdb 1\n"), false);
+
+            Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
+            Assert.True(LnxCompiler.ProgramCompiledOK, LnxCompiler.InfoText_1);
+            Assert.Equal(0x800A, LnxCompiler.NavestiHodnotuVvyhledat("later"));
         }
 
         [Theory]
