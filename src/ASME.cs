@@ -2688,7 +2688,8 @@ namespace LordeNo
         const int UndoSteps = 255;
         /// <summary>
         /// Undo works only after this has been called, because StoreNewUndo does nothing while
-        /// UndoData is null. It also stores the current text as the first step.
+        /// UndoData is null. It also stores the current text as the first step, even when that
+        /// text was stored last before the reset.
         /// </summary>
         public void UndoReset()
         {
@@ -2696,6 +2697,7 @@ namespace LordeNo
             UndoActualPos = 0;
             UndoLastHistory = 0;
             UndoMaxRedo = -1;
+            LastTextHash = 0;
             StoreNewUndo();
         }
         public string SelectedText

@@ -110,6 +110,26 @@ namespace LordeNo.Tests
 			finally { ed.Close(); }
 		}
 
+		// After File > Open, typing and undoing it brings back the text as it was opened.
+		[Fact]
+		public void UndoReturnsToTheTextOfAnOpenedProject()
+		{
+			var ed = Open(NewProject(("main.asm", "; first\n")));
+			try
+			{
+				string prj = NewProject(("main.asm", "nop"));
+				Call(ed, "OpenProjectFromPath", prj);
+				object ert = Get(ed, "ERT");
+				ert.GetType().GetField("CursorPosition").SetValue(ert, 3);
+				Call(ert, "ClearSelection");
+				Type(ed, "\tld");
+				Assert.Equal("nop\tld", Text(ed));
+				for (int i = 0; i < 3; i++) Item(ed, "undoToolStripMenuItem1").PerformClick();
+				Assert.Equal("nop", Text(ed));
+			}
+			finally { ed.Close(); }
+		}
+
 		// Search selects the next hit, Replace changes only that one, Replace All the rest, leaving
 		// hits after a ';' unless comments are included.
 		[Fact]
