@@ -792,11 +792,14 @@ namespace LordeNo
 
             int StartPoz = ERT.SelectionStart;
             int Delka = ERT.SelectionLength;
-            // Works on the editor text only, searching from the start again after each removal.
+            // Searches the editor text from the start again after each removal; each marked line's
+            // breakpoints leave the CPU too, as the single toggle does.
             int a = ERT.Text.IndexOf("●");
 
             while (a != -1)
             {
+                int RamAdr = AdresaCursoru(out _, out int Device, LnxCompiler.EditedModule, ERT.GetLineFromCharIndex(a));
+                while (RamAdr != -1 && Z80.DeleteBreakpointByAdress(RamAdr, Device)) { }
                 // Every marker removed at or before the saved start shifts the text left by one,
                 // so the start is moved with it to keep the selection on the same text.
                 if (a <= StartPoz) StartPoz--;
@@ -807,6 +810,7 @@ namespace LordeNo
             }
             ERT.SelectionStart = StartPoz;
             ERT.SelectionLength = Delka;
+            if (ZXspectrumForm.Debug_Window != null) ZXspectrumForm.Debug_Window.AllRefresh = true;
         }
         private void button_StepOut_Click(object sender, System.EventArgs e)
         {
