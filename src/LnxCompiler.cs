@@ -587,7 +587,9 @@ namespace LordeNo
                 XNA.RemoteKeyboard = "TqxL"; // break moduluh a spustit Open command
                 Z80.CPU_pause = false;
                 Thread.Sleep(250);
-                while ((XNA.RemoteKeyboard != "") && (!Z80.CPU_is_paused)) Thread.Sleep(250);
+                // The keys wait for a ROM that reads the keyboard; a new build (StopCompiler) ends
+                // the wait where the ROM never does (a blank ROM).
+                while ((XNA.RemoteKeyboard != "") && (!Z80.CPU_is_paused) && !StopCompiler) Thread.Sleep(250);
             }
 
             Chyby = new ErrorDef[0];

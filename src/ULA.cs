@@ -601,6 +601,7 @@ namespace LordeNo
                 // Both counters count port 0xFE reads. UlaSync divides the clock by them to decide
                 // whether a program is polling the tape, then sets them back to 1.
                 portCheckB++;
+                XNA.KeyboardRead = true;
                 byte result = 0x1F;
 
                 if ((Mask & 1) == 0)
@@ -1853,6 +1854,7 @@ namespace LordeNo
             GS_Z80.Reset();
             // The CPU is reset after all devices, so it starts against their fresh state.
             Z80.Reset();
+            XNA.KeyboardReadFrames = 0;     // the remote keyboard waits for the ROM again
             PortEFF7 = 0;
             Z80.Stop = false;
         }

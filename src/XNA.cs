@@ -153,6 +153,12 @@ namespace LordeNo
         // and released for as many. Digits, capital letters and ' ' are their keys; lower-case 'e' is
         // ENTER, 'x' SYMBOL SHIFT, and 'q' holds CAPS SHIFT with the next key ("qx" = extended mode).
         private const int KeyFrames = 3;
+        // Typing waits for a ROM that has read the keyboard (ULA marks KeyboardRead on a port 0xFE
+        // read) in StartFrames frames since the reset: a ROM scans it from its first interrupt on,
+        // but a key taken while it still prints its start-up screen is dropped.
+        private const int StartFrames = 2 * KeyFrames;
+        internal static bool KeyboardRead;
+        internal static int KeyboardReadFrames;
         internal const char CapsShift = '\u0001', SymbolShift = '\u0002';
         private static readonly string[] KeyRows = { CapsShift + "ZXCV", "ASDFG", "QWERT", "12345", "09876", "POIUY", "\rLKJH", " " + SymbolShift + "MNB" };
         private static int RemoteTimer = 0;
@@ -161,6 +167,8 @@ namespace LordeNo
         /// <summary>Called once per frame (ULA.UlaSync).</summary>
         public static void Remote()
         {
+            if (KeyboardRead && KeyboardReadFrames < StartFrames) KeyboardReadFrames++;
+            KeyboardRead = false;
             if (RemoteTimer > 0) { RemoteTimer--; return; }
             if (HeldKey >= 0)
             {
@@ -171,7 +179,7 @@ namespace LordeNo
                 return;
             }
             string s = RemoteKeyboard;
-            if (string.IsNullOrEmpty(s)) return;
+            if (string.IsNullOrEmpty(s) || KeyboardReadFrames < StartFrames) return;
             int used = 1;
             char ch = s[0];
             if (ch == 'q' && s.Length > 1)

@@ -151,10 +151,18 @@ namespace LordeNo.Tests
             }
         }
 
+        // Typing waits for the ROM to read the keyboard after a reset (a key taken while it still
+        // starts is lost), then goes a key at a time.
         [Fact]
         public void RemoteKeyboardTypesExtendedModeAndEnterAKeyAtATime()
         {
+            Choose(ULA.ModelSpectrum48);
             XNA.RemoteKeyboard = "qxLe";                     // CAPS+SYMBOL (extended mode), L, ENTER
+            for (int i = 0; i < 20; i++) ULA.UlaSync();
+            Assert.Equal(0xFF, ULA.Keyb_FE);                 // no ROM has read the keyboard yet
+            for (int i = 0; i < 5; i++) { Machine.Run(0xDB, 0xFE); ULA.UlaSync(); }    // IN A,(FEh) each frame
+            Assert.Equal(0xFF, ULA.Keyb_FE);
+            Machine.Run(0xDB, 0xFE);
             ULA.UlaSync();
             Assert.Equal(0xFE, ULA.Keyb_FE);                 // CAPS SHIFT held with the next key...
             Assert.Equal(0xFD, ULA.Keyb_7F);                 // ...which is SYMBOL SHIFT
