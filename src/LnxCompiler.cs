@@ -587,7 +587,9 @@ namespace LordeNo
                 XNA.RemoteKeyboard = "TqxL"; // break moduluh a spustit Open command
                 Z80.CPU_pause = false;
                 Thread.Sleep(250);
-                while ((XNA.RemoteKeyboard != "") && (!Z80.CPU_is_paused)) Thread.Sleep(250);
+                // The keys wait for a ROM that reads the keyboard; a new build (StopCompiler) ends
+                // the wait where the ROM never does (a blank ROM).
+                while ((XNA.RemoteKeyboard != "") && (!Z80.CPU_is_paused) && !StopCompiler) Thread.Sleep(250);
             }
 
             Chyby = new ErrorDef[0];
@@ -665,9 +667,9 @@ namespace LordeNo
             bool JumpsOK = false;
             int Pass3_Loop = 0;
 
-			// Pass 3 runs only when some JR was out of range, or a forward JR had an unknown
-			// distance during Pass 2.
-			if ((Pass & Pass_E_JRJP_OutOfRange) == Pass_E_JRJP_OutOfRange || JrFwdUnknown)
+			// Pass 3 runs when some JR was out of range, or a forward reference (a JR's unknown
+			// distance, or a CALL/JP/LD of a label with no value yet) asked for another pass.
+			if ((Pass & (Pass_E_JRJP_OutOfRange | Pass_E_RepeatNeed)) != 0 || JrFwdUnknown)
 			{
 				do
 				{

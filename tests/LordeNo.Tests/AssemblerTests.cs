@@ -34,8 +34,9 @@ namespace LordeNo.Tests
             for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
         }
 
-        // Assembles the project as the editor's Build does, on a 48K (or the given) machine.
-        internal static void Assemble(string dir, int Model = ULA.ModelSpectrum48)
+        // Assembles the project as the editor's Build does, on a 48K (or the given) machine; with
+        // build false it only checks it, as the editor's AutoCheck does.
+        internal static void Assemble(string dir, int Model = ULA.ModelSpectrum48, bool build = true)
         {
             InstructionTable.LoadInstruction();
             StartModel(Model);
@@ -43,7 +44,7 @@ namespace LordeNo.Tests
             LnxCompiler.ProjectPath = dir;
             LnxCompiler.EditedModule = "";
             LnxCompiler.AutoOutput2file = false;
-            LnxCompiler.Build = true;
+            LnxCompiler.Build = build;
             LnxCompiler.CompilerStart();
             while (LnxCompiler.Progress || !LnxCompiler.ErrorsListReady) Thread.Sleep(10);
         }
@@ -162,6 +163,17 @@ namespace LordeNo.Tests
 
             Assert.Contains(data, b => b >= 0x40);
             Assert.Equal(HamImage, Enumerable.Range(0, 16).Select(i => (int)(XNA.colorDataPALtemp[(i >> 3) * 720 + (i & 7)] & 0xFFFFFF)));
+        }
+
+        // A CALL, JP and LD of labels defined further on check clean without a build.
+        [Fact]
+        public void ForwardReferencesCheckCleanWithoutBuild()
+        {
+            Assemble(Project("main.asm", "\torg 32768\n\tcall later\n\tjp later\n\tld hl,data\n\tret\nlater:\tret\ndata:\tdb 1\n"), build: false);
+
+            Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
+            Assert.True(LnxCompiler.ProgramCompiledOK, LnxCompiler.InfoText_1);
+            Assert.Equal(0x800A, LnxCompiler.NavestiHodnotuVvyhledat("later"));
         }
 
         [Theory]
