@@ -29,12 +29,13 @@ namespace LordeNo
         readonly object Gate = new object();
         readonly FileSystemWatcher Watcher;
         readonly Stopwatch Clock = Stopwatch.StartNew();
-        long LastGuestMs, LastHostMs, IgnoreHostUntilMs;
+        long LastGuestMs, LastHostMs;
         long Pos, Spc, Clusters, FatSectors, DataStart;
         Dictionary<long, byte[]> Sectors;               //boot, FAT, adresare, zapisy guesta
         List<Extent> Extents;                           //data souboru slozky, serazena podle sektoru
         Dictionary<string, Node> Known;                 //stav slozky po sestaveni / poslednim syncu
         readonly HashSet<long> DirtyClusters = new HashSet<long>();
+        readonly Dictionary<string, string> OwnWrites = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);    //cesta -> Stamp po zapisu zpet
         FileStream OpenFile;
         string OpenPath;
 
@@ -52,23 +53,32 @@ namespace LordeNo
             this.AllowWrite = AllowWrite;
             Build();
             Watcher = new FileSystemWatcher(RootFolder) { IncludeSubdirectories = true };
-            Watcher.Changed += (s, e) => HostEvent();
-            Watcher.Created += (s, e) => HostEvent();
-            Watcher.Deleted += (s, e) => HostEvent();
-            Watcher.Renamed += (s, e) => HostEvent();
+            Watcher.Changed += (s, e) => HostEvent(e.FullPath);
+            Watcher.Created += (s, e) => HostEvent(e.FullPath);
+            Watcher.Deleted += (s, e) => HostEvent(e.FullPath);
+            Watcher.Renamed += (s, e) => HostEvent(null);      //zapis zpet nikdy neprejmenovava
             Watcher.EnableRaisingEvents = true;
         }
 
-        void HostEvent()
+        void HostEvent(string FullPath)
         {
-            // Our own write-back is not a host change.
-            if (Clock.ElapsedMilliseconds < Volatile.Read(ref IgnoreHostUntilMs))
-                return;
+            // Our own write-back is not a host change: its events find the path as the write-back left it (the
+            // lock holds them until it is recorded). Any other event is one, however soon after a write-back.
+            lock (OwnWrites)
+                if (FullPath != null && OwnWrites.TryGetValue(FullPath, out string S) && S == Stamp(FullPath))
+                    return;
             Volatile.Write(ref LastHostMs, Clock.ElapsedMilliseconds);
             HostChanged = HostChangePending = true;
         }
 
         long ClusterSector(long C) => DataStart + (C - 2) * Spc;
+
+        /// <summary>Cas posledniho zapisu a delka polozky slozky ("" = neexistuje).</summary>
+        static string Stamp(string P)
+        {
+            FileSystemInfo I = Directory.Exists(P) ? (FileSystemInfo)new DirectoryInfo(P) : new FileInfo(P);
+            return I.Exists ? I.LastWriteTimeUtc.Ticks + ":" + ((I as FileInfo)?.Length ?? -1) : "";
+        }
 
         #region sestaveni obrazu ze slozky
         void Build()
@@ -428,22 +438,28 @@ namespace LordeNo
                 foreach (string K in Changed.Concat(Gone.Select(P => P.Key)))
                     Materialize(Path.Combine(RootFolder, K));
                 CloseHostFile();
-                Volatile.Write(ref IgnoreHostUntilMs, long.MaxValue);
                 int Errors = 0;
-                foreach (var P in Gone.OrderByDescending(P => P.Key.Length))
-                    try
-                    {
-                        if (P.Value.Dir) Directory.Delete(Path.Combine(RootFolder, P.Key));
-                        else File.Delete(Path.Combine(RootFolder, P.Key));
-                    }
-                    catch { Errors++; }
-                foreach (var P in Now.Where(P => P.Value.Dir))
-                    try { Directory.CreateDirectory(Path.Combine(RootFolder, P.Key)); }
-                    catch { Errors++; }
-                foreach (string K in Changed)
-                    try { File.WriteAllBytes(Path.Combine(RootFolder, K), Data[K]); }
-                    catch { Errors++; }
-                Volatile.Write(ref IgnoreHostUntilMs, Clock.ElapsedMilliseconds + 2000);
+                var Touched = Changed.Concat(Gone.Select(P => P.Key)).Concat(Now.Where(P => P.Value.Dir).Select(P => P.Key))
+                    .Select(K => Path.Combine(RootFolder, K)).ToList();
+                lock (OwnWrites)
+                {
+                    foreach (var P in Gone.OrderByDescending(P => P.Key.Length))
+                        try
+                        {
+                            if (P.Value.Dir) Directory.Delete(Path.Combine(RootFolder, P.Key));
+                            else File.Delete(Path.Combine(RootFolder, P.Key));
+                        }
+                        catch { Errors++; }
+                    foreach (var P in Now.Where(P => P.Value.Dir))
+                        try { Directory.CreateDirectory(Path.Combine(RootFolder, P.Key)); }
+                        catch { Errors++; }
+                    foreach (string K in Changed)
+                        try { File.WriteAllBytes(Path.Combine(RootFolder, K), Data[K]); }
+                        catch { Errors++; }
+                    // What the write-back left, the paths and their folders, for HostEvent to know its own events by.
+                    foreach (string P in Touched.Concat(Touched.Select(Path.GetDirectoryName)))
+                        OwnWrites[P] = Stamp(P);
+                }
                 Known = Now;
                 DirtyClusters.Clear();
                 HasUnsyncedChanges = false;

@@ -8,21 +8,20 @@ namespace LordeNo
     {
         #region vymena disku - insert/remove HDD (HDF) a SD (image)
         /// <summary>Vlozi HDF obraz (hlavicka RS-IDE) jako CF/HDD Master nebo Slave.</summary>
-        public static void InsertHDD(string Path, bool Master)
+        public static bool InsertHDD(string Path, bool Master)
         {
-            ErrorMessage = "";
             Remove_HDD(Master);
             Stream S = OpenImage(Path, out bool ReadOnly);
             if (S == null)
-                return;
+                return false;
             // HDF header: "RS-IDE", 0x1A, version, flags, data offset (word at 9); IDENTIFY block at 0x16.
             byte[] H = new byte[0x16 + 14];
             S.Read(H, 0, H.Length);
             if (Encoding.ASCII.GetString(H, 0, 6) != "RS-IDE" || H[6] != 0x1A)
             {
                 S.Close();
-                ErrorMessage = "Not an HDF image";
-                return;
+                InsertFailed(Path, "Not an HDF image");
+                return false;
             }
             HDD_def D = new HDD_def();
             D.HDF = S;
@@ -38,6 +37,7 @@ namespace LordeNo
                 D.MaxSectors = 63;
             }
             Disk[Master ? 0 : 1] = D;
+            return true;
         }
 
         public static void Remove_HDD(bool Master)
@@ -55,7 +55,6 @@ namespace LordeNo
             string Folder = SDSettingFolder(Path);
             if (Folder != null)
                 return InsertSDFolder(Folder, Master);
-            ErrorMessage = "";
             InfoMessage = "";
             Remove_SD(Master);
             Stream S = OpenImage(Path, out bool ReadOnly);
@@ -73,7 +72,7 @@ namespace LordeNo
             ReadOnly = false;
             if (!File.Exists(Path))
             {
-                ErrorMessage = "File not exists";
+                InsertFailed(Path, "File not exists");
                 return null;
             }
             try
@@ -83,9 +82,16 @@ namespace LordeNo
             }
             catch (Exception ex)
             {
-                ErrorMessage = ex.Message;
+                InsertFailed(Path, ex.Message);
                 return null;
             }
+        }
+
+        /// <summary>Adds a failed insert's message to those the status line has not shown yet, so each card
+        /// inserted in one round (CF, SD master, SD slave at start-up) that fails is reported.</summary>
+        static void InsertFailed(string Path, string Message)
+        {
+            ErrorMessage += (ErrorMessage == "" ? "" : "; ") + System.IO.Path.GetFileName(Path) + ": " + Message;
         }
         #endregion
     }

@@ -102,12 +102,11 @@ namespace LordeNo
         /// <summary>Vlozi slozkovou kartu – nove sestaveni seznamu souboru bezi na pozadi, aby vkladani nezaseklo emulator.</summary>
         public static bool InsertSDFolder(string Folder, bool Master, bool ForceRebuild = false)
         {
-            ErrorMessage = "";
             InfoMessage = "";
             int i = Master ? 0 : 1;
             if (!Directory.Exists(Folder))
             {
-                ErrorMessage = "Folder not exists";
+                InsertFailed(Folder, "Folder not exists");
                 // Remove_SD runs first so a current folder card reaches the cache, and
                 // DropFolderCache then syncs and closes it.
                 Remove_SD(Master);

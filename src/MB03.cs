@@ -528,9 +528,12 @@ namespace LordeNo
 
         private static void InsertDefaultDisks()
         {
-            if (LordeNo.Properties.Settings.Default.MB03_CF != "") IDE.InsertHDD(LordeNo.Properties.Settings.Default.MB03_CF, true);
-            if (LordeNo.Properties.Settings.Default.MB03_SD_Master != "") IDE.InsertSD(LordeNo.Properties.Settings.Default.MB03_SD_Master, true);
-            if (LordeNo.Properties.Settings.Default.MB03_SD_Slave != "") IDE.InsertSD(LordeNo.Properties.Settings.Default.MB03_SD_Slave, false);
+            // A card that does not go in is reported (IDE.ErrorMessage) and dropped from the settings, so it is not
+            // retried at every start and reset.
+            var S = LordeNo.Properties.Settings.Default;
+            if (S.MB03_CF != "" && !IDE.InsertHDD(S.MB03_CF, true)) S.MB03_CF = "";
+            if (S.MB03_SD_Master != "" && !IDE.InsertSD(S.MB03_SD_Master, true)) S.MB03_SD_Master = "";
+            if (S.MB03_SD_Slave != "" && !IDE.InsertSD(S.MB03_SD_Slave, false)) S.MB03_SD_Slave = "";
         }
 
         private static bool ReadMem(int h53_M, int Adr, out byte Value)

@@ -119,8 +119,8 @@ namespace LordeNo
             {
                 string f = PickFile("HDF disk images (*.hdf)|*.hdf|All files (*.*)|*.*");
                 if (f == null) return;
-                Settings.Default.MB03_CF = f;
-                IDE.InsertHDD(f, true);
+                // Stored only when the image went in: a rejected one is not retried at every start and reset.
+                Settings.Default.MB03_CF = IDE.InsertHDD(f, true) ? f : "";
                 UpdateChecks();
             });
             miCF.DropDownItems.Add("Remove", null, (s, e) => { IDE.Remove_HDD(true); Settings.Default.MB03_CF = ""; UpdateChecks(); });
@@ -189,8 +189,9 @@ namespace LordeNo
 
         void InsertSD(string Setting, bool Master)
         {
+            // As the CF card: stored only when the card went in (a folder card once its build has started).
+            if (!IDE.InsertSDFromSetting(Setting, Master)) Setting = "";
             if (Master) Settings.Default.MB03_SD_Master = Setting; else Settings.Default.MB03_SD_Slave = Setting;
-            IDE.InsertSDFromSetting(Setting, Master);
             ShowIdeMessages();
             UpdateChecks();
         }

@@ -8,7 +8,7 @@ namespace LordeNo.Tests
     public class MachineTests
     {
         /// <summary>Chooses a model as the window does (ChangeHW, Reset; blank ROMs when the build has none), the CPU thread held paused.</summary>
-        static void Choose(int Model)
+        internal static void Choose(int Model)
         {
             string roms = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "Roms");
             Directory.CreateDirectory(Path.Combine(roms, "MB03"));

@@ -60,8 +60,7 @@ namespace LordeNo.Tests
             hdf[0x16 + 6] = 4; hdf[0x16 + 12] = 16;
             string path = Path.Combine(TempDir(), "cf.hdf");
             File.WriteAllBytes(path, hdf);
-            IDE.InsertHDD(path, true);
-            Assert.Equal("", IDE.ErrorMessage);
+            Assert.True(IDE.InsertHDD(path, true));
             MPort(2, 2);                                // IDE on ports 0xA3-0xBF
             byte[] data = Enumerable.Range(0, 512).Select(i => (byte)(i * 7 + 1)).ToArray();
 
@@ -86,6 +85,35 @@ namespace LordeNo.Tests
                 Assert.Equal(data, onDisk);
             }
             File.Delete(path);
+        }
+
+        [Fact]
+        public void EachMissingCardImageAtStartIsReportedAndLeavesItsSetting()
+        {
+            MachineTests.Choose(ULA.ModelSpectrum48);
+            var set = Properties.Settings.Default;
+            bool was = set.MB03;
+            string dir = TempDir();
+            set.MB03 = true;
+            set.MB03_CF = Path.Combine(dir, "gone.hdf");
+            set.MB03_SD_Master = Path.Combine(dir, "gone.img");
+            IDE.ErrorMessage = "";                      // the status line showed the last one
+            try
+            {
+                MB03.LoadSettings();                    // start-up: the CF, then the SD master
+                Assert.Contains("gone.hdf", IDE.ErrorMessage);
+                Assert.Contains("gone.img", IDE.ErrorMessage);
+                Assert.Equal("", set.MB03_CF);          // not retried at the next start or reset
+                Assert.Equal("", set.MB03_SD_Master);
+            }
+            finally
+            {
+                set.MB03 = was;
+                set.MB03_CF = set.MB03_SD_Master = "";
+                MB03.Enable = false;
+                MB03.Memory_dispose();
+                IDE.ErrorMessage = "";
+            }
         }
 
         [Fact]
@@ -171,6 +199,28 @@ namespace LordeNo.Tests
 
             IDE.SyncAllFolderCards();                   // as at emulator exit
             Assert.Equal("new content", File.ReadAllText(Path.Combine(dir, "DATA.BIN")));
+            IDE.Remove_SD(true);
+            IDE.DropFolderCache(true);
+        }
+
+        [Fact]
+        public void HostFileAddedRightAfterAWriteBackReachesTheCard()
+        {
+            string dir = TempDir();
+            File.WriteAllText(Path.Combine(dir, "DATA.BIN"), "old content");
+            var card = InsertFolder(dir);
+            var e = card.Entry(0);
+            byte[] sector = SdRead(card.Sector(e.Cluster));
+            Encoding.ASCII.GetBytes("new").CopyTo(sector, 0);
+            SdWrite(card.Sector(e.Cluster), sector);
+            IDE.SyncAllFolderCards();                   // the guest's write-back
+            File.WriteAllText(Path.Combine(dir, "added.txt"), "from the host");
+
+            // The card is rebuilt from the folder once host and guest have been quiet for a second.
+            Thread.Sleep(1000);
+            for (int i = 0; i < 100 && IDE.FolderBusy; i++)
+                Thread.Sleep(100);
+            Assert.Contains("added.txt", new[] { card.Entry(0).LongName, card.Entry(1).LongName });
             IDE.Remove_SD(true);
             IDE.DropFolderCache(true);
         }
