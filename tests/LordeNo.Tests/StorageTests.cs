@@ -88,7 +88,7 @@ namespace LordeNo.Tests
         }
 
         [Fact]
-        public void EachMissingCardImageAtStartIsReportedAndLeavesItsSetting()
+        public void EachMissingCardImageAtStartIsReportedAndDroppedFromTheSettings()
         {
             MachineTests.Choose(ULA.ModelSpectrum48);
             var set = Properties.Settings.Default;
@@ -216,8 +216,9 @@ namespace LordeNo.Tests
             IDE.SyncAllFolderCards();                   // the guest's write-back
             File.WriteAllText(Path.Combine(dir, "added.txt"), "from the host");
 
-            // The card is rebuilt from the folder once host and guest have been quiet for a second.
-            Thread.Sleep(1000);
+            // The host change is pending, and the card is rebuilt once host and guest have been quiet for a second.
+            for (int i = 0; i < 100 && !IDE.FolderBusy; i++)
+                Thread.Sleep(50);
             for (int i = 0; i < 100 && IDE.FolderBusy; i++)
                 Thread.Sleep(100);
             Assert.Contains("added.txt", new[] { card.Entry(0).LongName, card.Entry(1).LongName });
