@@ -24,8 +24,10 @@ namespace LordeNo
             Mapped = false;
             if (Cold) MAPRAM = false;
             IDE.Reset();
-            // A reset detaches the drives (ULA.Remove_All_SD_IDE): the CF image of the settings is the DivIDE's master.
-            if (Properties.Settings.Default.MB03_CF != "") IDE.InsertHDD(Properties.Settings.Default.MB03_CF, true);
+            // A reset detaches the drives (ULA.Remove_All_SD_IDE): the CF image of the settings is the DivIDE's master,
+            // dropped from them when it does not go in, as MB03 does.
+            var S = Properties.Settings.Default;
+            if (S.MB03_CF != "" && !IDE.InsertHDD(S.MB03_CF, true)) S.MB03_CF = "";
         }
 
         public static void Memory_dispose()
