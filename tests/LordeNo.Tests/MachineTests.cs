@@ -152,8 +152,6 @@ namespace LordeNo.Tests
             }
         }
 
-        // Typing waits for the ROM to read the keyboard after a reset (a key taken while it still
-        // starts is lost), then goes a key at a time.
         [Fact]
         public void InterfaceChoiceSwitchesTheOthersOffAndSaaIsRefusedWhereItsPortsCollide()
         {
@@ -215,6 +213,8 @@ namespace LordeNo.Tests
             Assert.Equal(hdf.Skip(0x216).Take(512), back.Skip(0x216 + 512).Take(512));
         }
 
+        // Typing waits for the ROM to read the keyboard after a reset (a key taken while it still
+        // starts is lost), then goes a key at a time.
         [Fact]
         public void RemoteKeyboardTypesExtendedModeAndEnterAKeyAtATime()
         {
