@@ -186,7 +186,7 @@ namespace LordeNo.Tests
         }
 
         [Fact]
-        public void GuestWriteToAFolderCardFileReachesTheHostFile()
+        public void GuestWriteReachesTheHostFileAndAHostFileAddedRightAfterReachesTheCard()
         {
             string dir = TempDir();
             File.WriteAllText(Path.Combine(dir, "DATA.BIN"), "old content");
@@ -199,21 +199,6 @@ namespace LordeNo.Tests
 
             IDE.SyncAllFolderCards();                   // as at emulator exit
             Assert.Equal("new content", File.ReadAllText(Path.Combine(dir, "DATA.BIN")));
-            IDE.Remove_SD(true);
-            IDE.DropFolderCache(true);
-        }
-
-        [Fact]
-        public void HostFileAddedRightAfterAWriteBackReachesTheCard()
-        {
-            string dir = TempDir();
-            File.WriteAllText(Path.Combine(dir, "DATA.BIN"), "old content");
-            var card = InsertFolder(dir);
-            var e = card.Entry(0);
-            byte[] sector = SdRead(card.Sector(e.Cluster));
-            Encoding.ASCII.GetBytes("new").CopyTo(sector, 0);
-            SdWrite(card.Sector(e.Cluster), sector);
-            IDE.SyncAllFolderCards();                   // the guest's write-back
             File.WriteAllText(Path.Combine(dir, "added.txt"), "from the host");
 
             // The host change is pending, and the card is rebuilt once host and guest have been quiet for a second.
