@@ -1854,7 +1854,8 @@ namespace LordeNo
             GS_Z80.Reset();
             // The CPU is reset after all devices, so it starts against their fresh state.
             Z80.Reset();
-            XNA.KeyboardReadFrames = 0;     // the remote keyboard waits for the ROM again
+            XNA.KeyboardRead = false;       // the remote keyboard waits for the ROM again
+            XNA.KeyboardReadFrames = 0;
             PortEFF7 = 0;
             Z80.Stop = false;
         }

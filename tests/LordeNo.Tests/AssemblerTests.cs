@@ -31,6 +31,7 @@ namespace LordeNo.Tests
             ULA.ChangeHW(Model, false);
             ULA.Reset();
             Z80.CPU_pause = true;
+            Thread.Sleep(20);       // a frame begun just before the flag was set clears CPU_is_paused first
             for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
         }
 

@@ -30,6 +30,7 @@ namespace LordeNo.Tests
         {
             Z80.CPU_pause = true;
             if (ULA.CPUrun == null || !ULA.CPUrun.IsAlive) { Z80.CPU_is_paused = true; return; }
+            Thread.Sleep(20);       // a frame begun just before the flag was set clears CPU_is_paused first
             for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
         }
 
@@ -219,6 +220,8 @@ namespace LordeNo.Tests
         public void RemoteKeyboardTypesExtendedModeAndEnterAKeyAtATime()
         {
             Choose(ULA.ModelSpectrum48);
+            XNA.KeyboardRead = false;                        // as at the reset: the CPU thread of another test
+            XNA.KeyboardReadFrames = 0;                      // may have run the ROM between it and the pause
             XNA.RemoteKeyboard = "qxLe";                     // CAPS+SYMBOL (extended mode), L, ENTER
             for (int i = 0; i < 20; i++) ULA.UlaSync();
             Assert.Equal(0xFF, ULA.Keyb_FE);                 // no ROM has read the keyboard yet
