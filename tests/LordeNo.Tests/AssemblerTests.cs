@@ -25,14 +25,12 @@ namespace LordeNo.Tests
         /// <summary>Chooses a model as the main window does on load; a CPU thread another test started is held paused.</summary>
         internal static void StartModel(int Model)
         {
-            if (ULA.CPUrun == null || !ULA.CPUrun.IsAlive) Z80.CPU_is_paused = true;
+            MachineTests.Pause();
             ULA.Init();
             XNA.InitTables();
             ULA.ChangeHW(Model, false);
             ULA.Reset();
-            Z80.CPU_pause = true;
-            Thread.Sleep(20);       // a frame begun just before the flag was set clears CPU_is_paused first
-            for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
+            MachineTests.Pause();
         }
 
         // Assembles the project as the editor's Build does, on a 48K (or the given) machine; with
@@ -205,8 +203,7 @@ namespace LordeNo.Tests
             LnxCompiler.Build = true;
             LnxCompiler.CompilerStart();
             while (LnxCompiler.Progress || !LnxCompiler.ErrorsListReady) Thread.Sleep(10);
-            Z80.CPU_pause = true;
-            for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
+            MachineTests.Pause();
 
             Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
             Assert.Equal(3, LnxCompiler.NavestiHodnotuVvyhledat("MEM1"));

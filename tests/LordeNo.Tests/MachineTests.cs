@@ -18,15 +18,11 @@ namespace LordeNo.Tests
                 foreach (string r in new[] { "spectrum48.rom", "spectrum128a.rom", "spectrum128b.rom" })
                     if (!File.Exists(Path.Combine(roms, "Customs", r))) File.WriteAllBytes(Path.Combine(roms, "Customs", r), new byte[16384]);
             ZXspectrumForm.AppDataPath = Path.Combine(Path.GetTempPath(), "LordeNoTests") + "\\";
-            ULA.Init();
-            XNA.InitTables();
-            Pause();
-            ULA.ChangeHW(Model, false);
-            ULA.Reset();
-            Pause();
+            AssemblerTests.StartModel(Model);
         }
 
-        static void Pause()
+        /// <summary>Holds the CPU thread another test started at its pause point.</summary>
+        internal static void Pause()
         {
             Z80.CPU_pause = true;
             if (ULA.CPUrun == null || !ULA.CPUrun.IsAlive) { Z80.CPU_is_paused = true; return; }

@@ -171,8 +171,7 @@ namespace LordeNo.Tests
             LnxCompiler.Build = true;
             LnxCompiler.CompilerStart();
             while (LnxCompiler.Progress || !LnxCompiler.ErrorsListReady) Thread.Sleep(10);
-            Z80.CPU_pause = true;
-            for (int t = 0; t < 300 && !Z80.CPU_is_paused; t++) Thread.Sleep(10);
+            MachineTests.Pause();
             Z80.Step(); Z80.Step();
             Assert.Equal((0x5A, 0x8002), (Z80.A, (int)Z80.PC));
         }
