@@ -345,11 +345,12 @@ namespace LordeNo
             var labels = new List<string>();
             foreach (string b in m.Lines)
             {
-                string[] bt = Tokenize(b.Replace("●", ""));
+                string body = b.Replace("●", "");
+                string[] bt = Tokenize(body);
                 if (bt.Length == 0 || bt[0].Left(1) == "#") continue;
                 int c = bt[0].IndexOf(':');
                 if (c > 0) labels.Add(bt[0].Left(c));
-                else if (b.Replace("●", "").Left(1) != "\t" && b.Replace("●", "").Left(1) != " " && !Keywords.Contains(bt[0].ToLower()) && (bt.Length < 2 || bt[1].ToLower() != "equ"))
+                else if (body.Left(1) != "\t" && body.Left(1) != " " && !Keywords.Contains(bt[0].ToLower()) && (bt.Length < 2 || bt[1].ToLower() != "equ"))
                     labels.Add(bt[0]);
             }
             foreach (string b in m.Lines)

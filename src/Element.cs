@@ -132,27 +132,11 @@ namespace LordeNo
             eSRAM[Adr] = Value;
         }
 
-        /// <summary>Marks a read of eSRAM in the memory monitor (MemMonitor 1); Dma = read by a DMA unit, not the CPU.</summary>
+        /// <summary>Marks a read of eSRAM in the memory monitor (MemMonitor 1), as MB03 marks its own; Dma = read by a DMA
+        /// unit, which runs outside an opcode fetch (Z80.M1 off), so it gets no M1 mark.</summary>
         public static void MemMonitorRead(int Adr, byte Value, bool Dma)
         {
-            int Pos = (Adr >> MB03.MemoryMonitorDivider) * 3;
-            if (Z80.MemMonitor != 1 || Pos + 2 >= Z80.RamCheck.Length) return;
-            if (Z80.MemMonitorShowData)
-            {
-                Z80.RamCheck[Pos + 1] = 0xFE;
-                if (Z80.M1 && !Dma) Z80.RamCheck[Pos + 2] = 0xFE;
-            }
-            if (Z80.RamCheckDT) Z80.RamCheck[Pos] = Value;
-            Z80.BandWidthRamRT++;
-        }
-
-        private static void MemMonitorWrite(int Adr, byte Value)
-        {
-            int Pos = (Adr >> MB03.MemoryMonitorDivider) * 3;
-            if (Z80.MemMonitor != 1 || Pos + 2 >= Z80.RamCheck.Length) return;
-            if (Z80.MemMonitorShowData) Z80.RamCheck[Pos + 2] = 0xFE;
-            if (Z80.RamCheckDT) Z80.RamCheck[Pos] = Value;
-            Z80.BandWidthRamWT++;
+            MB03.MemMonitorRead(Adr, Value, 1);
         }
 
         /// <summary>Memory nibble of the zone holding Adr, 0 when the zone is not paged.</summary>
@@ -262,7 +246,7 @@ namespace LordeNo
                 if (mem == Mem_eSRAM && enabled && a < eSRAM.Length)
                 {
                     eSRAM[a] = Value;
-                    if (Z80.MemMonitor == 1) MemMonitorWrite(a, Value);
+                    if (Z80.MemMonitor == 1) MB03.MemMonitorWrite(a, Value, 1);
                 }
                 return true;
             }

@@ -435,12 +435,12 @@ namespace LordeNo
                     || K.Size != P.Value.Size || Chain(P.Value.Cluster).Any(DirtyClusters.Contains))).Select(P => P.Key).ToList();
                 var Gone = Known.Where(P => !Now.TryGetValue(P.Key, out Node N) || N.Dir != P.Value.Dir).ToList();
                 var Data = Changed.ToDictionary(K => K, K => FileData(Now[K]));
-                foreach (string K in Changed.Concat(Gone.Select(P => P.Key)))
-                    Materialize(Path.Combine(RootFolder, K));
+                var Rewritten = Changed.Concat(Gone.Select(P => P.Key)).Select(K => Path.Combine(RootFolder, K)).ToList();
+                foreach (string P in Rewritten)
+                    Materialize(P);
                 CloseHostFile();
                 int Errors = 0;
-                var Touched = Changed.Concat(Gone.Select(P => P.Key)).Concat(Now.Where(P => P.Value.Dir).Select(P => P.Key))
-                    .Select(K => Path.Combine(RootFolder, K)).ToList();
+                var Touched = Rewritten.Concat(Now.Where(P => P.Value.Dir).Select(P => Path.Combine(RootFolder, P.Key))).ToList();
                 lock (OwnWrites)
                 {
                     foreach (var P in Gone.OrderByDescending(P => P.Key.Length))

@@ -862,12 +862,13 @@ namespace LordeNo
 
 
 
-        private static void MemMonitorRead(int Adr, byte Value)
+        /// <summary>Marks a read in the memory monitor Monitor (2 = MB03, 1 = Element) while that monitor is shown.</summary>
+        internal static void MemMonitorRead(int Adr, byte Value, int Monitor = 2)
         {
 
         
 
-            if (Z80.MemMonitor == 2)
+            if (Z80.MemMonitor == Monitor)
             {
                 // Each monitor cell covers 2^MemoryMonitorDivider bytes and uses 3 bytes of
                 // RamCheck: data, read mark and write/M1 mark. With the divider at 8, 16 MB / 256
@@ -883,9 +884,9 @@ namespace LordeNo
                 Z80.BandWidthRamRT++;
             }
         }
-        private static void MemMonitorWrite(int Adr, byte Value)
+        internal static void MemMonitorWrite(int Adr, byte Value, int Monitor = 2)
         {
-            if (Z80.MemMonitor == 2)
+            if (Z80.MemMonitor == Monitor)
             {
                 int Pos = (Adr >> MemoryMonitorDivider) * 3;
                 if (Pos >= 196608) return;

@@ -19,7 +19,7 @@ namespace LordeNo
 
         // DivIDE ROM
         public static byte[] ROM_DivIDE = null;
-        // Sparrow ROM (nothing loads an image into it: blank pages, so ChangeHW can copy them)
+        // Sparrow ROM: eight pages, filled from sparrow.rom by ChangeHW
         public static byte[,] ROM_Sparrow = new byte[8, 0x4000];
 
         public static bool AYchip_Enable = true;

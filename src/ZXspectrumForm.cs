@@ -295,12 +295,18 @@ namespace LordeNo
         static void WithCpuPaused(Action Work)
         {
             bool Was = Z80.CPU_pause;
-            Z80.CPU_pause = true;
-            for (int t = 0; t < 50 && !Z80.CPU_is_paused && ULA.CPUrun != null; t++)
-                Thread.Sleep(20);
+            HoldCpu();
             Work();
             Z80.CPU_pause = Was;
             Refreshni_ZaskrtnutiVsehoMoznyho = true;
+        }
+
+        /// <summary>Asks the CPU thread to pause and waits (up to a second) until it has.</summary>
+        static void HoldCpu()
+        {
+            Z80.CPU_pause = true;
+            for (int t = 0; t < 50 && !Z80.CPU_is_paused && ULA.CPUrun != null; t++)
+                Thread.Sleep(20);
         }
 
         void UpdateChecks()
@@ -517,9 +523,7 @@ namespace LordeNo
             if (e.Cancel) return;
             UiTimer.Stop();
             XNA.Present = null;
-            Z80.CPU_pause = true;
-            for (int t = 0; t < 50 && !Z80.CPU_is_paused && ULA.CPUrun != null; t++)
-                Thread.Sleep(20);
+            HoldCpu();
             IDE.SyncAllFolderCards();
             MB03.Memory_dispose();
             Element.Memory_dispose();
