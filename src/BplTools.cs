@@ -14,7 +14,7 @@ namespace LordeNo
     /// are matched to, "#bpl rp" drops it. Without a shared palette an indexed PNG keeps its own
     /// indexes and palette, an RGB image gets its commonest colours. "ham8" makes one HAM8 byte a
     /// pixel (8 planes, or chunky with "ch"): 00iiiiii a colour of the first 64 of the palette,
-    /// 10/11/01vvvvvv the blue/green/red byte of the colour on its left set to v * 4; each row of
+    /// 10/11/01vvvvvv the red/green/blue byte of the colour on its left set to v * 4; each row of
     /// a sprite starts from the palette. "dit" spreads each pixel's error to its neighbours
     /// (Floyd-Steinberg), to the palette or to HAM8.
     /// </summary>
@@ -187,6 +187,7 @@ namespace LordeNo
                 {
                     // The colour wanted here (with the error spread to it), then the nearest palette
                     // colour or, in HAM8, one byte of the colour on the left changed if that is nearer.
+                    // k is the image's blue, green, red byte; HGFX colours are 0xBBGGRR, so blue takes 01.
                     uint want = 0;
                     for (int k = 0; k < 3; k++) want |= (uint)Math.Max(0, Math.Min(255, (int)(c >> 8 * k & 255) + spread[i * 3 + k])) << 8 * k;
                     px[i] = Nearest(want, pal, Shared != null && Shared.Transp0 ? 1 : 0);
@@ -194,7 +195,7 @@ namespace LordeNo
                     for (int k = 0; ham8 && i % im.W % h.SpriteW != 0 && k < 3; k++)
                     {
                         uint v = (uint)Math.Min(63, ((want >> 8 * k & 255) + 2) >> 2), ham = prev & ~(255u << 8 * k) | v << 8 * k + 2;
-                        if (Dist(want, ham) < Dist(want, got)) { got = ham; px[i] = (byte)(new[] { 0x80, 0xC0, 0x40 }[k] | v); }
+                        if (Dist(want, ham) < Dist(want, got)) { got = ham; px[i] = (byte)(new[] { 0x40, 0xC0, 0x80 }[k] | v); }
                     }
                     prev = got;
                     for (int k = 0; dit && k < 3; k++)

@@ -7,7 +7,7 @@ namespace LordeNo
 {
     /// <summary>
     /// Shows the Z80 registers and the disassembly around PC (EmuLib.Decode), with the PC breakpoints marked.
-    /// It redraws while the CPU runs, once more when it stops, and when AllRefresh or RefreshSCR asks (both may come from other threads).
+    /// It redraws while the CPU runs, once more when it stops, after a step (PC or the T count moved), and when AllRefresh or RefreshSCR asks (both may come from other threads).
     /// </summary>
     public class DebugWindow : Form
     {
@@ -16,6 +16,7 @@ namespace LordeNo
         readonly TextBox Code = new TextBox();
         readonly Timer RefreshTimer = new Timer { Interval = 200 };
         int LastPC = -1;
+        long LastT = -1;
         bool ShownRunning = false;
 
         public DebugWindow()
@@ -37,7 +38,7 @@ namespace LordeNo
             Controls.Add(Regs);
             RefreshTimer.Tick += (s, e) =>
             {
-                if (AllRefresh || !Z80.CPU_is_paused || Z80.PC != LastPC || ShownRunning) ShowState();
+                if (AllRefresh || !Z80.CPU_is_paused || Z80.PC != LastPC || Z80.CycleAll != LastT || ShownRunning) ShowState();
             };
             RefreshTimer.Start();
             FormClosed += (s, e) =>
@@ -58,6 +59,7 @@ namespace LordeNo
             AllRefresh = false;
             int pc = Z80.PC;
             LastPC = pc;
+            LastT = Z80.CycleAll;
             ShownRunning = !Z80.CPU_is_paused;
             string F = Flags(Z80.ReadF());
             Regs.Text = string.Join(Environment.NewLine, new[]

@@ -1907,7 +1907,7 @@ namespace LordeNo
             Remove_All_SD_IDE();
 
             // Eletment nastaveni DMA
-            if (SelectedModel == ModelElement)
+            if (Model == ModelElement)
                 DMA.DMA_enable = ((Element.eZXI_Ports[0x2e] & 1) == 1);
             else
                 DMA.DMA_enable = Properties.Settings.Default.DMA;
@@ -2039,6 +2039,7 @@ namespace LordeNo
                     // Sparrow keeps its eight ROM pages in RAM pages 0-7; pages 8, 9 and 10 are
                     // its RAM, and page 8 holds the screen.
                     byte[] SparrowRom = RomFile("sparrow.rom");
+                    Array.Clear(ROM_Sparrow, 0, ROM_Sparrow.Length);
                     Buffer.BlockCopy(SparrowRom, 0, ROM_Sparrow, 0, Math.Min(SparrowRom.Length, ROM_Sparrow.Length));
                     for (int page = 0; page < 8; page++)
                         Z80.DirectRamWrite(ROM_Sparrow, page, page);

@@ -139,7 +139,7 @@ namespace LordeNo.Tests
         [Fact]
         public void Ham8ChunkyBytesShowTheImageInTheChunkyHamMode()
         {
-            string dir = Project("main.asm", "\torg 32768\n#bpl lp base.pal\n#bpl img.png ham8 ch\n#bpl pal\n",
+            string dir = Project("main.asm", "\torg 32768\n#bpl lp base.pal\n#bpl img.png ham8 ch\n#bpl palbgr\n",
                 "base.pal", "JASC-PAL\n0100\n2\n255 255 255\n0 0 0\n");
             using (var img = new Bitmap(8, 2))
             {
@@ -161,7 +161,9 @@ namespace LordeNo.Tests
             for (int t = 0; t < 320; t++) ULA.Ula_Beam_Sync(228);
 
             Assert.Contains(data, b => b >= 0x40);
-            Assert.Equal(HamImage, Enumerable.Range(0, 16).Select(i => (int)(XNA.colorDataPALtemp[(i >> 3) * 720 + (i & 7)] & 0xFFFFFF)));
+            // The palette goes in register order (B, G, R); frame pixels are 0xBBGGRR, drawn as 0xRRGGBB by the main window.
+            Assert.Equal(HamImage, Enumerable.Range(0, 16).Select(i => XNA.colorDataPALtemp[(i >> 3) * 720 + (i & 7)])
+                .Select(v => (int)((v & 0xFF) << 16 | v & 0xFF00 | v >> 16 & 0xFF)));
         }
 
         // A CALL, JP and LD of labels defined further on check clean without a build.

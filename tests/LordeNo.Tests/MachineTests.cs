@@ -286,10 +286,15 @@ namespace LordeNo.Tests
         [Fact]
         public void Z80DmaHoldsTheCpuForEachByteAndCountsInTheProfilersDmaRow()
         {
-            Choose(ULA.ModelSpectrum48);
-            DMA.DMA_enable = true;                   // as the DMA setting does
+            // The Z80-DMA setting is the other models'; the Element has its own port 0x2E (off here).
+            bool was = Properties.Settings.Default.DMA;
+            Properties.Settings.Default.DMA = true;
             try
             {
+                Choose(ULA.ModelElement);
+                Assert.False(DMA.DMA_enable);
+                Choose(ULA.ModelSpectrum48);
+                Assert.True(DMA.DMA_enable);
                 Z80.BreakPoints = Array.Empty<BreakPointDef>();
                 for (int i = 0; i < 4; i++) { Z80.pokeb(0xC000 + i, 0x20 + i); Z80.pokeb(0xD000 + i, 0); }
                 Z80.pokeb(0x8000, 0);                // NOP
@@ -318,6 +323,7 @@ namespace LordeNo.Tests
             {
                 Profiler.Enabled = false;
                 DMA.DMA_enable = false;
+                Properties.Settings.Default.DMA = was;
             }
         }
 
