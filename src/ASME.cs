@@ -708,7 +708,7 @@ namespace LordeNo
                     String ZZ = Text;
                     if (SelectionEnd > ZZ.Length)
                     {
-                        SelectionEnd = ZZ.Length - 1;
+                        SelectionEnd = ZZ.Length;
                         SelectionLength = SelectionEnd - SelectionStart;
                         if (SelectionLength <= 0) return;
                     }
@@ -734,7 +734,7 @@ namespace LordeNo
                     String ZZ = Text;
                     if (SelectionEnd > ZZ.Length)
                     {
-                        SelectionEnd = ZZ.Length - 1;
+                        SelectionEnd = ZZ.Length;
                         SelectionLength = SelectionEnd - SelectionStart;
                         if (SelectionLength <= 0) return;
                     }
@@ -789,6 +789,7 @@ namespace LordeNo
                 if (SelectionLength > 0)
                 {
                     String ZZ = Text;
+                    if (SelectionEnd > ZZ.Length) SelectionEnd = ZZ.Length;
                     ZZ = ZZ.Remove(SelectionStart, SelectionLength);
 
                     CursorPosition = SelectionStart;
@@ -1798,11 +1799,11 @@ namespace LordeNo
         {
             if (SelectionFirst != -1)
             {
-                // The caret coming back to the anchor collapses the selection; otherwise the side
-                // facing the caret follows it.
+                // The caret coming back to the anchor collapses the selection; otherwise the
+                // selection runs from the anchor to the caret.
                 if (CursorPosition == SelectionFirst) SelectionStart = SelectionEnd = CursorPosition;
-                if (CursorPosition > SelectionFirst) SelectionEnd = CursorPosition;
-                else SelectionStart = CursorPosition;
+                if (CursorPosition > SelectionFirst) { SelectionStart = SelectionFirst; SelectionEnd = CursorPosition; }
+                else { SelectionStart = CursorPosition; SelectionEnd = SelectionFirst; }
                 SelectionLength = SelectionEnd - SelectionStart;
                 return;
             }
@@ -1918,8 +1919,8 @@ namespace LordeNo
                         {
                             int CharPosition = sd[i].Pos;
                             POS1.CursorXPositionInLine = CharPosition;
-                            POS1.Word_Start = CharPosition;
-                            POS1.Word_End = 1;
+                            POS1.Word_Start = TXT[Line].FirstChar + CharPosition;
+                            POS1.Word_End = POS1.Word_Start + 1;
                         }
                         else
                         {
@@ -1932,8 +1933,8 @@ namespace LordeNo
                                 {
                                     int CharPosition = 0;
                                     POS1.CursorXPositionInLine = 0;
-                                    POS1.Word_Start = 0;
-                                    POS1.Word_End = 1;
+                                    POS1.Word_Start = TXT[Line].FirstChar;
+                                    POS1.Word_End = POS1.Word_Start + 1;
                                 }
                                 else
                                 {
