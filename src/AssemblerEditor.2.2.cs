@@ -331,7 +331,7 @@ namespace LordeNo
                 }
                 else
                 {
-                    if (comboBox_Module_filter.Text != "All" && i.DefinedInModule != comboBox_Module_filter.Text.ToLower())
+                    if (comboBox_Module_filter.Text != "All" && i.DefinedInModule != (comboBox_Module_filter.Text == "Macro" ? "Macro" : comboBox_Module_filter.Text.ToLower()))
                         Visible = false;
                     if (textBox_filter.Text != "" && i.Name.ToLower().IndexOf(textBox_filter.Text.ToLower()) == -1)
                         Visible = false;
@@ -458,8 +458,12 @@ namespace LordeNo
             LnxCompiler.InfoText_1 = "";
             LnxCompiler.CompilerStop();
             LnxCompiler.CompilerEnable = false;
+            if (!CloseEditedModule())
+            {
+                LnxCompiler.CompilerEnable = true;
+                return;
+            }
             ProjectName = "";
-            CloseEditedModule();
             EditDisable();
             ClearWindows();
             // Falls back to My Documents when the stored project path no longer exists.
@@ -498,7 +502,11 @@ namespace LordeNo
             LnxCompiler.InfoText_1 = "";
             LnxCompiler.CompilerStop();
             LnxCompiler.CompilerEnable = false;
-            CloseEditedModule();
+            if (!CloseEditedModule())
+            {
+                LnxCompiler.CompilerEnable = true;
+                return;
+            }
             ClearWindows();
             ProjectName = "";
             if (System.IO.Directory.Exists(LnxCompiler.ProjectPath) == false)
@@ -742,14 +750,19 @@ namespace LordeNo
 
         private void saveProjectToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SaveEditedModule();
+            if (!SaveEditedModule())
+                System.Windows.Forms.MessageBox.Show(LnxCompiler.EditedModule + " could not be saved", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
         }
 
         private void closeProjectToolStripMenuItem_Click(object sender, EventArgs e)
         {
             LnxCompiler.CompilerStop();
             LnxCompiler.CompilerEnable = false;
-            CloseEditedModule();
+            if (!CloseEditedModule())
+            {
+                LnxCompiler.CompilerEnable = true;
+                return;
+            }
             LnxCompiler.EditedCode = "";
             Error_listView.Items.Clear();
             LabelListBox.Items.Clear();
@@ -807,7 +820,8 @@ namespace LordeNo
                             try
                             {
                                 var fs = new FileStream(LnxCompiler.ProjectPath + BR.Text, System.IO.FileMode.Open);
-                                OG.OBR = Image.FromStream(fs);
+                                using (var img = Image.FromStream(fs))
+                                    OG.OBR = new Bitmap(img);
                                 fs.Close();
                                 // Width & 7 tests that the width is a multiple of 8, one byte per
                                 // 8 pixels; 250 fails and 256 passes.
@@ -929,13 +943,14 @@ namespace LordeNo
 
         private void Replacebutton2_Click(object sender, EventArgs e)
         {
-            // Taken before replacing, so the next search starts after the old match. When the
-            // replacement has a different length, this point moves relative to the new text.
+            // Taken again after replacing, from the reselected inserted text, so the next search
+            // starts right after the new text.
             int SStart = Editor.SelectionStart + Editor.SelectionLength;
             if (Editor.SelectionLength > 0)
             {
                 Editor.StoreNewUndo();
                 ReplaceText();
+                SStart = Editor.SelectionStart + Editor.SelectionLength;
                 Editor.SelectionStart = SStart;
             }
 
