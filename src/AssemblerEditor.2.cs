@@ -997,9 +997,13 @@ namespace LordeNo
 			// if the dialog is cancelled.
 			LnxCompiler.CompilerEnable = false;
 
+			if (CloseEditedModule() == false)
+			{
+				LnxCompiler.CompilerEnable = true;
+				return;
+			} // if
 			ProjectName = "";
 
-			CloseEditedModule();
 			EditDisable();
 			ClearWindows();
 
@@ -1059,7 +1063,11 @@ namespace LordeNo
 			LnxCompiler.CompilerStop();
 			LnxCompiler.CompilerEnable = false;
 
-			CloseEditedModule();
+			if (CloseEditedModule() == false)
+			{
+				LnxCompiler.CompilerEnable = true;
+				return;
+			} // if
 			ClearWindows();
 			ProjectName = "";
 
