@@ -265,7 +265,7 @@ public partial class AssemblerEditor : Form
 
                     // A file that is already in the project folder would be copied onto itself, so
                     // it is skipped.
-                    if (NorvinoCompiler.ProjectPath + fi.Name != file)
+                    if (!string.Equals(NorvinoCompiler.ProjectPath + fi.Name, file, StringComparison.OrdinalIgnoreCase))
                     {
                         if (File.Exists(NorvinoCompiler.ProjectPath + fi.Name))
                         {
@@ -338,6 +338,13 @@ public partial class AssemblerEditor : Form
             if (fn.ToLower() == "main.asm" || newFileName.ToLower() == "main.asm")
             {
                 MessageBox.Show("File \"main.asm\" can not be renamed", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+
+            if (File.Exists(NorvinoCompiler.ProjectPath + newFileName) &&
+                !string.Equals(fn, newFileName, StringComparison.OrdinalIgnoreCase))
+            {
+                MessageBox.Show("Duplicate name", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
@@ -847,7 +854,7 @@ public partial class AssemblerEditor : Form
                 if (Editor.Text.Length < StepCursorPosition) return;
 
 
-                var FirstChar = Editor.Text.LastIndexOfAny(RozdelovaciZnaky2, StepCursorPosition);
+                var FirstChar = Editor.Text.LastIndexOfAny(RozdelovaciZnaky2, StepCursorPosition - 1);
                 if (FirstChar == -1) return;
                 // A space is appended so that a word at the very end of the text still has an end.
                 var LastChar = (Editor.Text + " ").IndexOfAny(RozdelovaciZnaky2, StepCursorPosition);
