@@ -87,7 +87,11 @@ namespace LordeNo
             LnxCompiler.CompilerStop();
             LnxCompiler.CompilerEnable = false;
 
-            CloseEditedModule();
+            if (!CloseEditedModule())
+            {
+                LnxCompiler.CompilerEnable = true;
+                return;
+            }
             ClearWindows();
 
             // ProjectFilesRefresh sets ProjectName again from the project folder.
@@ -458,7 +462,8 @@ namespace LordeNo
 
         void saveProjectToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SaveEditedModule();
+            if (!SaveEditedModule())
+                MessageBox.Show(LnxCompiler.EditedModule + " could not be saved", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         void closeProjectToolStripMenuItem_Click(object sender, EventArgs e)
@@ -467,7 +472,11 @@ namespace LordeNo
             // module and clear the views.
             LnxCompiler.CompilerStop();
             LnxCompiler.CompilerEnable = false;
-            CloseEditedModule();
+            if (!CloseEditedModule())
+            {
+                LnxCompiler.CompilerEnable = true;
+                return;
+            }
             LnxCompiler.EditedCode = "";
 
 
@@ -543,7 +552,7 @@ namespace LordeNo
                                 try
                                 {
                                     FileStream imageFile = new FileStream(ResolveFilePath(selectedNode.Text), FileMode.Open);
-                                    ConvDialog.OBR = Image.FromStream(imageFile);
+                                    using (Image loaded = Image.FromStream(imageFile)) ConvDialog.OBR = new Bitmap(loaded);
                                     imageFile.Close();
                                     // Width must be a multiple of 8: 256 & 7 = 0 passes, 250 & 7 =
                                     // 2 is refused.
@@ -703,8 +712,8 @@ namespace LordeNo
         private void Replacebutton2_Click(object sender, EventArgs e)
         // menu Search and Replace: Replace & Find button
         {
-            // End of the current match, taken before the replace changes the text. Searching
-            // resumes from there so the replaced text is not matched again.
+            // End of the current match. After a replace it is taken again from the replaced
+            // text, and searching resumes from there so the replaced text is not matched again.
             int saveIndex = ERT.SelectionStart + ERT.SelectionLength;
 
             if (ERT.SelectionLength > 0)
@@ -712,6 +721,7 @@ namespace LordeNo
                 ERT.StoreNewUndo();
                 // replace here
                 ReplaceText();
+                saveIndex = ERT.SelectionStart + ERT.SelectionLength;
                 ERT.SelectionStart = saveIndex;
             }
 
@@ -943,7 +953,7 @@ namespace LordeNo
                     FileInfo FI = new FileInfo(file);
                     // Files picked from the project folder itself are skipped, since source and
                     // target would be the same file.
-                    if (LnxCompiler.ProjectPath + FI.Name != file)
+                    if (!string.Equals(LnxCompiler.ProjectPath + FI.Name, file, StringComparison.OrdinalIgnoreCase))
                     {
                         if (File.Exists(LnxCompiler.ProjectPath + FI.Name))
                         {
@@ -1008,6 +1018,7 @@ namespace LordeNo
             if (name == newName) return;
             // Checked again because the new name may be main.asm even when the old one was not.
             if (name.ToLower() == "main.asm" || newName.ToLower() == "main.asm") { MessageBox.Show("File \"main.asm\" can not be renamed", "", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+            if (!string.Equals(name, newName, StringComparison.OrdinalIgnoreCase) && File.Exists(LnxCompiler.ProjectPath + newName)) { MessageBox.Show("Duplicate name", "", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
             if (name == LnxCompiler.EditedModule)
             {
                 CloseEditedModule();
