@@ -702,7 +702,7 @@ public partial class AssemblerEditor : Form
                     {
                         a = 0;
                     }
-                    string AA = Editor.Text.Substring(x + 7, a);
+                    string AA = x + 7 <= Editor.Text.Length ? Editor.Text.Substring(x + 7, a) : "";
 
                     Q1 = AA.IndexOf("#");
 
