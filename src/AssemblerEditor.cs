@@ -415,7 +415,7 @@ namespace LordeNo
             {
                 // Delete in the search boxes is left to the TextBox. Anywhere else it goes to the
                 // editor.
-                if (textBox_Search.Focused || textBoxReplace.Focused) return false;
+                if (textBox_Search.Focused || textBoxReplace.Focused || textBox_filter.Focused) return false;
                 ERT.KeyPress(keyData);
                 return true;
             }
@@ -446,6 +446,7 @@ namespace LordeNo
         {
             RefreshTimeZa = 15;
             LnxCompiler.StopCompiler = true;
+            if (textBox_Search.Focused || textBoxReplace.Focused || textBox_filter.Focused) return;
             if (PicBox.Focused)
             {
                 Helper(e);
