@@ -161,7 +161,7 @@ namespace LordeNo
 
                 // An address past the emulated memory stops the channel instead of reading out of
                 // range.
-                if (smpAdr >= Element.eSRAM.Length)
+                if (smpAdr + (ChanDMA[chan].SampleStereo || ChanDMA[chan].s16bit ? 2 : 1) > Element.eSRAM.Length)
                 {
                     ChanDMA[chan].Enable = false;
                     ChanDMA[chan].SampleLastValL = 0;
@@ -242,7 +242,7 @@ namespace LordeNo
                     // The end address is fixed here from the current start and length, so those
                     // must be written before this control register.
                     ChanDMA[regjster].SampleEndAdr = ChanDMA[regjster].SampleStartAdr + ChanDMA[regjster].SampleLen;
-                    if ((Value&2)!=0)
+                    if ((Value&2)==0)
                     {
                         ChanDMA[regjster].SampleActualAdr = ChanDMA[regjster].SampleStartAdr;
                     }
