@@ -109,9 +109,9 @@ namespace LordeNo {
                         XNA.indicatorTimer_IDEw = 2;
                     }
                     // Count starts at the sector-count register value (1 to 256), so the transfer
-                    // ends when it goes below zero.
+                    // ends when it reaches zero.
                     Disk[DeviceSelect].Count--;
-                    if (Disk[DeviceSelect].Count < 0) {
+                    if (Disk[DeviceSelect].Count <= 0) {
                         Disk[DeviceSelect].DRQ_pos = -1;
                         Funkce = 0;
                         Disk[DeviceSelect].Status = 0x40 | 0x08;
@@ -250,7 +250,7 @@ namespace LordeNo {
                 byte b = Disk[DeviceSelect].DRQbuff[Disk[DeviceSelect].DRQ_pos++];              
                 if (Disk[DeviceSelect].DRQ_pos == Disk[DeviceSelect].DRQbuff.Length) {
                     Disk[DeviceSelect].Count--;
-                    if (Disk[DeviceSelect].Count < 0) {
+                    if (Disk[DeviceSelect].Count <= 0) {
                         Disk[DeviceSelect].DRQ_pos = -1;
                         Disk[DeviceSelect].Status = 0x40 | 0x08;
                     } else {
