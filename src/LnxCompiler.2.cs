@@ -527,7 +527,7 @@ namespace LordeNo
                 }
                 // A table is left once it has no further match or its end is reached; otherwise
                 // the search goes on from the end of the entry that did not match.
-                if (Ppos == -1 || Ls >= InstructionTable.SeznamInstrukci[PrefiX].Length)    //prefix neobsahuje
+                if (Ppos == -1 || Ls == -1 || Ls >= InstructionTable.SeznamInstrukci[PrefiX].Length)    //prefix neobsahuje
                 {
                     PrefiX++;
                     Ls = 0;
@@ -791,9 +791,9 @@ namespace LordeNo
                     return 1;
             }
             char ch = s[0];
-            // The first character must be a letter A-Z after upper-casing; anything else returns
-            // 2.
-            if (ch < 'A' || ch > 'Z')
+            // The first character must be a letter A-Z after upper-casing or "_"; anything else
+            // returns 2.
+            if ((ch < 'A' || ch > 'Z') && ch != '_')
                 return 2;
             // Names under 6 characters that read as a hex number with an H suffix, such as
             // "ABCDH", are rejected with 3.
