@@ -679,11 +679,7 @@ namespace LordeNo
                                 if (HGFX_MemAdr >= 216 * 640) return true;
                                 if (HGFX_MemAdr < 240 * 640 - 1)
                                 {
-                                    ULA.HGFXVideo[PlaneP, HGFX_MemAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 0xff);
-                                    ULA.HGFXVideo[PlaneP, HGFX_MemAdr] |= (byte)(((Value >> 4) & ULA.HGFX_PlanarMask));
-
-                                    ULA.HGFXVideo[PlaneP, HGFX_MemAdr + 1] &= (byte)((ULA.HGFX_PlanarMask ^ 0xff));
-                                    ULA.HGFXVideo[PlaneP, HGFX_MemAdr + 1] |= (byte)(((( Value & 0xf)) & ULA.HGFX_PlanarMask));
+                                    Value = (byte)(((ULA.HGFXVideo[PlaneP, HGFX_MemAdr] & 0x0f) << 4) | (ULA.HGFXVideo[PlaneP, HGFX_MemAdr + 1] & 0x0f));
                                   
                                 }
                                 return true;
@@ -747,11 +743,7 @@ namespace LordeNo
                                 if (HGFX_MemAdr >= 216*640) return true;
                                 if (HGFX_MemAdr < 240 * 640 - 1)
                                 {
-                                    ULA.HGFXVideo[PlaneP, HGFX_MemAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 0xff);
-                                    ULA.HGFXVideo[PlaneP, HGFX_MemAdr] |= (byte)(((Value >> 4) & ULA.HGFX_PlanarMask));
-
-                                    ULA.HGFXVideo[PlaneP, HGFX_MemAdr + 1] &= (byte)((ULA.HGFX_PlanarMask ^ 0xff));
-                                    ULA.HGFXVideo[PlaneP, HGFX_MemAdr + 1] |= (byte)(((Value  & 0xf) & ULA.HGFX_PlanarMask));
+                                    Value = (byte)(((ULA.HGFXVideo[PlaneP, HGFX_MemAdr] & 0x0f) << 4) | (ULA.HGFXVideo[PlaneP, HGFX_MemAdr + 1] & 0x0f));
                                   
                                 }
                                 return true;
@@ -1093,12 +1085,12 @@ namespace LordeNo
 
                         if (ADR >= 0)
                         {
-                            // Writing to 0-11 forces the product to be recomputed on the next
-                            // read, and writing to 12-23 forces the division. Writes at 24 and
-                            // above only store the byte.
+                            // Writing to 0-11 forces the product, and with it the division, to
+                            // be recomputed on the next read; writing to 12-23 forces the
+                            // division. Writes at 24 and above only store the byte.
                             if (ADR < 12)
                             {
-                                LCU_uM = true;
+                                LCU_uM = LCU_uQ = true;
                             }
                             else
                                 if (ADR < 24)
@@ -1359,9 +1351,9 @@ namespace LordeNo
                             return true;
 
                         case 10://LCU
-                            // In mode 10 the Area0 write-enable bit picks whether lower-window
-                            // writes go to the LCU or to SRAM. Writes to the upper window are
-                            // ignored.
+                            // In mode 10 lower-window writes reach the LCU only when the Area0
+                            // write-enable bit is set. Upper-window writes go to SRAM page Area1
+                            // when the Area1 write-enable bit is set.
                             if (Adr < 8192)
                             {
                                 if ((h53_register & h53_EnableWriteArea0) == h53_EnableWriteArea0)
@@ -1369,14 +1361,14 @@ namespace LordeNo
                                     LCU_Write(Adr, Value);
 
                                 }
-                                else
-                                {
-                                    if ((wArea1 >= MemoryTotalPages) || ((h53_register & h53_EnableWriteArea1) == 0)) return true;
-                                    Adr += (wArea1 * 8192) - 8192;
-                                   
-                                    SRAM[Adr] = Value;
-                                    if (Z80.MemMonitor == 2) MemMonitorWrite(Adr, Value);
-                                }
+                            }
+                            else
+                            {
+                                if ((wArea1 >= MemoryTotalPages) || ((h53_register & h53_EnableWriteArea1) == 0)) return true;
+                                Adr += (wArea1 * 8192) - 8192;
+                               
+                                SRAM[Adr] = Value;
+                                if (Z80.MemMonitor == 2) MemMonitorWrite(Adr, Value);
                             }
                             return true;
 
@@ -2292,10 +2284,10 @@ namespace LordeNo
 
                     case 0x2000:
                         {
-                            uint c1 = (uint)(C & 0x0f00);
+                            uint c1 = (uint)((C & 0x0f00) >> 8);
                             ULA.HGFX_IndexColors[ColorIndexHGFX] = (c1 << 4) | c1;
 
-                            c1 = (uint)(C & 0x00f0);
+                            c1 = (uint)((C & 0x00f0) >> 4);
                             ULA.HGFX_IndexColors[ColorIndexHGFX] += ((c1 << 4) | c1) << 8;
 
                             c1 = (uint)(C & 0x000f);
@@ -2311,11 +2303,11 @@ namespace LordeNo
                         {
                         
 
-                        uint c1=(uint)(C & 0x0f00);
+                        uint c1=(uint)((C & 0x0f00) >> 8);
                             ULA.HGFX_IndexColors[ColorIndexHGFX]&=0xf0f0f0;
                         ULA.HGFX_IndexColors[ColorIndexHGFX] |= (byte)c1 ;
 
-                        c1 = (uint)(C & 0x00f0);
+                        c1 = (uint)((C & 0x00f0) >> 4);
                         ULA.HGFX_IndexColors[ColorIndexHGFX] |= c1 << 8;
 
                         c1 = (uint)(C & 0x000f);
