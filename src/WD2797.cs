@@ -66,7 +66,7 @@ namespace LordeNo
 					Reg_Stopa = value;
 					break;
 				case 2:
-					Reg_Stopa = value;
+					Reg_Sektor = value;
 					break;
 				case 3:
 					break;
@@ -183,7 +183,7 @@ namespace LordeNo
 					break;
 				case 3: // data
 					WaitTacts = DefaultWait;
-					if ((Reg_Status & DRQ) != 1)
+					if ((Reg_Status & DRQ) == 0)
 					{
 						SetDRQ();
 						Stav++;
@@ -191,7 +191,7 @@ namespace LordeNo
 					break;
 				case 4: // posledni data
 					WaitTacts = DefaultWait;
-					if ((Reg_Status & DRQ) != 1)
+					if ((Reg_Status & DRQ) == 0)
 					{
 						SetDRQ();
 						Stav = 0; // konec prikazu
