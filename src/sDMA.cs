@@ -194,7 +194,7 @@ namespace LordeNo
             }
             idx = ChanDMA[chan].SampleActualAdr;
             // An address past eSRAM stops the channel instead of reading out of range.
-            if (idx >= Element.eSRAM.Length) { ChanDMA[chan].Enable = false; ChanDMA[chan].SampleLastValL = 0; ChanDMA[chan].SampleLastValR = 0; return; }
+            if (idx + SSInc > Element.eSRAM.Length) { ChanDMA[chan].Enable = false; ChanDMA[chan].SampleLastValL = 0; ChanDMA[chan].SampleLastValR = 0; return; }
             if (ChanDMA[chan].SampleStereo)
             {
                 int dt = Element.eSRAM[idx++];
