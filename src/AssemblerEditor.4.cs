@@ -482,7 +482,7 @@ namespace LordeNo
             {
                 int Pozice = ERT.CursorPosition;
                 if (ERT.Text.Length < Pozice) return;
-                int PoziceTextu1 = ERT.Text.LastIndexOfAny(RozdelovaciZnaky2, Pozice);
+                int PoziceTextu1 = ERT.Text.LastIndexOfAny(RozdelovaciZnaky2, Pozice - 1);
                 if (PoziceTextu1 == -1) return;
 
                 // A space is appended so a word ending at the end of the text still finds a
