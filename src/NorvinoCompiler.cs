@@ -645,7 +645,7 @@ namespace LordeNo{
                                                 // the image is reported as a locked file, and the
                                                 // compile stops.
                                                 FileStream fs = new(ResolveModulePath(ProjectPath, ImagesBINdata[SearchID].File), FileMode.Open);
-                                                LoadImage.image = System.Drawing.Image.FromStream(fs);
+                                                using (var loaded = System.Drawing.Image.FromStream(fs)) LoadImage.image = new System.Drawing.Bitmap(loaded);
                                                 fs.Close();
                                                 LoadImage.Image2ZX();
                                                 ImagesBINdata[SearchID].Data = LoadImage.ZXdata;
