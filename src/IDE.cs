@@ -472,7 +472,7 @@ namespace LordeNo
                                 XNA.indicatorTimer_IDEw = 2;    //11
                             }
                             Disk[DeviceSelect].Count--;
-                            if (Disk[DeviceSelect].Count < 0)
+                            if (Disk[DeviceSelect].Count <= 0)
                             {
                                 Disk[DeviceSelect].DRQ_pos = -1;
                                 Funkce = 0;
@@ -649,7 +649,7 @@ namespace LordeNo
                 if (Disk[DeviceSelect].DRQ_pos == Disk[DeviceSelect].DRQbuff.Length)
                 {
                     Disk[DeviceSelect].Count--;
-                    if (Disk[DeviceSelect].Count < 0)
+                    if (Disk[DeviceSelect].Count <= 0)
                     {
                         Disk[DeviceSelect].DRQ_pos = -1;
                         Disk[DeviceSelect].Status = 0x48;
