@@ -166,15 +166,17 @@ namespace LordeNo.Tests
                 .Select(v => (int)((v & 0xFF) << 16 | v & 0xFF00 | v >> 16 & 0xFF)));
         }
 
-        // A CALL, JP and LD of labels defined further on check clean without a build.
+        // A CALL, JP and LD of labels defined further on check clean without a build; a label may
+        // begin with "_".
         [Fact]
         public void ForwardReferencesCheckCleanWithoutBuild()
         {
-            Assemble(Project("main.asm", "\torg 32768\n\tcall later\n\tjp later\n\tld hl,data\n\tret\nlater:\tret\ndata:\tdb 1\n"), build: false);
+            Assemble(Project("main.asm", "\torg 32768\n\tcall later\n\tjp later\n\tld hl,data\n\tret\nlater:\tret\ndata:\tdb 1\n_end:\tdw _end\n"), build: false);
 
             Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
             Assert.True(LnxCompiler.ProgramCompiledOK, LnxCompiler.InfoText_1);
             Assert.Equal(0x800A, LnxCompiler.NavestiHodnotuVvyhledat("later"));
+            Assert.Equal(0x800C, LnxCompiler.NavestiHodnotuVvyhledat("_end"));
         }
 
         [Theory]

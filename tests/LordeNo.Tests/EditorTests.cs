@@ -76,6 +76,12 @@ namespace LordeNo.Tests
 				// What File > Open and the recent list run once the project folder is chosen.
 				Call(ed, "OpenProjectFromPath", prj);
 				Assert.Equal("; main\n\torg 32768\n\tret", Text(ed));
+
+				// With the project folder gone the module cannot be saved, and closing keeps it open.
+				Directory.Delete(prj, true);
+				Item(ed, "closeProjectToolStripMenuItem").PerformClick();
+				Assert.Equal("; main\n\torg 32768\n\tret", Text(ed));
+				Directory.CreateDirectory(prj);
 			}
 			finally { ed.Close(); }
 		}
@@ -106,6 +112,12 @@ namespace LordeNo.Tests
 				Assert.Equal("nop\tld,1", Text(ed));
 				Item(ed, "undoToolStripMenuItem1").PerformClick();
 				Assert.Equal("nop\tld", Text(ed));
+
+				// A triple click on the last line selects one past the text (the line's "\n").
+				ert.GetType().GetField("SelectionStart").SetValue(ert, 0);
+				ert.GetType().GetField("SelectionEnd").SetValue(ert, Text(ed).Length + 1);
+				Type(ed, "\b");
+				Assert.Equal("", Text(ed));
 			}
 			finally { ed.Close(); }
 		}
@@ -155,6 +167,16 @@ namespace LordeNo.Tests
 				Assert.Equal("; s\n\tld b,b\n\tld\te,c ; ld\te\n\tld\te,d\n", Text(ed));
 				Item(ed, "undoToolStripMenuItem1").PerformClick();
 				Assert.Equal("; s\n\tld b,b\n\tld\te,c ; ld a\n\tld\te,d\n", Text(ed));
+
+				// Replace & Find goes on after the replaced text, also when it is longer.
+				object ert = Get(ed, "ERT");
+				ert.GetType().GetField("SelectionStart").SetValue(ert, 0);
+				Find<TextBox>(ed, "textBox_Search").Text = "b";
+				Find<TextBox>(ed, "textBoxReplace").Text = "bbb";
+				Find<Button>(ed, "SearchButton").PerformClick();
+				Find<Button>(ed, "Replacebutton2").PerformClick();
+				Find<Button>(ed, "Replacebutton2").PerformClick();
+				Assert.Equal("; s\n\tld bbb,bbb\n\tld\te,c ; ld a\n\tld\te,d\n", Text(ed));
 			}
 			finally { ed.Close(); }
 		}

@@ -140,6 +140,36 @@ namespace LordeNo.Tests
                 ULA.WritePort(0x53, 0x20, 0);        // write protect: dropped
                 Z80.pokeb(0x0010, 0x11);
                 Assert.Equal(0xCD, MB03.SRAM[9 * 8192 + 0x10]);
+
+                // Mode 10: the LCU below (writable with bit 0), SRAM page Area1 above (bit 1).
+                ULA.WritePort(0x53, 0xA2, 0);
+                MB03.SRAM[8 * 8192 + 0x10] = 0;      // the board's SRAM is kept from run to run
+                Z80.pokeb(0x0010, 0x77);
+                Z80.pokeb(0x2010, 0x5A);
+                Assert.Equal(0, MB03.SRAM[8 * 8192 + 0x10]);
+                Assert.Equal(0x5A, MB03.SRAM[9 * 8192 + 0x10]);
+                ULA.WritePort(0x53, 0xA3, 0);
+                Z80.pokeb(32, 0);                    // clears the inputs
+                Z80.pokeb(0, 3); Z80.pokeb(4, 5); Z80.pokeb(8, 1); Z80.pokeb(12, 3);
+                Assert.Equal(5, Z80.peekB_Fast(24)); // (3*5+1)/3
+                Z80.pokeb(0, 6);
+                Assert.Equal(10, Z80.peekB_Fast(24));
+                // Display list from LCU 2048: colour 5 = RGB F84, then its low nibbles 123.
+                foreach (var (adr, v) in new[] { (2048, 0x10), (2049, 5), (2050, 0x2F), (2051, 0x84), (2052, 0x31), (2053, 0x23) })
+                    Z80.pokeb(adr, (byte)v);
+                ULA.WritePort(0x3B, 200, 0x70);
+                ULA.WritePort(0x3B, 1, 0x71);
+                Z80.Tick(2);
+                Assert.Equal(0x4488FFu, ULA.HGFX_IndexColors[5]);
+                Z80.Tick(1);
+                Assert.Equal(0x4382F1u, ULA.HGFX_IndexColors[5]);
+
+                // Mode 8 in graphics mode 5: a byte's nibbles go to two pixels and read back.
+                ULA.WritePort(0x3B, 0x01, 0x7C);
+                ULA.WritePort(0x3B, 5, 0x7D);
+                ULA.WritePort(0x53, 0x83, 0);
+                Z80.pokeb(0x0010, 0xA5);
+                Assert.Equal(0xA5, Z80.peekB_Fast(0x0010));
             }
             finally
             {

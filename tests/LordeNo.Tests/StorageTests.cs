@@ -71,9 +71,11 @@ namespace LordeNo.Tests
             Assert.Equal(0x58, In(0xBF));               // ready, seek complete, DRQ
             foreach (byte b in data)
                 Out(0xA3, b);
+            Assert.Equal(0x50, In(0xBF));               // the one sector asked for ends the transfer
             Address();
             Out(0xBF, 0x20);
             byte[] back = Enumerable.Range(0, 512).Select(i => (byte)In(0xA3)).ToArray();
+            Assert.Equal(0x50, In(0xBF));
             IDE.Remove_HDD(true);
 
             Assert.Equal(data, back);
