@@ -485,7 +485,7 @@ namespace LordeNo
             textFormatToolStripMenuItem.Name = "textFormatToolStripMenuItem";
             textFormatToolStripMenuItem.Size = new Size(250, 22);
             textFormatToolStripMenuItem.Text = "Reformat Text";
-            textFormatToolStripMenuItem.Click += textFormatToolStripMenuItem_Click_1;
+            textFormatToolStripMenuItem.Click += textFormatToolStripMenuItem_Click;
             // 
             // viewToolStripMenuItem
             // 
@@ -1125,7 +1125,7 @@ namespace LordeNo
             textBox_Search.Name = "textBox_Search";
             textBox_Search.Size = new Size(194, 20);
             textBox_Search.TabIndex = 0;
-            textBox_Search.TextChanged += textBox_Search_TextChanged_1;
+            textBox_Search.TextChanged += textBox_Search_TextChanged;
             // 
             // tabPage1
             // 
@@ -1409,7 +1409,7 @@ namespace LordeNo
             buttonStop.TabIndex = 11;
             buttonStop.Text = "Stop";
             buttonStop.UseVisualStyleBackColor = true;
-            buttonStop.Click += button1_Click_1;
+            buttonStop.Click += buttonStop_Click;
             // 
             // buttonRun
             // 

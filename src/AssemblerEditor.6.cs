@@ -108,7 +108,7 @@ namespace LordeNo
         #endregion
 
         #region Edit / search
-        void textFormatToolStripMenuItem_Click_1(object sender, EventArgs e)
+        void textFormatToolStripMenuItem_Click(object sender, EventArgs e)
         {
             ERT.StoreNewUndo();
             ERT.Reformat();
@@ -121,7 +121,7 @@ namespace LordeNo
             ShowLabels();
         }
 
-        void textBox_Search_TextChanged_1(object sender, EventArgs e)
+        void textBox_Search_TextChanged(object sender, EventArgs e)
         {
             // The selection is no hit of the new text, so replacing waits for the next search.
             Replacebutton1.Enabled = false;
@@ -206,7 +206,7 @@ namespace LordeNo
             Z80.Debug_RUN();
         }
 
-        void button1_Click_1(object sender, EventArgs e)
+        void buttonStop_Click(object sender, EventArgs e)
         {
             panel_AsmHelper.Visible = false;
             Z80.Debug_STOP();
