@@ -1709,8 +1709,8 @@ namespace LordeNo
             else
             {
                 Z80.RamMap[2] = 2;
+                Z80.RamMap[3] = 3;
             }
-            Z80.RamMap[3] = 3;
         }
 
         public static void Reset()        // Celkovy Reset pocitace
