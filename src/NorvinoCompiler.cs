@@ -36,6 +36,7 @@ namespace LordeNo{
             }
             bool ok = true;
             int a = 0;
+            ORG = -1;
             AsmDivideRamPage = -1;
             AsmMB03RamPageArea0 = -1;
             AsmMB03RamPageArea1 = -1;
@@ -86,9 +87,9 @@ namespace LordeNo{
 
                 #region Vkladani DEBUG_POINTu
                 // A line starting with "●" marks a breakpoint. It is placed only in the writing
-                // pass, at the address where that line's code begins. The marker is removed before
-                // tokenizing, so it never reaches the parser.
-                if (WriteCode)
+                // pass, at the address where that line's code begins, once an org has given one.
+                // The marker is removed before tokenizing, so it never reaches the parser.
+                if (WriteCode & ORG >= 0)
                     if (IsLineText.Substring(0, 1) == "●")
                     {
                         BreakPointDef TempBreakPoint = new BreakPointDef
@@ -548,12 +549,13 @@ namespace LordeNo{
                             else
                             {
                                 // In the sizing pass the same movement is estimated. Starting at
-                                // ORG 0 with range 0..0x4FFF, ORG grows by 0x1000 and the area 0
-                                // page by 2, which matches the writing loop.
+                                // ORG 0x1800 with range 0..0x4FFF, ORG ends at 0x0800 and the area
+                                // 0 page grows by 3, which matches the writing loop.
                                 if (BigIncbin)
                                 {
-                                    ORG += (defend % 0x2000) - defstart;
-                                    AsmElemRampageArea[0] += defend / 0x2000;
+                                    ORG += defend - defstart;
+                                    AsmElemRampageArea[0] += ORG / 0x2000;
+                                    ORG %= 0x2000;
                                 }
                                 else ORG += defend - defstart;
                             }
@@ -711,9 +713,8 @@ namespace LordeNo{
                                     if (!File.Exists(testpath))
                                     {
                                         // A file that is not on disk is looked up by the same name
-                                        // in the archive bundled under Content\zxlib. fileLength
-                                        // stays 0 for archive data, and none of the size checks
-                                        // below apply to it.
+                                        // in the archive bundled under Content\zxlib. None of the
+                                        // size checks below apply to archive data.
                                         data = new LnxArchive.LnxCompressor{ArchiveData = File.ReadAllBytes(ZXspectrumForm.AppPath + @"Content\zxlib\data.lnx")}.ExtractFile(line);
                                         if (data == null)
                                         {
@@ -721,6 +722,7 @@ namespace LordeNo{
                                             StopCompiler = true;
                                             return Pass_error | 1;
                                         }
+                                        fileLength = data.Length;
 
                                     }
                                     else
@@ -807,10 +809,11 @@ namespace LordeNo{
                                     }
                                     else
                                     {
-                                        if (BigIncbin & isincbin)
+                                        if (BigIncbin)
                                         {
                                             ORG += fileLength;
-                                            ORG &= 16383;
+                                            AsmElemRampageArea[0] += ORG / 0x2000;
+                                            ORG %= 0x2000;
                                         }
                                         else
                                         {

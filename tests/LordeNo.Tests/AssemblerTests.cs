@@ -179,6 +179,23 @@ namespace LordeNo.Tests
             Assert.Equal(0x800C, LnxCompiler.NavestiHodnotuVvyhledat("_end"));
         }
 
+        // Past "#element_rampage p0+" an incbin or a bitplane image runs on through the next pages
+        // of area 0; a check without a build gives the label after it the address a build writes.
+        [Theory]
+        [InlineData("\tincbin \"big.bin\"\n", 0x1000)]
+        [InlineData("\tinclude \"big.bin\"\n", 0x1000)]
+        [InlineData("#bpl img.png p1\n", 0)]
+        public void BigIncbinRunsOnThroughTheNextPagesOfArea0(string data, int after)
+        {
+            string dir = Project("main.asm", "#element_rampage p0+ 20\n\torg 0x1800\n" + data + "after:\tnop\n");
+            File.WriteAllBytes(dir + "big.bin", new byte[0x1800]);
+            using (var img = new Bitmap(128, 128)) img.Save(dir + "img.png", ImageFormat.Png);
+            Assemble(dir, ULA.ModelElement, false);
+
+            Assert.DoesNotContain(LnxCompiler.Chyby, e => e.Priority == 0);
+            Assert.Equal(after, LnxCompiler.NavestiHodnotuVvyhledat("after"));
+        }
+
         [Theory]
         [InlineData(2, "unknown instruction", "\tnop\n\tfoo a,b\n")]
         [InlineData(3, "Read Only", "\tnop\n\torg 100\n\tnop\n")]

@@ -215,6 +215,21 @@ namespace LordeNo.Tests
 				Item(ed, "addRemoveBreakpointToolStripMenuItem").PerformClick();
 				Assert.Empty(Z80.BreakPoints);
 				Assert.DoesNotContain("●", Text(ed));
+
+				// A marker on the org line, before any address, is built past.
+				ert.GetType().GetField("CursorPosition").SetValue(ert, 0);
+				Item(ed, "addRemoveBreakpointToolStripMenuItem").PerformClick();
+				Assert.StartsWith("●\torg 32768\n", Text(ed));
+				LnxCompiler.Labels = new NavestiDef[0];
+				Item(ed, "buildToolStripMenuItem").PerformClick();
+				sw.Restart();
+				while ((LnxCompiler.Labels.Length == 0 || LnxCompiler.Progress) && sw.ElapsedMilliseconds < 20000)
+				{
+					Application.DoEvents();
+					Thread.Sleep(10);
+				}
+				Assert.True(LnxCompiler.ProgramCompiledOK);
+				Assert.Empty(Z80.BreakPoints);
 			}
 			finally { ed.Close(); }
 		}
