@@ -880,6 +880,11 @@ namespace LordeNo{
                             AddWarning(i.Line, i.Module, "Watch Syntax error", 1);
                             continue;
                         }
+                        if (ORG < 0)
+                        {
+                            AddWarning(i.Line, i.Module, "Watch No address specified (ORG missing?)", 1);
+                            continue;
+                        }
                         if (Z80.BreakpointExistByName(tokens[1]) >= 0)
                         {
                             AddWarning(i.Line, i.Module, "Watch Duplicate name", 1);
@@ -905,6 +910,11 @@ namespace LordeNo{
                             AddWarning(i.Line, i.Module, "WatchRes Syntax error", 1);
                             continue;
                         }
+                        if (ORG < 0)
+                        {
+                            AddWarning(i.Line, i.Module, "WatchRes No address specified (ORG missing?)", 1);
+                            continue;
+                        }
                         Z80.AddBreakpoint(new BreakPointDef
                         {
                             ByCompiler = true,
@@ -920,6 +930,11 @@ namespace LordeNo{
                         if (tokens.Length < 3)
                         {
                             AddWarning(i.Line, i.Module, "WatchReg Syntax error", 1);
+                            continue;
+                        }
+                        if (ORG < 0)
+                        {
+                            AddWarning(i.Line, i.Module, "WatchReg No address specified (ORG missing?)", 1);
                             continue;
                         }
                         // Each listed name must exist as a Z80.RegisterType member spelled the
@@ -969,6 +984,11 @@ namespace LordeNo{
                         if (tokens.Length < 2)
                         {
                             AddWarning(i.Line, i.Module, "Watch Syntax error", 1);
+                            continue;
+                        }
+                        if (ORG < 0)
+                        {
+                            AddWarning(i.Line, i.Module, "Watch No address specified (ORG missing?)", 1);
                             continue;
                         }
                         if (Z80.BreakpointExistByName(tokens[1]) >= 0)

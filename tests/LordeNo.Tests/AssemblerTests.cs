@@ -179,6 +179,16 @@ namespace LordeNo.Tests
             Assert.Equal(0x800C, LnxCompiler.NavestiHodnotuVvyhledat("_end"));
         }
 
+        // A watch has no address before the first org: it is a warning, and the compile goes on.
+        [Fact]
+        public void WatchBeforeTheFirstOrgIsAWarning()
+        {
+            Assemble(Project("main.asm", "#watch cnt\n\torg 32768\ncnt:\tnop\n"));
+
+            Assert.Contains(LnxCompiler.Chyby, e => e.Line == 1 && e.Description.Contains("ORG missing"));
+            Assert.True(LnxCompiler.ProgramCompiledOK);
+        }
+
         // Past "#element_rampage p0+" an incbin or a bitplane image runs on through the next pages
         // of area 0; a check without a build gives the label after it the address a build writes.
         [Theory]
